@@ -1,0 +1,1 @@
+using System; namespace ExplorateurPlus { public sealed class FfmpegChoice { public string Choice{ get; set; } public DateTime RemindUtc{ get; set; } public bool ShouldOffer(DateTime now){ return Choice!="No" && (Choice!="Later" || now>=RemindUtc); } } }

@@ -1,0 +1,80 @@
+using System;
+using System.Runtime.InteropServices;
+using System.Windows;
+using System.Windows.Automation;
+using System.Windows.Interop;
+
+namespace ExplorateurPlus
+{
+    /// <summary>
+    /// Opens the system menu at the cursor from a logo right-click or a matching non-client click.
+    /// </summary>
+    public static class WindowMenu
+    {
+        [StructLayout(LayoutKind.Sequential)]
+        private struct CursorPoint { public int X; public int Y; }
+
+        [DllImport("user32.dll")]
+        private static extern bool GetCursorPos(out CursorPoint point);
+
+        public static void Show(Window window)
+        {
+            CursorPoint point;
+            if (GetCursorPos(out point))
+                SystemCommands.ShowSystemMenu(window, new Point(point.X, point.Y));
+        }
+
+        public static void Attach(Window window, FrameworkElement logo)
+        {
+            logo.ToolTip = L10n.T("Menu de la fenêtre · Clic droit · Alt+Espace");
+            logo.MouseRightButtonUp += (s, e) => { Show(window); e.Handled = true; };
+            // Hooked in SourceInitialized because the window handle is zero before it.
+            window.SourceInitialized += (s, e) =>
+            {
+                HwndSource source = HwndSource.FromHwnd(new WindowInteropHelper(window).Handle);
+                source.AddHook((IntPtr hwnd, int message, IntPtr wParam, IntPtr lParam, ref bool handled) =>
+                {
+                    const int NonClientMouse = 0xA5, RightButton = 3;
+                    // Setting handled stops default processing; BeginInvoke opens the menu after
+                    // the hook returns, not inside it.
+                    if (message == NonClientMouse && wParam.ToInt32() == RightButton) { handled = true; window.Dispatcher.BeginInvoke((Action)(() => Show(window))); }
+                    return IntPtr.Zero;
+                });
+            };
+        }
+    }
+
+    public static class WindowPlacement
+    {
+        private static bool Finite(double value) { return !double.IsNaN(value) && !double.IsInfinity(value); }
+
+        public static void Restore(Window window, Preferences p)
+        {
+            // Saved values that are NaN or infinite leave the window's own defaults untouched.
+            if (!p.HasWindowPlacement || !Finite(p.WindowWidth) || !Finite(p.WindowHeight) || !Finite(p.WindowLeft) || !Finite(p.WindowTop)) return;
+            double width = Math.Min(SystemParameters.VirtualScreenWidth, Math.Max(window.MinWidth, p.WindowWidth));
+            double height = Math.Min(SystemParameters.VirtualScreenHeight, Math.Max(window.MinHeight, p.WindowHeight));
+            window.WindowStartupLocation = WindowStartupLocation.Manual;
+            window.Width = width; window.Height = height;
+            // Clamped inside the virtual screen: left 0, width 1920, window 800, saved 1500 gives
+            // 1120.
+            window.Left = Math.Max(SystemParameters.VirtualScreenLeft, Math.Min(p.WindowLeft, SystemParameters.VirtualScreenLeft + SystemParameters.VirtualScreenWidth - width));
+            window.Top = Math.Max(SystemParameters.VirtualScreenTop, Math.Min(p.WindowTop, SystemParameters.VirtualScreenTop + SystemParameters.VirtualScreenHeight - height));
+            // Applied after the normal bounds, which become the bounds restored from maximized.
+            if (p.WindowMaximized) window.WindowState = WindowState.Maximized;
+        }
+
+        public static void Save(Window window, Preferences p)
+        {
+            // Maximized or minimized windows report their normal bounds through RestoreBounds,
+            // which is empty if never known.
+            Rect bounds = window.WindowState == WindowState.Normal
+                ? new Rect(window.Left, window.Top, window.Width, window.Height)
+                : window.RestoreBounds;
+            if (bounds.IsEmpty || !Finite(bounds.Left) || !Finite(bounds.Top) || !Finite(bounds.Width) || !Finite(bounds.Height)) return;
+            p.HasWindowPlacement = true;
+            p.WindowLeft = bounds.Left; p.WindowTop = bounds.Top; p.WindowWidth = bounds.Width; p.WindowHeight = bounds.Height;
+            p.WindowMaximized = window.WindowState == WindowState.Maximized;
+        }
+    }
+}
