@@ -14,6 +14,9 @@ using System.Windows.Forms;
 
 namespace ExplorateurPlus
 {
+/// <summary>The FTP options' encryption, in the order of their list.</summary>
+public enum FtpEncryption { Explicit, Implicit, Plain }
+
 public sealed class FtpOptions
 {
     public string Host { get; set; }

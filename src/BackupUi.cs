@@ -8,17 +8,8 @@ using System.Windows.Media;
 
 namespace ExplorateurPlus
 {
-    public static class BackupUi
+    public static partial class BackupUi
     {
-        /// <summary>
-        /// The English text is used only when the language is "en" and English text was passed.
-        /// Otherwise the French text is the lookup key for L10n.T.
-        /// </summary>
-        public static string T(string fr, string en = null)
-        {
-            return L10n.Language == "en" && en != null ? en : L10n.T(fr);
-        }
-
         public static TextBlock Label(string text)
         {
             return new TextBlock { Text = T(text), Margin = new Thickness(0, 8, 0, 5), TextWrapping = TextWrapping.Wrap };

@@ -6,6 +6,8 @@ using System.Globalization;
 using System.Xml.Serialization;
 namespace ExplorateurPlus
 {
+ /// <summary>Update copies new and changed files; Mirror also deletes at the destination what the source no longer has.</summary>
+ public enum BackupMode{Update,Mirror}
  public sealed class BackupPair
  {public string Id{get;set;}public string Source{get;set;}public string Destination{get;set;}public bool CustomSubfolders{get;set;}public List<string> IncludedSubfolders{get;set;}public List<string> ExcludedSubfolders{get;set;}
   /// <summary>
