@@ -16,6 +16,16 @@ using System.Windows.Input.StylusPlugIns;
 
 namespace ExplorateurPlus
 {
+    /// <summary>
+    /// What the copy does with a file that already exists at the destination. The conflict dialog
+    /// names the choices None, Conditional and All; CopyPolicy.Allows reads Never and Always, which
+    /// are the same values. Never comes first, so a default policy keeps existing files.
+    /// </summary>
+    public enum ReplacementMode { Never, Conditional, Always, None = Never, All = Always }
+
+    /// <summary>How one line of the copy report ended; the report filters on it.</summary>
+    public enum CopyOutcome { Information, Copied, Skipped, Error }
+
     public sealed class CopyPolicy
     {
         public ReplacementMode Mode;

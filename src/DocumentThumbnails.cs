@@ -29,7 +29,7 @@ namespace ExplorateurPlus
         /// UTF-32 marks must be tried before UTF-16, because the little-endian UTF-32 mark begins
         /// with the little-endian UTF-16 mark.
         /// </summary>
-        private static readonly Encoding[] UnicodeWithBom={new UTF32Encoding(false,true,true),new UTF32Encoding(true,true,true),new UnicodeEncoding(false,true,true),new UnicodeEncoding(true,true,true),new UTF8Encoding(true,true)};
+        private static readonly Encoding[] UnicodeWithBom={new UTF32Encoding(false,true,true),new UTF32Encoding(true,true,true),new System.Text.UnicodeEncoding(false,true,true),new System.Text.UnicodeEncoding(true,true,true),new UTF8Encoding(true,true)};
 
         internal static BitmapSource Read(string path){string extension=Path.GetExtension(path).ToLowerInvariant();try{switch(extension){
             case ".pdf":return ReadPdf(path)??ShellThumbnail.Read(path);

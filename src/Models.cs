@@ -57,3 +57,45 @@ public sealed class RecentSearch
     public string Pattern { get; set; }
     public DateTime UsedUtc { get; set; }
 }
+
+/// <summary>
+/// A named group of the sidebar's Quick Access. Paths holds pinned paths only (Preferences keeps
+/// QuickAccess as the master list), and a path belongs to at most one group.
+/// </summary>
+public sealed class QuickAccessGroup
+{
+    public string Id { get; set; }
+    public string Name { get; set; }
+    public string Color { get; set; }
+    public bool Collapsed { get; set; }
+    public List<string> Paths { get; set; }
+
+    public QuickAccessGroup() { Paths = new List<string>(); }
+}
+
+/// <summary>
+/// The direct files and subfolders of a folder. The default value, whose Known is false, means
+/// "not counted yet".
+/// </summary>
+public struct FolderEntryCount
+{
+    public bool Known;
+    public int Files;
+    public int Folders;
+}
+
+/// <summary>
+/// The measured size of a folder's content. Partial is set when some part could not be read, so
+/// Bytes is a lower bound.
+/// </summary>
+public sealed class FolderSizeResult
+{
+    public long Bytes { get; set; }
+    public bool Partial { get; set; }
+
+    public string Describe()
+    {
+        return BackupUi.T("Taille du contenu : ", "Content size: ") + Ui.FormatBytes(Bytes)
+            + (Partial ? BackupUi.T(" (partielle : certains éléments sont illisibles)", " (partial: some items could not be read)") : "");
+    }
+}
