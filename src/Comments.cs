@@ -13,7 +13,7 @@ namespace ExplorateurPlus
     // User comments: cells marked with "IsCommentCell" can be edited inline (CommentAdorner).
     // The values live in the per-item personalization (PersonalValue) and, where the file
     // supports it, are written natively (System.Comment via NativeProperties / PropertyEditor).
-    public static class ItemComments
+    public static partial class ItemComments
     {
         // Native property keys: comment and title (the title is kept on one line).
         internal const string Key = "System.Comment";

@@ -26,7 +26,7 @@ namespace ExplorateurPlus
         public bool AutoSize { get; set; }
     }
 
-    public sealed class FileViewSettings
+    public sealed partial class FileViewSettings
     {
         public List<ColumnSetting> Columns { get; set; }
         public string SortKey { get; set; }
@@ -69,7 +69,8 @@ namespace ExplorateurPlus
                 Descending = Descending,
                 DisplayMode = DisplayMode,
                 Zoom = Zoom,
-                Columns = (Columns ?? new List<ColumnSetting>()).Select(c => new ColumnSetting { Key = c.Key, Width = c.Width, AutoSize = c.AutoSize }).ToList()
+                Columns = (Columns ?? new List<ColumnSetting>()).Select(c => new ColumnSetting { Key = c.Key, Width = c.Width, AutoSize = c.AutoSize }).ToList(),
+                ScopedFilters = (ScopedFilters ?? new List<ScopedFilter>()).Select(f => new ScopedFilter { Name = f.Name, Scope = f.Scope, Expression = f.Expression }).ToList()
             };
         }
     }
@@ -135,7 +136,7 @@ namespace ExplorateurPlus
         }
     }
 
-    public sealed class FileItem : INotifyPropertyChanged
+    public sealed partial class FileItem : INotifyPropertyChanged
     {
         public event PropertyChangedEventHandler PropertyChanged;
         readonly Dictionary<string, string> columnData = new Dictionary<string, string>();

@@ -7,7 +7,7 @@ using System.Windows.Media.Effects;
 
 namespace ExplorateurPlus
 {
-    public static class FileDropRules
+    public static partial class FileDropRules
     {
         /// <summary>Effet du dépôt parmi ceux permis par la source. Aucun vers un hôte réseau nu, pour une racine,
         /// pour un dossier déposé en lui-même ou dans un de ses sous-dossiers, ou pour un dépôt dans son propre dossier.

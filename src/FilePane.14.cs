@@ -23,8 +23,8 @@ using System.Windows.Media;
 
 namespace ExplorateurPlus {
     public sealed partial class FilePane:Border {
-        void ShowHeaderMenu(DataGridColumnHeader header){
-            string key=header.Column==null?null:ColumnKey(header.Column);
+        void ShowHeaderMenu(GridViewColumnHeader header){
+            string key=header.Column==null?(string)header.Tag:ColumnKey(header.Column);
             ContextMenu menu=new ContextMenu();
             Action populate=()=>{
                 menu.Items.Clear();
@@ -125,22 +125,22 @@ namespace ExplorateurPlus {
                 ColumnProfileBatch batch=null;
                 try{
                     plan=await Task.Run(()=>ColumnProfileBatch.Scan(target,token,reports),token);
-                    int total=plan.Paths.Length;
+                    int total=plan.Paths.Count;
                     progress.Text=string.Format(L10n.T("Application du profil « {0} » à {1} répertoire(s)…"),name,total);
                     committing=true;cancel.IsEnabled=false;
                     // Once committing, Cancel, Escape and OnClosing no longer cancel the token, so
                     // passing CancellationToken.None here makes sure the commit task always
                     // starts.
                     batch=await Task.Run(()=>ColumnProfileBatch.Apply(pane.personalStore,name,plan.Paths,token),CancellationToken.None);
-                    await Task.Run(()=>batch.Restore(pane.personalStore,true));
+                    await Task.Run(()=>batch.Restore(pane.personalStore,false));
                     pane.personalStore.NotifyDirectoryViews(plan.Paths);
                     working=committing=false;
                     dialog.DialogResult=true;dialog.Close();
                 }catch(OperationCanceledException){
-                    // batch is set only if ColumnProfileBatch.Apply returned, so Restore with
-                    // false runs only for a batch that was actually produced.
+                    // batch is set only if ColumnProfileBatch.Apply returned, so the undo,
+                    // Restore with true, runs only for a batch that was actually produced.
                     if(batch!=null){
-                        await Task.Run(()=>batch.Restore(pane.personalStore,false));
+                        await Task.Run(()=>batch.Restore(pane.personalStore,true));
                         pane.personalStore.NotifyDirectoryViews(plan.Paths);
                     }
                     working=committing=false;

@@ -118,7 +118,7 @@ public sealed partial class FilePane : Border
             }
         }
 
-        async void LoadColumnData(PanePreferences preferences, bool sortFirst)
+        async void RefreshColumnData(PanePreferences preferences, bool sortFirst)
         {
             ApplyFolderSizeMode();
             if (sortFirst)

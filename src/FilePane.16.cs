@@ -99,7 +99,7 @@ namespace ExplorateurPlus
         /// Reapplies a selection and scroll position after a load. It captures the versions and
         /// key, so a callback that arrives late does nothing.
         /// </summary>
-        private sealed class RestoreLocation
+        private sealed class LocationRestore
         {
             public Location saved;
             public string key;
@@ -118,7 +118,7 @@ namespace ExplorateurPlus
                 var selected = new HashSet<string>(child != null ? new[] { child } :
                     saved == null ? Array.Empty<string>() : saved.Selected,
                     StringComparer.OrdinalIgnoreCase);
-                owner.Files.SelectFiles(owner.Files.Items.Cast<FileItem>()
+                ((PaneFileList)owner.Files).SelectFiles(owner.Files.Items.Cast<FileItem>()
                     .Where(item => selected.Contains(item.FullPath)).ToArray());
                 // Forces layout so the list has its new items and sizes before scrolling.
                 owner.Files.UpdateLayout();

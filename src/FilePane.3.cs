@@ -33,7 +33,7 @@ namespace ExplorateurPlus
             TextWrapping = TextWrapping.Wrap,
             Margin = new Thickness(0, 3, 0, 3)
         };
-        private readonly Border slideshowScanProgress = CreateLoadingStrip();
+        private readonly ProgressBar slideshowScanProgress = CreateLoadingStrip();
         // Encart posé sous la barre d'adresse.
         private readonly TextBlock lockNoticeText = new TextBlock { TextWrapping = TextWrapping.Wrap };
         private readonly Border lockNotice = new Border
@@ -57,8 +57,8 @@ namespace ExplorateurPlus
             DisplayMemberBinding = new Binding("ParentPath")
         };
         private readonly Stack<string> history = new Stack<string>();
-        private readonly List<FileItem> items = new List<FileItem>();
-        private readonly Border searchProgress = CreateLoadingStrip();
+        private List<FileItem> items = new List<FileItem>();
+        private readonly ProgressBar searchProgress = CreateLoadingStrip();
         private readonly PaneLoadingIndicator tabLoadingProgress = new PaneLoadingIndicator();
         private Button searchButton;
         private string activeQuery = "";
@@ -67,7 +67,7 @@ namespace ExplorateurPlus
         private string sortKey = "Name";
         private string displayMode = "Détails";
         private int zoom = 100;
-        private readonly ColumnMetadataCache columnMetadataCache = new ColumnMetadataCache();
+        private ColumnMetadataCache columnMetadataCache = new ColumnMetadataCache();
         /// <summary>
         /// This field is not readonly, so the column reader can be replaced.
         /// </summary>
@@ -91,7 +91,6 @@ namespace ExplorateurPlus
         private Action<string> status;
         private readonly Dictionary<string, Location> locations = new Dictionary<string, Location>(StringComparer.OrdinalIgnoreCase);
         private readonly DispatcherTimer renameTimer = new DispatcherTimer();
-        public Action<string> ItemClicked;
         private readonly Action<FilePane> activated;
         private readonly LocalStore personalStore;
 

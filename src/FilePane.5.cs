@@ -32,7 +32,7 @@ public sealed partial class FilePane : Border
         Action<Action> usePane = action => { activated(this); action(); };
         var menu = new ContextMenu();
         var openItem = new MenuItem { Header = L10n.T("Ouvrir") };
-        openItem.Click += (sender, e) => { activated(this); OpenSelected(false); };
+        openItem.Click += (sender, e) => { activated(this); OpenSelected(); };
         menu.Items.Add(openItem);
         var explorerItem = new MenuItem
         {
@@ -87,7 +87,7 @@ public sealed partial class FilePane : Border
             };
         menu.Items.Add(lightbox);
         var openWith = new MenuItem { Header = L10n.T("Ouvrir avec…") };
-        openWith.Click += (sender, e) => { activated(this); OpenWith(); };
+        openWith.Click += (sender, e) => { activated(this); OpenSelectedWith(); };
         menu.Items.Add(openWith);
         var pdfReader = new MenuItem
         {
@@ -427,6 +427,12 @@ public sealed partial class FilePane : Border
         var colorItem = new MenuItem { Header = L10n.T("Changer la couleur du dossier") };
         // The array alternates a label and a hex colour, so its length must stay even for the
         // index + 1 read. The label also serves as the L10n key.
+        // "Par défaut" stores the default folder colour, the one a new listing gives folders.
+        Action<string, string> folderColor = (path, color) =>
+        {
+            store.Update(p => p.Get(path).Color = color);
+            refreshAll();
+        };
         var colors = new[] { "Par défaut", "#B68932", "Jaune", "#D8AC25", "Orange", "#DE8426", "Rouge", "#D6534D", "Rose", "#D2589D", "Violet", "#8654BC", "Bleu", "#327BC3", "Turquoise", "#159D9A", "Vert", "#3C9755", "Gris", "#7A8796" };
         for (var index = 0; index < colors.Length; index += 2)
         {
@@ -608,6 +614,7 @@ public sealed partial class FilePane : Border
                     BeginCommentEdit();
                 }
             };
+        ShareMenuActions(menu, target, store, refreshAll, pin, renamedFolder, unpin, properties);
         return menu;
     }
 

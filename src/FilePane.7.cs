@@ -135,7 +135,7 @@ namespace ExplorateurPlus {
   System.Windows.Controls.GridViewColumn MakeColumn(FileColumn definition,double width){
    var header=new System.Windows.Controls.GridViewColumnHeader{Tag=definition.Key};RefreshColumnHeader(header);
    header.Click+=delegate(object sender,RoutedEventArgs args){SortBy(definition.Key);args.Handled=true;};
-   header.ContextMenu=CreateColumnMenu(definition.Key);
+   ShowHeaderMenu(header);
    // ParentPath always reuses the single locationColumn. Unwatching it first stops a second width
    // watcher from being attached to it.
    var gridColumn=definition.Key=="ParentPath"?locationColumn:new System.Windows.Controls.GridViewColumn();
@@ -197,17 +197,9 @@ namespace ExplorateurPlus {
    // The write runs on a copy, so the background task never sees later changes to the caller's
    // dictionary.
    var snapshot=values.ToDictionary(pair=>pair.Key,pair=>pair.Value,StringComparer.OrdinalIgnoreCase);
-   bool ok=await Task.Run(()=>NativeProperties.Write(snapshot,personalStore));
+   bool ok=await SaveCommentsAsync(snapshot);
    if(!ok)Ui.Warning(this,BackupUi.T("Windows a refusé d’enregistrer le commentaire pour un élément sélectionné. Aucun commentaire n’a été écrit dans Browser++.","Windows refused to save the comment for one selected item. No comment was written by Browser++."),IsDarkTheme(this));
    return ok;
-  }
-  async System.Threading.Tasks.Task<bool> SaveCommentsAsync(FileItem[] selected,string text){
-   // This only warns. The write to Windows properties is still attempted.
-   if(personalStore==null||!personalStore.IsAvailable){Ui.Warning(this,BackupUi.T("Impossible d’ouvrir la mémoire persistante locale. Le commentaire est conservé provisoirement si le changement se fait avec l’option Rechercher.","Cannot open the local persistent memory. The comment is stored temporarily when changed through Search."),IsDarkTheme(this));}
-   var values=new Dictionary<string,string>(StringComparer.OrdinalIgnoreCase);
-   foreach(FileItem item in selected)values[item.FullPath]=text;
-   bool ok=await WriteCommentsAsync(values);foreach(FileItem item in selected){if(personalStore!=null&&personalStore.IsAvailable)personalStore.RememberComment(item.FullPath,item.IsDirectory,text);ItemComments.SetMetadata(item,text);item.ClearMetadataBackend();if(searching)item.SearchComment=text;}
-   savingComments=false;return ok;
   }
   internal static bool IsTitleCandidate(FileItem item){
    // Only files with a path whose kind is Image or Vidéo can take a title.
@@ -258,20 +250,6 @@ namespace ExplorateurPlus {
    dialog.Closing+=delegate(object sender,CancelEventArgs e){if(savingComments)e.Cancel=true;};
    dialog.Loaded+=delegate{input.Focus();input.CaretIndex=input.Text.Length;};
    dialog.ShowDialog();
-  }
-  async System.Threading.Tasks.Task<bool> WriteTitlesAsync(Dictionary<string,string> values){
-   var snapshot=values.ToDictionary(pair=>pair.Key,pair=>pair.Value,StringComparer.OrdinalIgnoreCase);
-   bool ok=await Task.Run(()=>NativeProperties.Write(snapshot,personalStore));
-   if(!ok)Ui.Warning(this,BackupUi.T("Windows a refusé d’enregistrer le titre pour un élément sélectionné. Aucun titre n’a été écrit dans Browser++.","Windows refused to save the title for one selected item. No title was written by Browser++."),IsDarkTheme(this));
-   return ok;
-  }
-  async System.Threading.Tasks.Task<bool> SaveTitlesAsync(FileItem[] selected,string text){
-   if(personalStore==null||!personalStore.IsAvailable){Ui.Warning(this,BackupUi.T("Impossible d’ouvrir la mémoire persistante locale. Le titre est conservé provisoirement si le changement se fait avec l’option Rechercher.","Cannot open the local persistent memory. The title is stored temporarily when changed through Search."),IsDarkTheme(this));}
-   var values=new Dictionary<string,string>(StringComparer.OrdinalIgnoreCase);
-   foreach(FileItem item in selected)values[item.FullPath]=text;
-   // An item waiting for its renamed display takes the new title as well.
-   bool ok=await WriteTitlesAsync(values);foreach(FileItem item in selected){if(personalStore!=null&&personalStore.IsAvailable)personalStore.RememberTitle(item.FullPath,item.IsDirectory,text);if(item.HasPendingRenameDisplay)item.PendingRenameTitle=text;item.ClearMetadataBackend();}
-   savingComments=false;return ok;
   }
  }
 }

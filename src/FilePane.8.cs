@@ -45,7 +45,7 @@ public sealed partial class FilePane : Border {
 					if (CurrentPath!=null && string.Equals(CurrentPath,path,StringComparison.OrdinalIgnoreCase)) {
 						RestoreView(view);
 					}
-					if (bzo!=null) bzo();
+					if (ViewChanged!=null) ViewChanged();
 				};
 				// The new view is saved whether or not it changed; only the history entry depends
 				// on the change.
@@ -60,7 +60,7 @@ public sealed partial class FilePane : Border {
 				status("Colonnes non mémorisées : "+ex.Message);
 			}
 		}
-		if (bzo!=null) bzo();
+		if (ViewChanged!=null) ViewChanged();
 	}
 
 	void UnwatchColumn(GridViewColumn column) {
@@ -76,7 +76,7 @@ public sealed partial class FilePane : Border {
 		// with paths compared case-insensitively.
 		if (origin==this || CurrentPath==null || !string.Equals(CurrentPath,path,StringComparison.OrdinalIgnoreCase)) return;
 		RestoreView(view);
-		if (bzo!=null) bzo();
+		if (ViewChanged!=null) ViewChanged();
 	}
 	
 	internal void SavePendingColumnWidths() {

@@ -211,8 +211,8 @@ public sealed partial class FilePane : Border {
             string oldFolderForSelection = previousPath != null && String.Equals(
                 NetworkPath.Parent(previousPath), next, StringComparison.OrdinalIgnoreCase) ? previousPath : null;
             if (searchAfterRefresh) RefreshSearch(oldFolderForSelection); else RestoreLocation(oldFolderForSelection);
-            if (automatic) { if (bzn != null) bzn(); }
-            else if (bzm != null) bzm();
+            if (automatic) { if (FolderRefreshed != null) FolderRefreshed(); }
+            else if (Navigated != null) Navigated();
             return true;
         } catch (OperationCanceledException) {
             return false;
@@ -245,7 +245,7 @@ public sealed partial class FilePane : Border {
         menu.MaxHeight = 420; menu.MinWidth = Math.Max(180, filter.ActualWidth);
         recentSearchMenu = menu;
         try {
-            string[] history = await Task.Run(ccw);
+            string[] history = await Task.Run(personalStore.SearchPatterns);
             // A click, the search box losing focus, or a pane switch while the
             // file is read has to cancel the menu instead of showing it later.
             if (recentSearchMenu != menu || !filter.IsVisible || !filter.IsKeyboardFocusWithin) return;

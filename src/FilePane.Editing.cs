@@ -15,7 +15,9 @@ namespace ExplorateurPlus
     {
         private async Task<bool> SaveCommentsAsync(FileItem[] selected, string text)
         {
-            if (savingComments) return false;
+            // This only warns. The write to Windows properties is still attempted. The dialogs
+            // raise savingComments themselves while they wait here, so it is not a refusal.
+            if (personalStore == null || !personalStore.IsAvailable) { Ui.Warning(this, BackupUi.T("Impossible d’ouvrir la mémoire persistante locale. Le commentaire est conservé provisoirement si le changement se fait avec l’option Rechercher.", "Cannot open the local persistent memory. The comment is stored temporarily when changed through Search."), IsDarkTheme(this)); }
             string comment = ItemComments.Normalize(text);
             string[] paths = selected.Select(i => i.DisplayPath).Distinct(StringComparer.OrdinalIgnoreCase).ToArray();
             var values = selected
@@ -25,6 +27,7 @@ namespace ExplorateurPlus
 
             var newValues = paths.ToDictionary(p => p, p => comment, StringComparer.OrdinalIgnoreCase);
             bool ok = await WriteCommentsAsync(newValues);
+            foreach (FileItem item in selected) { if (personalStore != null && personalStore.IsAvailable) personalStore.RememberComment(item.FullPath, item.IsDirectory, text); ItemComments.SetMetadata(item, text); item.ClearMetadataBackend(); if (searching) item.SearchComment = text; }
             if (History != null && !History.Running)
             {
                 var undo = values.Where(p => p.Value != comment)
@@ -34,14 +37,15 @@ namespace ExplorateurPlus
                         () => WriteCommentsAsync(undo),
                         () => WriteCommentsAsync(undo.ToDictionary(p => p.Key, p => comment, StringComparer.OrdinalIgnoreCase)));
             }
+            savingComments = false;
             return ok;
         }
 
         private async Task<bool> SaveTitlesAsync(FileItem[] selected, string text)
         {
-            // savingComments is shared with comment writes, so a title save is refused while
-            // either kind of write is running, and false is returned without writing.
-            if (savingComments) return false;
+            // The title dialog raises savingComments itself while it waits here, so the flag is
+            // not a refusal; it keeps the dialog from closing during the write.
+            if (personalStore == null || !personalStore.IsAvailable) { Ui.Warning(this, BackupUi.T("Impossible d’ouvrir la mémoire persistante locale. Le titre est conservé provisoirement si le changement se fait avec l’option Rechercher.", "Cannot open the local persistent memory. The title is stored temporarily when changed through Search."), IsDarkTheme(this)); }
             string title = ItemComments.NormalizeTitle(text);
             // Paths differing only in case are written once; the grouping below uses the same
             // comparer so its keys match.
@@ -55,6 +59,8 @@ namespace ExplorateurPlus
 
             var newValues = paths.ToDictionary(p => p, p => title, StringComparer.OrdinalIgnoreCase);
             bool ok = await WriteTitlesAsync(newValues);
+            // An item waiting for its renamed display takes the new title as well.
+            foreach (FileItem item in selected) { if (personalStore != null && personalStore.IsAvailable) personalStore.RememberTitle(item.FullPath, item.IsDirectory, text); if (item.HasPendingRenameDisplay) item.PendingRenameTitle = text; item.ClearMetadataBackend(); }
             // No entry is recorded while History is replaying, so undo and redo do not add new
             // entries.
             if (History != null && !History.Running)
@@ -110,6 +116,7 @@ namespace ExplorateurPlus
                 else status(string.Format(
                     BackupUi.T("Titres enregistrés : {0} dans les fichiers, {1} dans Browser++.",
                         "Titles saved: {0} in files, {1} in Browser++."), ok, failed));
+                if (errors.Count > 0) Ui.Warning(this, BackupUi.T("Windows a refusé d’enregistrer le titre pour un élément sélectionné. Aucun titre n’a été écrit dans Browser++.", "Windows refused to save the title for one selected item. No title was written by Browser++."), IsDarkTheme(this));
                 // One thrown path makes the result false even if the others were saved.
                 return errors.Count == 0;
             }

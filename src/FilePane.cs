@@ -32,46 +32,23 @@ namespace ExplorateurPlus {
         private const int MaxDirtyPaths = 2000;
         private DataTemplate thumbnailNameTemplate;
         private bool thumbnailNameCounts;
-        private string displayMode = "Détails";
-        private int zoom = 100;
         private int zoomWheelDelta;
         private Point dragStart;
         private FileItem dragItem;
         private FileItem deferredSelection;
         private bool dragging;
-        private readonly string dragOrigin;
         private Action refreshFavorites, selectionChanged;
-        public readonly ListView Files;
-        public readonly TextBox Address;
-        private readonly TextBox filter;
-        private readonly Button searchButton;
-        private readonly TextBlock count, slideshowScanText, lockNoticeText;
-        private readonly ProgressBar slideshowScanProgress;
-        private readonly Border lockNotice;
-        private readonly DispatcherTimer lockNoticeTimer;
-        private readonly TextBlock searchHint;
-        private readonly GridViewColumn locationColumn;
-        private readonly Stack<string> history = new Stack<string>();
-        private List<FileItem> items = new List<FileItem>();
         private int navigationVersion;
-        private readonly Action<FilePane> activated;
-        private readonly Action<string> status;
-        private readonly LocalStore personalStore;
         private CancellationTokenSource navigationCancellation, searchCancellation;
         private int searchVersion, searchInaccessible;
-        private readonly ProgressBar searchProgress;
-        private readonly PaneLoadingIndicator tabLoadingProgress;
         private ContextMenu recentSearchMenu;
         private bool searching, searchExcludesMatches;
-        private string activeQuery;
-        private readonly Border wallpaper, wallpaperBase;
         private readonly Func<DuplicateMenuTarget, ContextMenu> fileMenuFactory;
         private bool scanningSlideshowFolder;
         private CancellationTokenSource fileCountCancellation;
         private static DataTemplate sizeCellTemplate;
         private CancellationTokenSource folderSizeCancellation;
         private CommentAdorner commentEditor;
-        private bool savingComments;
         public string DisplayMode { get { return displayMode; } }
         public int Zoom { get { return zoom; } }
         public Func<bool> CanFileOperation { get; set; }
@@ -119,31 +96,22 @@ namespace ExplorateurPlus {
         private DataTemplate nameTemplate;
         private bool columnsChanging;
         private bool automaticLocation;
-        private string sortKey = "Name";
         private bool descending;
         private int metadataVersion;
         private CancellationTokenSource metadataCancellation;
         private ConcurrentQueue<FileItem> metadataPriority;
-        private ColumnMetadataCache columnMetadataCache;
-        internal Func<string, FileColumn[], Dictionary<string, string>> ColumnDataReader;
-        private readonly Dictionary<GridViewColumn, EventHandler> widthWatchers = new Dictionary<GridViewColumn, EventHandler>();
-        private readonly DispatcherTimer widthSaveTimer;
         private Action columnsSaved;
         private FileSystemWatcher folderSizeWatcher;
         private DispatcherTimer folderSizeTimer;
-        private readonly ConcurrentDictionary<string, byte> folderSizeDirty;
         private int folderSizeEverything;
         private int folderSizeQueued;
-        private readonly DispatcherTimer folderRefreshTimer;
         private FileSystemWatcher folderWatcher;
         private bool refreshAfterSearch;
-        private readonly Dictionary<string, Location> locations;
         private TabSessionSettings openingSession;
         private RenameAdorner renameEditor;
         private string slowName;
         private DateTime slowTime;
         private Point slowPoint;
-        private readonly DispatcherTimer renameTimer;
 
         public void SetDisplayMode(string mode) {
             // An unknown mode is ignored and the current mode is kept.

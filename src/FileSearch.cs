@@ -5,7 +5,7 @@ using System.Threading;
 
 namespace ExplorateurPlus
 {
-    internal sealed class DuplicateMenuTarget
+    internal sealed partial class DuplicateMenuTarget
     {
         internal FileItem Item;
         internal System.Windows.Window Owner;
@@ -219,7 +219,7 @@ namespace ExplorateurPlus
     /// Counts the direct files and subfolders of a folder and caches the result per path for 30
     /// seconds.
     /// </summary>
-    internal static class FolderFileCounts
+    internal static partial class FolderFileCounts
     {
         internal static bool Enabled = true;
         private sealed class Entry

@@ -7,7 +7,7 @@ namespace ExplorateurPlus
 {
     // Presets ImageMagick. Entre GIF et WebP, les animations sont conservées
     // (-coalesce) ; sinon seule la première image est convertie.
-    internal static class ImageConversion
+    internal static partial class ImageConversion
     {
         /// <summary>
         /// Flattens onto white for targets without alpha.
@@ -64,6 +64,7 @@ namespace ExplorateurPlus
             bool animated = (source_format == "GIF" || source_format == "WEBP") &&
                 (target.Coder == "GIF" || target.Coder == "WEBP");
             string work = TemporaryStorage.CreateWorkspace(folder);
+            BeginConverting(source);
             try
             {
                 string decoded = Path.Combine(work, "input" + Path.GetExtension(source));
@@ -101,6 +102,7 @@ namespace ExplorateurPlus
             }
             finally
             {
+                EndConverting(source);
                 // Cleanup errors are ignored so they don't hide the result or the original
                 // exception.
                 try { TemporaryStorage.RemoveWorkspace(folder, work); }

@@ -104,7 +104,7 @@ namespace ExplorateurPlus {
 
     // Pure host/path logic for network shares. Kept separate from UI so it can be
     // unit-tested on any machine (remote paths can't be enumerated offline).
-    public static class NetworkPath {
+    public static partial class NetworkPath {
         // NetBIOS names, DNS names and IPv4 all pass. Simple Windows-style validation.
         public static bool ValidHost(string host) {
             return !string.IsNullOrWhiteSpace(host) && host.Length <= 253
