@@ -17,7 +17,8 @@ namespace ExplorateurPlus
         {
             // This only warns. The write to Windows properties is still attempted. The dialogs
             // raise savingComments themselves while they wait here, so it is not a refusal.
-            if (personalStore == null || !personalStore.IsAvailable) { Ui.Warning(this, BackupUi.T("Impossible d’ouvrir la mémoire persistante locale. Le commentaire est conservé provisoirement si le changement se fait avec l’option Rechercher.", "Cannot open the local persistent memory. The comment is stored temporarily when changed through Search."), IsDarkTheme(this)); }
+            bool available = personalStore != null && personalStore.IsAvailable;
+            if (!available) { Ui.Warning(this, BackupUi.T("Impossible d’ouvrir la mémoire persistante locale. Le commentaire est conservé provisoirement si le changement se fait avec l’option Rechercher.", "Cannot open the local persistent memory. The comment is stored temporarily when changed through Search."), IsDarkTheme(this)); }
             string comment = ItemComments.Normalize(text);
             string[] paths = selected.Select(i => i.DisplayPath).Distinct(StringComparer.OrdinalIgnoreCase).ToArray();
             var values = selected
@@ -27,7 +28,7 @@ namespace ExplorateurPlus
 
             var newValues = paths.ToDictionary(p => p, p => comment, StringComparer.OrdinalIgnoreCase);
             bool ok = await WriteCommentsAsync(newValues);
-            foreach (FileItem item in selected) { if (personalStore != null && personalStore.IsAvailable) personalStore.RememberComment(item.FullPath, item.IsDirectory, text); ItemComments.SetMetadata(item, text); item.ClearMetadataBackend(); if (searching) item.SearchComment = text; }
+            foreach (FileItem item in selected) { if (available) personalStore.RememberComment(item.FullPath, item.IsDirectory, text); ItemComments.SetMetadata(item, text); item.ClearMetadataBackend(); if (searching) item.SearchComment = text; }
             if (History != null && !History.Running)
             {
                 var undo = values.Where(p => p.Value != comment)
@@ -45,7 +46,8 @@ namespace ExplorateurPlus
         {
             // The title dialog raises savingComments itself while it waits here, so the flag is
             // not a refusal; it keeps the dialog from closing during the write.
-            if (personalStore == null || !personalStore.IsAvailable) { Ui.Warning(this, BackupUi.T("Impossible d’ouvrir la mémoire persistante locale. Le titre est conservé provisoirement si le changement se fait avec l’option Rechercher.", "Cannot open the local persistent memory. The title is stored temporarily when changed through Search."), IsDarkTheme(this)); }
+            bool available = personalStore != null && personalStore.IsAvailable;
+            if (!available) { Ui.Warning(this, BackupUi.T("Impossible d’ouvrir la mémoire persistante locale. Le titre est conservé provisoirement si le changement se fait avec l’option Rechercher.", "Cannot open the local persistent memory. The title is stored temporarily when changed through Search."), IsDarkTheme(this)); }
             string title = ItemComments.NormalizeTitle(text);
             // Paths differing only in case are written once; the grouping below uses the same
             // comparer so its keys match.
@@ -60,7 +62,7 @@ namespace ExplorateurPlus
             var newValues = paths.ToDictionary(p => p, p => title, StringComparer.OrdinalIgnoreCase);
             bool ok = await WriteTitlesAsync(newValues);
             // An item waiting for its renamed display takes the new title as well.
-            foreach (FileItem item in selected) { if (personalStore != null && personalStore.IsAvailable) personalStore.RememberTitle(item.FullPath, item.IsDirectory, text); if (item.HasPendingRenameDisplay) item.PendingRenameTitle = text; item.ClearMetadataBackend(); }
+            foreach (FileItem item in selected) { if (available) personalStore.RememberTitle(item.FullPath, item.IsDirectory, text); if (item.HasPendingRenameDisplay) item.PendingRenameTitle = text; item.ClearMetadataBackend(); }
             // No entry is recorded while History is replaying, so undo and redo do not add new
             // entries.
             if (History != null && !History.Running)

@@ -51,13 +51,14 @@ namespace ExplorateurPlus
 
         void Remember(string path, bool isDirectory, string text, string key)
         {
-            if (string.IsNullOrEmpty(path)) return;
-            Update(p =>
-            {
-                PersonalItem item = p.Find(path);
-                bool kept = item != null && item.Values != null && item.Values.Any(v => v != null && v.Key == key);
-                if (isDirectory || kept) ItemComments.SetPersonal(p, path, text, key);
-            });
+            if (string.IsNullOrEmpty(path) || (!isDirectory && !Keeps(Read(), path, key))) return;
+            Update(p => ItemComments.SetPersonal(p, path, text, key));
+        }
+
+        static bool Keeps(Preferences preferences, string path, string key)
+        {
+            PersonalItem item = preferences.Find(path);
+            return item != null && item.Values != null && item.Values.Any(v => v != null && v.Key == key);
         }
     }
 }
