@@ -10,7 +10,7 @@ using System.Windows.Media.Media3D;
 
 namespace ExplorateurPlus {
     // One artwork of the gallery: its file, labels, physical size and the support it is shown on.
-    internal sealed class GalleryArtwork {
+    internal sealed partial class GalleryArtwork {
         internal readonly string Path;
         internal readonly string Title;
         internal readonly string Comment;

@@ -212,7 +212,7 @@ namespace ExplorateurPlus
                 try {
                     // ConfigureAwait(true) resumes on the UI thread, which the control updates
                     // below require.
-                    var found = await SlideshowVideo.DiscoverAgentsAsync(1500).ConfigureAwait(true);
+                    var found = await SlideshowVideo.DiscoverAsync(1500).ConfigureAwait(true);
                     // Assigning ItemsSource to an editable ComboBox can change its Text, so the
                     // typed value is saved and put back.
                     string typed = remoteHost.Text;

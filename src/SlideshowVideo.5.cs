@@ -355,8 +355,8 @@ namespace ExplorateurPlus
                         PictureTime = picture_time, FirstFade = picture_first_fade, Total = total, Summary = description,
                     };
                     // Sur un arrêt, la partie déjà encodée devient le résultat.
-                    int done = parallelMode == 2 ? await RenderChunksInProcessesAsync(chunk_plan, rendering, photo_count, excerpt, progress, state.token)
-                        : await RenderChunksAsync(chunk_plan, rendering, photo_count, excerpt, progress, state.token);
+                    int done = parallelMode == 2 ? await RenderParallelAsync(chunk_plan, rendering, excerpt, progress, state.token)
+                        : await RenderChunksParallel(chunk_plan, rendering, photo_count, excerpt, progress, state.token);
                     // Only whole chunks count. done × ChunkFrames / Fps can pass the recording
                     // length when the last chunk is short, so it is capped.
                     if (done < chunk_plan.Chunks) settings.StoppedAtSeconds = Math.Min(recording, done * (double)ChunkFrames / Fps);

@@ -50,7 +50,7 @@ namespace ExplorateurPlus
             }
         }
 
-        private static async Task<List<AgentInfo>> DiscoverAsync(int milliseconds)
+        internal static async Task<List<AgentInfo>> DiscoverAsync(int milliseconds)
         {
             var agents = new List<AgentInfo>();
             using (var client = new UdpClient(new IPEndPoint(IPAddress.Any, 0)))

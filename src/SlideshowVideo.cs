@@ -23,7 +23,7 @@ namespace ExplorateurPlus
     {
         private sealed partial class GalleryChunkRenderer
         {
-            internal async Task<bool> TryChunkAsync(ChunkPlan plan, int chunk, CancellationToken token)
+            internal async Task<bool> RenderChunk(ChunkPlan plan, int chunk, CancellationToken token)
             {
                 // With ChunkFrames 100 and 250 frames, chunk 2 covers frames 200 to 249; end is
                 // exclusive.
@@ -535,7 +535,7 @@ namespace ExplorateurPlus
 
             /// <summary>Reads a file message's body into the place the file will later be taken from, and returns the
             /// id which the message carries; skips the body and raises if the length is out of range or there is no place.</summary>
-            internal int ReadFile(WireMessage message, Func<int, string> path, long maxLength)
+            internal int ReadFile(WireMessage message, Func<int, string> path, long maxLength = 68719476736L)
             {
                 int file = reader.ReadInt32();
                 long length = message.Length - 4;
