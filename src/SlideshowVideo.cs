@@ -23,7 +23,7 @@ namespace ExplorateurPlus
     {
         private sealed partial class GalleryChunkRenderer
         {
-            internal async Task<bool> TryChunkAsync(ChunkPlan plan, int chunk, CancellationToken token)
+            internal async Task<bool> RenderChunk(ChunkPlan plan, int chunk, CancellationToken token)
             {
                 // With ChunkFrames 100 and 250 frames, chunk 2 covers frames 200 to 249; end is
                 // exclusive.
@@ -535,7 +535,7 @@ namespace ExplorateurPlus
 
             /// <summary>Reads a file message's body into the place the file will later be taken from, and returns the
             /// id which the message carries; skips the body and raises if the length is out of range or there is no place.</summary>
-            internal int ReadFile(WireMessage message, Func<int, string> path, long maxLength)
+            internal int ReadFile(WireMessage message, Func<int, string> path, long maxLength = 68719476736L)
             {
                 int file = reader.ReadInt32();
                 long length = message.Length - 4;
@@ -583,37 +583,6 @@ namespace ExplorateurPlus
                 catch (Exception) { }
                 try { client.Close(); }
                 catch (Exception) { }
-            }
-        }
-    }
-}
-
-namespace ExplorateurPlus
-{
-    internal static partial class SlideshowVideo
-    {
-        /// <summary>What an agent says about itself: which version it runs, which Blender it was given and what it
-        /// may lend to a rendering.</summary>
-        internal sealed class AgentInfo
-        {
-            internal string Machine, Version, Address, Blender;
-            internal int Cores, Slots;
-
-            /// <summary>
-            /// Versions must match exactly; machine names compare without regard to case.
-            /// </summary>
-            internal bool SameVersion { get { return Version == ApplicationVersion.Current; } }
-            internal bool IsThisComputer { get { return string.Equals(Machine, Environment.MachineName, StringComparison.OrdinalIgnoreCase); } }
-
-            internal string Summary()
-            {
-                string text = Machine + " (" + Address + ") · " + string.Format(CultureInfo.CurrentCulture, T("{0} cœurs prêtés", "{0} cores lent"), Slots) +
-                              " · Browser++ " + Version + (Blender != null ? " · Blender " + Blender : "");
-                if (!SameVersion)
-                    text += " · " + string.Format(T("version différente de ce PC ({0}) : installez la même", "different version from this PC ({0}): install the same"), ApplicationVersion.Current);
-                if (IsThisComputer)
-                    text += T(" · ce PC", " · this PC");
-                return text;
             }
         }
     }
