@@ -16,7 +16,7 @@ using Microsoft.Win32;
 
 namespace ExplorateurPlus
 {
-    public sealed class BackupManager
+    public sealed partial class BackupManager
     {
         private sealed class DispatcherTimerProxy : IDisposable
         {
@@ -220,6 +220,7 @@ namespace ExplorateurPlus
             if (IsBusy) return;
             ScheduledBackupState previous = scheduledRun;
             scheduledRun = ScheduledBackupProgress.Read(store);
+            followedRun = scheduledRun;
             string previousRun = previous == null ? null : previous.ReportId;
             string currentRun = scheduledRun == null ? null : scheduledRun.ReportId;
             // The timer ticks every second, but results are reloaded only when forced, when the

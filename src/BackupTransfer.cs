@@ -55,7 +55,7 @@ public sealed class FtpOptions
     }
 }
 
-internal sealed class FtpMounts
+internal sealed partial class FtpMounts
 {
     private const string RemoteName = "rbdftp";
     private readonly object gate = new object();
@@ -323,7 +323,7 @@ internal sealed class FtpMounts
     }
 }
 
-internal sealed class FtpDrive : IDisposable
+internal sealed partial class FtpDrive : IDisposable
 {
     internal string Letter { get; private set; }
     public string Label { get; private set; }

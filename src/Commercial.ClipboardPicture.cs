@@ -9,7 +9,7 @@ namespace ExplorateurPlus
     /// <summary>
     /// Holds either clipboard bytes saved unchanged, or a bitmap that is encoded as PNG on save.
     /// </summary>
-    internal sealed class ClipboardPicture
+    internal sealed partial class ClipboardPicture
     {
         /// <summary>
         /// 96 MiB, that is 100,663,296 bytes. It caps both the clipboard read and the decode input.

@@ -3,14 +3,14 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows.Automation.Peers;
-namespace ExplorateurPlus{public sealed class EditHistory:IDisposable{
+namespace ExplorateurPlus{public sealed partial class EditHistory:IDisposable{
 readonly List<Entry> undo=new List<Entry>(),redo=new List<Entry>();int limit=30;public event Action Changed;public bool Running{get;private set;}
 /// <summary>
 /// Clamped to 1..100, so 0 becomes 1 and 250 becomes 100.
 /// </summary>
 public int Limit{get{return limit;}set{limit=Math.Max(1,Math.Min(100,value));if(!Running)Trim();Notify();}}
-public bool CanUndo{get{return !Running&&undo.Count>0;}}public bool CanRedo{get{return !Running&&redo.Count>0;}}
-public string UndoLabel=>undo.Count>0?undo[undo.Count-1].Label:"";public string RedoLabel=>redo.Count>0?redo[redo.Count-1].Label:"";
+public bool CanUndo{get{return !Running&&(undo.Count>0||fileUndo.Count>0);}}public bool CanRedo{get{return !Running&&(redo.Count>0||fileRedo.Count>0);}}
+public string UndoLabel=>undo.Count>0?undo[undo.Count-1].Label:fileUndo.Count>0?fileUndo[fileUndo.Count-1].Title:"";public string RedoLabel=>redo.Count>0?redo[redo.Count-1].Label:fileRedo.Count>0?fileRedo[fileRedo.Count-1].Title:"";
 void Notify(){if(Changed!=null)Changed();}
 static void Release(Entry entry){if(entry.Release!=null)entry.Release();}
 /// <summary>

@@ -135,7 +135,7 @@ namespace ExplorateurPlus
         }
     }
 
-    public sealed class FileItem : INotifyPropertyChanged
+    public sealed partial class FileItem : INotifyPropertyChanged
     {
         public event PropertyChangedEventHandler PropertyChanged;
         readonly Dictionary<string, string> columnData = new Dictionary<string, string>();

@@ -58,10 +58,9 @@ namespace ExplorateurPlus
                 if(policy==null)
                     throw new OperationCanceledException();
                 // Keeps remote drives whose mapped root is the destination or contains it. The
-                // separator is appended so that a root "/a/b" matches "/a/b/c" but not "/a/bc".
+                // separator is appended so that a root "X:" matches "X:\a" but not "X:a".
                 var ftpDrives=ftp.Active().Where(drive=>drive!=null && drive.Paths.Any(p=>{
-                    var remote=FtpPath.Remote(p);
-                    var resultingSource=NormalizePath(remote.Result);
+                    var resultingSource=NormalizePath(p);
                     var destinationPath=NormalizePath(destination);
                     return destinationPath.Equals(resultingSource,PathComparison) || destinationPath.StartsWith(resultingSource+Path.DirectorySeparatorChar,PathComparison);
                 })).ToArray();
@@ -69,11 +68,10 @@ namespace ExplorateurPlus
                 Action<string,long,CancellationToken> verifyUpload=null;
                 if(ftpDrives.Length>0){
                     refreshTransferredRemote=()=>window.Dispatcher.BeginInvoke(new Action(()=>{foreach(var drive in ftpDrives) if(ftp.Shows(drive)){left.Refresh();right.Refresh();return;}}));
-                    // Looks up the source through the plan entry whose Destination is this same
-                    // string instance. First throws if the callback receives any other string. No
-                    // size is checked when the expected size equals MaximumRemoteFileSize. A
-                    // failed verification throws for that file.
-                    verifyUpload=(remotePath,expectedSize,cancelled)=>{foreach(var drive in ftpDrives){if(!ftp.Shows(drive))continue;var remote=FtpPath.Remote(remotePath);if(remote.Drive!=drive)continue;var clair=drive.Session.MaximumRemoteFileSize("/");var report=FtpTransferVerifier.Verify(drive.Session, System.IO.Path.GetDirectoryName(CopyOperations.RemotePath(remote.Result))??"/",System.IO.Path.GetFileName(CopyOperations.RemotePath(remote.Result)),drive.Site.PreserveTimes?CopyOperations.Modified(System.IO.File.GetLastWriteTime(CopyOperations.Full(plan2.Sources[plan2.Entries.First(e=>ReferenceEquals(e.Destination,remotePath)).SourceIndex]))):(DateTime?)null,false,expectedSize==clair?(long?)null:expectedSize,cancelled,s=>window.Dispatcher.BeginInvoke(new Action(()=>Status(s))));if(!report.Verified)throw new InvalidOperationException(L10n.T("Le serveur a refusé la vérification stricte du fichier distant."));}};
+                    // The drive that holds the written file checks with the remote server that
+                    // the upload arrived whole (FtpDrive.VerifyUpload); a failed verification
+                    // throws for that file.
+                    verifyUpload=(remotePath,expectedSize,cancelled)=>{foreach(var drive in ftpDrives){if(!ftp.Shows(drive))continue;if(!drive.Paths.Any(root=>remotePath.StartsWith(root,StringComparison.OrdinalIgnoreCase)))continue;drive.VerifyUpload(remotePath,expectedSize,cancelled);}};
                     refreshTransferredRemote();
                     // Remote destinations never use a direct move.
                     directMove=false;
@@ -94,7 +92,7 @@ namespace ExplorateurPlus
                 try{
                     // A failure to copy annotations does not undo the transfer. It adds a message
                     // and one failure to the result.
-                    store.Update(preferences=>preferences.CopyAnnotationsToDestination(plan2, plan2.ExcludedSeparatorColors));
+                    store.Update(preferences=>preferences.CopyAnnotationsToDestination(plan2));
                 }catch(Exception transferAnnotationError){
                     lastResult.Messages.Add("Valeurs personnelles et couleurs non transférées : "+transferAnnotationError.Message); lastResult.Failed++;
                 }
@@ -175,8 +173,25 @@ namespace ExplorateurPlus
         /// </summary>
         async void OnClosing(object s,System.ComponentModel.CancelEventArgs e){
             if(disconnectingFtp){e.Cancel=true;return;}
+            if (window.Tag as string != "close-after-backup-abort" && backupManager != null && BackupManager.HasReportWorker)
+            {
+                // Tag is cleared first so that only a value set while the report runs queues the
+                // second Close, and that Close skips this branch. BeginInvoke defers it because
+                // WPF does not allow Close from inside Closing. e.Cancel is set before the await.
+                e.Cancel = true;
+                window.Tag = null;
+                await backupManager.ReportWorkToAdministrator();
+                if (window.Tag as string == "close-after-backup-abort")
+                    window.Dispatcher.BeginInvoke(new Action(() => window.Close()));
+                return;
+            }
             if(!busy){
-                var drives=ftp.Active();if(drives.Length==0)return;
+                var drives=ftp.Active();
+                if(drives.Length==0){
+                    // Save errors are swallowed so they never stop the window from closing.
+                    try { DesktopFolderSyncStore.EmitDeferredSyncCopy(); store.Save(); } catch { }
+                    return;
+                }
                 // Disconnects every remote drive off the UI thread, then closes again. If that
                 // fails, the window stays open and the error is shown.
                 e.Cancel=true;disconnectingFtp=true;SetBusy(true);var closing=false;try{await Task.Run(()=>{foreach(var drive in drives)ftp.Disconnect(drive);});closing=true;}catch(Exception ex){WpfMessageBox.Show(window,ex.Message,BackupUi.T("Lecteurs distants","Remote drives"),WpfButtons.OK,System.Windows.MessageBoxImage.Information);RefreshMountedDrives();}finally{SetBusy(false);disconnectingFtp=false;}if(closing)window.Close();return;
@@ -185,7 +200,7 @@ namespace ExplorateurPlus
             // transfer exists.
             e.Cancel=true;
             if(cancellation==null){Status(L10n.T("Attendez la fin de l’opération avant de fermer Browser++."));return;}
-            if(WpfMessageBox.Show(window,zipBusy ? BackupUi.T("Annuler la compression ZIP et fermer Browser++ ? L’archive précédente sera conservée.","Cancel ZIP compression and close Browser++? The previous archive will be preserved.") : L10n.T("Annuler la copie en cours et fermer l’explorateur ?\nLes fichiers déjà copiés seront conservés."),zipBusy ? "ZIP" : L10n.T("Copie en cours"),WpfButtons.YesNo,System.Windows.MessageBoxImage.Question)==MessageBoxResult.Yes){closeAfterCopy=true;Cancel();}
+            if(WpfMessageBox.Show(window,zipBusy ? BackupUi.T("Annuler la compression ZIP et fermer Browser++ ? L’archive précédente sera conservée.","Cancel ZIP compression and close Browser++? The previous archive will be preserved.") : L10n.T("Annuler la copie en cours et fermer l’explorateur ?\nLes fichiers déjà copiés seront conservés."),zipBusy ? "ZIP" : L10n.T("Copie en cours"),WpfButtons.YesNo,System.Windows.MessageBoxImage.Question)==MessageBoxResult.Yes){closeAfterCopy=true;Cancel();Status("L’application se fermera après l’arrêt du transfert.");}
         }
     }
 }

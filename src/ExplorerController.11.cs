@@ -76,7 +76,7 @@ namespace ExplorateurPlus
                 {
                     // Percent is clamped to 0–100 before it reaches the bar.
                     bar.Value=Math.Max(0,Math.Min(100,value.Percent));
-                    label.Text=value.Phase+" · "+value.EntryIndex+"/"+value.EntryTotal+": "+value.CurrentName;
+                    label.Text=value.Phase+" · "+value.EntryIndex+"/"+value.EntryTotal+": "+value.Name;
                 });
                 await Task.Run(()=>ZipFiles.Create(plan,journal,progress,token),token);
                 // The edit history now owns the journal, including its disposal. Clearing the

@@ -31,10 +31,16 @@ namespace ExplorateurPlus
         /// </summary>
         private Dictionary<string, Task<string>> driveCaptionJobs = new Dictionary<string, Task<string>>(StringComparer.OrdinalIgnoreCase);
         private FtpMounts ftp = new FtpMounts();
+        /// <summary>
+        /// Paths given on the command line: the first opens on the left, the second on the right.
+        /// </summary>
+        private readonly string[] startArgs;
 
         public ExplorerController(Window view, string[] args, LocalStore personal = null)
         {
             window = view;
+            startArgs = args ?? new string[0];
+            BindWindowControls();
             window.Title = ApplicationVersion.WindowTitle;
             clipboardTip = (ToolTip)Find<TextBlock>("ClipboardLabel").ToolTip;
             clipboardTip.MaxWidth = 640;
@@ -128,14 +134,15 @@ namespace ExplorateurPlus
             cancelButton.Content = L10n.Cancel;
             reportButton = Find<Button>("ReportButton");
             Action onRefresh = () => { left.Refresh(); right.Refresh(); BuildPlaces(); };
-            Func<FilePane> activeOfLeft = () => activePane;
+            // TabbedPane builds each new tab with this factory.
+            Func<FilePane> activeOfLeft = NewPane;
             Action<FilePane> activateLeft = Activate;
             Action saveLeft = SaveSession;
             // A single folder move is wrapped as a one-element batch for FollowFolderMoves.
             Action<string, string> folderMovedLeft = (before, after) => FollowFolderMoves(new[] { Tuple.Create(before, after) });
             left = new TabbedPane(activeOfLeft, activateLeft, saveLeft, folderMovedLeft);
-            // Both panes ask the same delegate, so there is one active pane for the whole window,
-            // not one per side.
+            // Both panes build their tabs with the same factory, and Activate keeps one active pane
+            // for the whole window, not one per side.
             Func<FilePane> activeOfRight = activeOfLeft;
             Action<FilePane> activateRight = Activate;
             Action saveRight = SaveSession;

@@ -121,7 +121,7 @@ namespace ExplorateurPlus
                             // captured. Otherwise that write could overwrite the imported tabs.
                             // GetResult blocks the UI thread until the write is done.
                             sessionSaveTimer.Stop();
-                            sessionWrite.GetAwaiter().GetResult();
+                            if (sessionWrite != null) sessionWrite.GetAwaiter().GetResult();
                             saveSession = CaptureSession();
                         }
                         store.Update(p =>
@@ -249,10 +249,13 @@ namespace ExplorateurPlus
                 }
                 // In-memory actions such as preference changes are undone first. File actions are
                 // tried only when none are left.
-                var entry = redo ? editHistory.Redo() : editHistory.Undo();
-                if (entry != null)
+                // The label is read before the entry moves to the other stack. The async forms
+                // let a journal's rollback run without blocking the window's thread.
+                var name = redo ? editHistory.RedoLabel : editHistory.UndoLabel;
+                var entry = redo ? await editHistory.RedoAsync() : await editHistory.UndoAsync();
+                if (entry)
                 {
-                    Status((redo ? L10n.T("Action rétablie : ") : L10n.T("Action annulée : ")) + entry.Name);
+                    Status((redo ? L10n.T("Action rétablie : ") : L10n.T("Action annulée : ")) + name);
                     return;
                 }
                 // busy is set only for the awaited file action. Because the guard above returned

@@ -152,7 +152,7 @@ namespace ExplorateurPlus
                 if (Clipboard.ContainsFileDropList())
                 {
                     var paths = Clipboard.GetFileDropList().Cast<string>().ToArray();
-                    await TransferFilesAsync(pane, paths, destination, ClipboardMove(), true);
+                    await PasteOrMove(pane, paths, destination, ClipboardMove(), true);
                 }
                 else if (Clipboard.ContainsImage())
                 {
@@ -333,25 +333,6 @@ namespace ExplorateurPlus
             if (drivesVisible) driveCards.ShowDrives(true);
         }
 
-        async void OnClosing(object sender, System.ComponentModel.CancelEventArgs e)
-        {
-            if (window.Tag as string != "close-after-backup-abort" && backupManager != null && BackupManager.HasReportWorker)
-            {
-                // Tag is cleared first so that only a value set while the report runs queues the
-                // second Close, and that Close skips this branch. BeginInvoke defers it because
-                // WPF does not allow Close from inside Closing.
-                window.Tag = null;
-                await backupManager.ReportWorkToAdministrator();
-                if (window.Tag as string == "close-after-backup-abort")
-                    window.Dispatcher.BeginInvoke(new Action(() => window.Close()));
-                e.Cancel = true;
-                return;
-            }
-            // Closing is refused while a transfer runs, and the transfer is cancelled instead.
-            if (cancellation != null) { e.Cancel = true; Cancel(); Status("L’application se fermera après l’arrêt du transfert."); return; }
-            // Save errors are swallowed so they never stop the window from closing.
-            try { Store.EmitDeferredSyncCopy(); store.Save(); } catch { }
-        }
         void ShowHelp() { HelpManual.Create(window).ShowDialog(); }
 
         void ShowShortcuts()

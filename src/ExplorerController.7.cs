@@ -388,8 +388,8 @@ namespace ExplorateurPlus
             };
         }
 
-        internal async Task CreateZipAsync(FilePane pane, bool quick) {
-            var selectedPaths = pane.Selected.Select(delegate(FileItem file) { return file.Path; }).ToList();
+        internal async Task CreateArchiveAsync(FilePane pane, bool quick) {
+            var selectedPaths = pane.Selected.Select(delegate(FileItem file) { return file.FullPath; }).ToList();
             string selected = pane.CurrentPath;
             string destination = FileOperations.ArchiveDestination(selectedPaths, selected);
             if (destination == null) return;
@@ -423,7 +423,7 @@ namespace ExplorateurPlus
                 dialog.Cancel += delegate { cancellation.Cancel(); };
                 // Progress is created on the UI thread, so its callbacks update the dialog there.
                 var progressHandler = new Progress<CopyProgress>(delegate(CopyProgress value) {
-                    dialog.StatusText = value.File;
+                    dialog.StatusText = value.Source;
                     dialog.SetProgress(value);
                 });
                 dialog.Show();

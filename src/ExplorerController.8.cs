@@ -76,7 +76,7 @@ public sealed partial class ExplorerController {
 	/// A folder outside the pane's lock opens in a new tab on the same side. Returns null when
 	/// navigation fails.
 	/// </summary>
-	private async Task<FilePane> OpenDiskUsageFolderAsync(string folder) { var target = activePane; if (target == null || folder == null) return null; if (!target.WithinLock(folder)) { TabbedPane container = right.Contains(target) ? right : left; target = container.AddTab(null); } return await target.NavigateAsync(folder, true) ? target : null; }
+	private async Task<FilePane> OpenFolderAsync(string folder) { var target = activePane; if (target == null || folder == null) return null; if (!target.WithinLock(folder)) { TabbedPane container = right.Contains(target) ? right : left; target = container.AddTab(null); } return await target.NavigateAsync(folder, true) ? target : null; }
 
 	private void CancelDuplicates() { cancellation.Cancel(); }
 	/// <summary>

@@ -16,7 +16,7 @@ namespace ExplorateurPlus
         {
             var dialog = new DuplicateSearchDialog(window,
                 ScannableTabs(left, BackupUi.T("Gauche", "Left")), ScannableTabs(right, BackupUi.T("Droite", "Right")), activePane, left.Active, right.Active,
-                paths => Play(paths, false), open);
+                ApplyRemovedPaths, PutPathOnClipboard);
             var result = dialog.Window.ShowDialog();
             // A cancelled dialog or an empty selection leaves the panes untouched.
             if (result != true || dialog.Selected == null) return;
@@ -60,11 +60,9 @@ namespace ExplorateurPlus
             finally { SetBusy(false); }
         }
 
-        private void Initialize(string[] args)
+        private async void DetailedGuideMenuClick(object s, RoutedEventArgs e)
         {
-            var refresh = new Action(() => FindName("RefreshButton"));
-            var detailedGuide = Find<MenuItem>("DetailedGuideButton");
-            detailedGuide.Click += async (s, e) =>
+            var detailedGuide = (MenuItem)s;
             {
                 // Disabled while the manual is prepared, which prevents a second launch;
                 // re-enabled even on failure.
@@ -81,19 +79,28 @@ namespace ExplorateurPlus
                         L10n.T("Mode d’emploi détaillé"), MessageBoxButton.OK, MessageBoxImage.Warning);
                 }
                 finally { detailedGuide.IsEnabled = true; }
-            };
+            }
+        }
 
-            var checkUpdates = Find<MenuItem>("CheckUpdatesButton");
-            checkUpdates.Click += async (s, e) =>
+        private async void CheckUpdatesMenuClick(object s, RoutedEventArgs e)
+        {
+            var checkUpdates = (MenuItem)s;
             {
                 // Disabled until the check completes, whether or not it throws.
                 checkUpdates.IsEnabled = false;
                 Status(BackupUi.T("Vérification des mises à jour…", "Checking for updates…"));
                 try { await ReleaseUpdates.OfferAsync(window, true, Status); }
                 finally { checkUpdates.IsEnabled = true; }
-            };
+            }
+        }
 
-            window.Loaded += (s, e) =>
+        /// <summary>
+        /// Runs when the window has loaded: the saved size, split and preferences are applied, then
+        /// the tabs are restored, from the command line (startArgs) or the saved session.
+        /// </summary>
+        private void RestoreWindowSize()
+        {
+            var args = startArgs;
             {
                 // Starts from defaults so the tabs below are still restored if reading or applying
                 // preferences fails partway.
@@ -156,11 +163,14 @@ namespace ExplorateurPlus
                 Activate(initialPreferences.RightPaneActive && args.Length == 0 ? right.Active : left.Active);
                 ApplyDrives(initialPreferences.ShowDrives, false);
                 systemTelemetry.Start();
-            };
+            }
+        }
 
-            // Each callback captures this pane, so drops, zips, renames and duplicates act on the
-            // pane that raised them.
-            FilePane NewPane()
+        // Each callback captures this pane, so drops, zips, renames and duplicates act on the
+        // pane that raised them. TabbedPane calls it for every new tab.
+        private FilePane NewPane()
+        {
+            var refresh = new Action(RefreshPanesAndPlaces);
             {
                 var pane = new FilePane("", Activate, Status, Copy, Paste, Move, store, refresh, Pin,
                     (before, after) => FollowFolderMoves(new[] { Tuple.Create(before, after) }), Unpin);
@@ -170,7 +180,7 @@ namespace ExplorateurPlus
                 // File operations are refused while the controller is busy.
                 pane.CanFileOperation = () => !busy;
                 pane.DropRequested = (sources, target, move, ownFolder)
-                    => TransferFilesAsync(pane, sources, target, move, false, ownFolder);
+                    => PasteOrMove(pane, sources, target, move, false, ownFolder);
                 pane.ZipRequested = quick => CreateZipAsync(pane, quick);
                 pane.PlayRequested = path => PlayMedia(pane, new[] { path }, false);
                 pane.PlaySequenceRequested = paths => PlayMedia(pane, paths, true);
@@ -193,7 +203,7 @@ namespace ExplorateurPlus
                 pane.RenameRequested = (path, name) => RenameItemAsync(pane, path, name);
                 pane.BatchEditRequested = key => EditBatch(pane, key);
                 pane.ExtensionColorRequested = EditExtensionColor;
-                pane.DuplicateRequested = (paths, folder) => TransferFilesAsync(pane, paths, folder, false, false, false, default, true);
+                pane.DuplicateRequested = (paths, folder) => PasteOrMove(pane, paths, folder, false, false, false, default, true);
                 pane.Navigated += () =>   // a pane that leaves the vinyl's folder releases the record
                 {
                     if (ReferenceEquals(audioPane, pane) && !string.Equals(audioDirectory, pane.CurrentPath, StringComparison.OrdinalIgnoreCase))

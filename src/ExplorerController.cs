@@ -47,23 +47,16 @@ namespace ExplorateurPlus {
         private readonly ImageSlideshow slideshow;
         private readonly LogoClock logoClock;
         private readonly SystemTelemetry systemTelemetry;
-        private readonly EditHistory editHistory;
         private string clipboardAction;
         private string[] preparedClipboardPaths;
         private FilePane clipboardCopyPane;
         private readonly ToolTip clipboardTip;
         private TextBox editTarget;
-        private readonly DispatcherTimer sessionSaveTimer;
-        private Task sessionWrite;
-        private bool restoringSession;
         private bool drivesVisible;
         private bool leftHidden;
         private bool rightHidden;
         private bool tintContent;
-        private double visibleSplit;
         private UserPreferenceChangedEventHandler systemThemeChanged;
-        private readonly Dictionary<string, Task<string>> driveCaptionJobs;
-        private readonly FtpMounts ftp;
         private bool disconnectingFtp;
         private bool zipBusy;
         private void ConfigureBackups() {
@@ -375,15 +368,15 @@ namespace ExplorateurPlus {
             Find<MenuItem>("DiskPartitionsMenu").Click += delegate { DiskLayoutDialog.Show(window,store); };
             // Only one disk usage window exists at a time. Its deletion callback removes the paths
             // from every tab on both sides, then rebuilds places.
-            Find<MenuItem>("DiskUsageMenu").Click += delegate { if(diskUsage==null){diskUsage=new DiskUsageDialog(window,activePane==null?null:activePane.CurrentPath,new Action<DiskUsageEntry>(RevealDiskUsageEntry),paths=>{foreach(FilePane pane in left.All){pane.ApplyKnownChanges(new Tuple<string,string>[0],paths,null,null,false);}foreach(FilePane pane in right.All){pane.ApplyKnownChanges(new Tuple<string,string>[0],paths,null,null,false);}BuildPlaces();});diskUsage.Window.Closed+= delegate{diskUsage=null;};} diskUsage.Window.Show(); if(diskUsage.Window.WindowState==WindowState.Minimized)diskUsage.Window.WindowState=WindowState.Normal; diskUsage.Window.Activate(); };
+            Find<MenuItem>("DiskUsageMenu").Click += delegate { if(diskUsage==null){diskUsage=new DiskUsageDialog(window,activePane==null?null:activePane.CurrentPath,new Action<DiskUsageEntry>(UpdateMissing),paths=>{foreach(FilePane pane in left.All){pane.ApplyKnownChanges(new Tuple<string,string>[0],paths,null,null,false);}foreach(FilePane pane in right.All){pane.ApplyKnownChanges(new Tuple<string,string>[0],paths,null,null,false);}BuildPlaces();});diskUsage.Window.Closed+= delegate{diskUsage=null;};} diskUsage.Window.Show(); if(diskUsage.Window.WindowState==WindowState.Minimized)diskUsage.Window.WindowState=WindowState.Normal; diskUsage.Window.Activate(); };
         }
         private async Task<FilePane> OpenDiskUsageFolderAsync(string folder) {
             FilePane opened = await OpenFolderAsync(folder); activePane.FocusPane(); return opened;
         }
         private async void RevealDiskUsageEntry(DiskUsageEntry entry) {
-            FilePane pane=await OpenDiskUsageFolderAsync(entry.Type==DiskUsageEntryType.Directory ? entry.FullName : Path.GetDirectoryName(entry.FullName));
+            FilePane pane=await OpenDiskUsageFolderAsync(entry.IsFolder ? entry.FullPath : Path.GetDirectoryName(entry.FullPath));
             // A file entry opens its parent folder and then selects the file.
-            if(entry.Type!=DiskUsageEntryType.Directory) pane.SelectKnownPath(entry.FullName);
+            if(!entry.IsFolder) pane.SelectKnownPath(entry.FullPath);
         }
         private DuplicateTab[] ScannableTabs(TabbedPane pane,string side) {
             // Empty paths and network hosts are left out of the duplicate scan.
@@ -429,9 +422,9 @@ namespace ExplorateurPlus {
         }
         private void EditBatch(FilePane pane,string key) {
             if(busy) return; string[] paths=pane.SelectedPathsInDisplayOrder(); if(paths.Length==0) return;
-            // The operation is logged before any work starts. Cancellation is checked before
-            // metadata is generated and again after it is written.
-            BatchTextDialog.Show(window,paths,key,store,async(plan,token,progress)=>{OperationLog.Write(BatchTextIntegrity.OperationDescription(plan));return await Task.Run(()=>{token.ThrowIfCancellationRequested();BatchTextOperation metadata=BatchTextIntegrity.GenerateMetadata(plan,progress,token);BatchTextIntegrity.Write(metadata,token,progress);token.ThrowIfCancellationRequested();return metadata;},token);});
+            // ExecuteTextPlanAsync applies the plan off the UI thread, refreshes the rows and
+            // records the change in the history.
+            BatchTextDialog.Show(window,paths,key,store,ExecuteTextPlanAsync);
         }
     }
 }

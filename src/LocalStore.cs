@@ -4,7 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Xml.Serialization;
 namespace ExplorateurPlus {
-public sealed class LocalStore {
+public sealed partial class LocalStore {
  private static readonly object Gate = new object();
  private static readonly XmlSerializer Serializer = new XmlSerializer(typeof(Preferences));
  internal const int RecentSearchLimit = 20;

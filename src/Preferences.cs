@@ -9,7 +9,7 @@ namespace ExplorateurPlus {
 /// members marked XmlIgnore are computed views over stored fields. The constructor runs before the
 /// file is read, so its defaults stay in place for any element the file lacks.
 /// </summary>
-public sealed class Preferences {
+public sealed partial class Preferences {
     public List<RecentSearch> RecentSearches { get; set; }
     public bool QuickAccessCollapsed { get; set; }
     public bool DrivesCollapsed { get; set; }

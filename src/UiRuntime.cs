@@ -353,7 +353,7 @@ internal sealed class CustomThemePanel : System.Windows.Controls.StackPanel
         }
 }
 
-public static class Ui
+public static partial class Ui
 {
     public static System.Windows.Controls.ToolTip HelpTip(string text, double width = 480)
     {

@@ -14,5 +14,5 @@ namespace ExplorateurPlus
         public BackupStamp Before; public int Replacements;
     }
 
-    public sealed class ZipProgress { public string Name; public double Percent; }
+    public sealed class ZipProgress { public string Name; public double Percent; public string Phase; public int EntryIndex, EntryTotal; }
 }
