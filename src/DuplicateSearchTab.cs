@@ -11,11 +11,13 @@ namespace ExplorateurPlus
     {
         internal readonly FilePane Pane;
         internal readonly string Path;
+        internal readonly string Side;
         private readonly string label;
 
         internal DuplicateTab(FilePane pane, string side, int index)
         {
             Pane = pane;
+            Side = side;
             // Captured once: navigating the pane afterwards does not move the search root.
             Path = pane.CurrentPath;
             // The index is zero-based and shown from 1: index 0 yields side + " 1 · " + path.
