@@ -213,7 +213,7 @@ namespace ExplorateurPlus
             var actions = new WrapPanel();
             footer.Children.Add(actions);
             var livePreview = HelpTips.Tip(new CheckBox { Content = BackupUi.T("Aperçu en temps réel", "Live preview"), IsChecked = saved.LivePreview, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, 8, 4) }, "Actualise l’aperçu après une courte pause dans la saisie. Seul Appliquer l’aperçu effectue les modifications.", "Refreshes the preview shortly after you stop typing. Only Apply preview makes changes.");
-            var showTooltips = UiSettings.TooltipToggle(dialog, saved.ShowTooltips ?? UiSettings.TooltipsEnabled);
+            var showTooltips = UiSettings.TooltipToggle(dialog, saved.ShowTooltips ?? UiSettings.TooltipsEnabled, null);
             actions.Children.Add(livePreview);
             actions.Children.Add(showTooltips);
             var right_actions = new WrapPanel { HorizontalAlignment = HorizontalAlignment.Right };
