@@ -8,21 +8,6 @@ using System.Threading.Tasks;
 
 namespace ExplorateurPlus
 {
-    /// <summary>Hourly chime, in the order of the preferences list.</summary>
-    public enum ClockChime
-    {
-        Silent,
-        Cuckoo,
-        Bell
-    }
-
-    /// <summary>Voice that speaks the time, in the order of the preferences list.</summary>
-    public enum ClockVoice
-    {
-        Female,
-        Male
-    }
-
     internal static class ClockAudioMessage
     {
         internal static string OutputUnavailable { get { return BackupUi.T("Aucune sortie audio Windows n’est disponible.", "No Windows audio output is available."); } }
