@@ -13,11 +13,11 @@ namespace ExplorateurPlus
     internal static class LicenseDialog
     {
         internal static bool Show(Window owner, Licensing service,
-            LicenseDecision decision, bool allowTransfer = true)
+            LicenseDecision decision, bool promptForKey = true)
         {
             // This is true only when a success path sets DialogResult; Close and every failure
             // return false.
-            return Create(owner, service, decision, allowTransfer).ShowDialog() == true;
+            return Create(owner, service, decision, promptForKey).ShowDialog() == true;
         }
 
         internal static Window Create(Window owner, Licensing service,

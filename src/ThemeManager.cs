@@ -1,5 +1,3 @@
-using ExplorateurPlus.Tags;
-
 using Microsoft.Win32;
 using System;
 using System.Collections.Generic;
@@ -10,11 +8,9 @@ using System.Windows.Controls;
 using System.Windows.Forms;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
-using static ExplorateurPlus.ImageUtils;
 using MediaColor = System.Windows.Media.Color;
 using MessageBox = System.Windows.MessageBox;
 using SysColor = System.Drawing.Color;
-using static ExplorateurPlus.PluginManager;
 
 namespace ExplorateurPlus {
   /// <summary>
