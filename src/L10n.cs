@@ -10,12 +10,12 @@ namespace ExplorateurPlus
 {
     /// <summary>
     /// The interface's texts. The French text is the key: in French it is shown as it is, in English
-    /// it is looked up in the table of English texts that ships with the program (L10n.en.tsv, one
+    /// it is looked up in the table of English texts that ships with the program (L10n-en.tsv, one
     /// "French TAB English" pair a line). A text that the table lacks stays as it is.
     /// </summary>
     public static class L10n
     {
-        const string TableResource = "L10n.en.tsv";
+        const string TableResource = "L10n-en.tsv";
         static Dictionary<string, string> english, french;
         static readonly DependencyProperty KeepDataProperty =
             DependencyProperty.RegisterAttached("KeepData", typeof(bool), typeof(L10n), new PropertyMetadata(false));
