@@ -295,7 +295,7 @@ namespace ExplorateurPlus
 			}
 		}
 
-		static readonly BitmapSource reference = ReadResource("Backrooms-dalle-surface.png");
+		internal static readonly BitmapSource BackroomsSurface = ReadResource("Backrooms-dalle-surface.png");
 
 		static Material Paint(Color color)
 		{

@@ -11,7 +11,7 @@ namespace ExplorateurPlus
     public sealed partial class SlideshowView : Grid, IDisposable
     {
         // Saute à la dernière image ; en galerie, la visite va jusqu'au bout.
-        private async void GoToEnd()
+        internal async void GoToEnd()
         {
             if (disposed || moving || paths.Length == 0) return;
             // Pause first so the timer does not move past the last image.

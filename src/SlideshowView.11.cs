@@ -25,7 +25,7 @@ namespace ExplorateurPlus
                 : await Task.Run(() => GalleryImageBuilder.LoadArtworks(
                     sequence, BackroomsCore.AverageTexelsPerWall)).ConfigureAwait(true);
             if (disposed || paths != sequence || !BackroomsEnabled) return;
-            GalleryAppearance settings = CaptureGalleryAppearance();
+            SlideshowGalleryAppearance settings = CaptureGalleryAppearance();
             BackroomsModel selected = BackroomsDialog.Choose(window, currentBackrooms,
                 BackroomsLibrary,
                 (model, scale) => MeasureBackroomsGeometry(model, scale, picturesInGallery, settings),
@@ -46,7 +46,7 @@ namespace ExplorateurPlus
             if (!object.ReferenceEquals(BackroomsLibrary, library))
             {
                 BackroomsLibrary = library;
-                if (BackroomsLibraryChanged != null) BackroomsLibraryChanged(library);
+                if (clk != null) clk(library);
             }
             await StartGalleryCore(route => 0, true, false).ConfigureAwait(true);
         }
@@ -63,26 +63,6 @@ namespace ExplorateurPlus
             material.Texture = pair.Item2;
             ShowSelectedMaterial();
             RefreshMaterial(surface);
-        }
-
-        async Task<Tuple<string, BitmapSource>> ChooseGalleryTexture(bool surface)
-        {
-            var dlg = new OpenFileDialog
-            {
-                CheckFileExists = true,
-                Filter = BackupUi.T("Images", "Images") + "|*.png;*.jpg;*.jpeg;*.bmp;*.gif;*.tif;*.tiff;*.webp|*.*|*.*"
-            };
-            if (dlg.ShowDialog(System.Windows.Window.GetWindow(this)) != true) return null;
-            // Frame textures are decoded at no more than 1024; other surfaces use the wider limit.
-            int limit = surface ? GallerySurfaceDecodeLimit : 1024;
-            BitmapSource image = await System.Threading.Tasks.Task.Run(() => SlideshowVideo.Decode(dlg.FileName, limit)).ConfigureAwait(true);
-            if (disposed) return null;
-            if (image == null)
-            {
-                ShowMessage(BackupUi.T("Cette image de texture est illisible.", "This texture image could not be opened."));
-                return null;
-            }
-            return Tuple.Create(dlg.FileName, image);
         }
 
         async void UnloadSurfaceMaterials(object sender, System.Windows.RoutedEventArgs e)
@@ -145,7 +125,7 @@ namespace ExplorateurPlus
                     if (view != null)
                     {
                         CameraTimelineViewState = view;
-                        if (CameraTimelineViewStateChanged != null) CameraTimelineViewStateChanged(view);
+                        if (cll != null) cll(view);
                     }
                     if (keys == null) return;
                     SetCameraKeys(keys);

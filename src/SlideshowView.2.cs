@@ -304,16 +304,6 @@ public sealed partial class SlideshowView : Grid, IDisposable {
   if (GalleryEnabled) await StartOrPrepareGallery(true);
   else await DisplayAsync(0, true, 1);
  }
- internal async void GoToEnd() {
-  if (paths.Length == 0) return; version++; timer.Stop(); ResetDecode(); position = paths.Length - 1;
-  if (GalleryEnabled) {
-   if (!galleryActive) await MoveGalleryTo(GalleryRoute.TourEnd, 1);
-   ended = false; playing = true; NotifyPlaying(); if (!phase.IsRunning) phase.Start(); UpdateControls(); ScheduleTick();
-   return;
-  }
-  // Shows the last picture and then stops playback, so the slideshow is at its end.
-  await DisplayAsync(position, false, -1, false); CompletePlayback();
- }
  /// <summary>
  /// From a card, any move goes forward to the first picture. Going back past the first picture with
  /// an opening card shows picture 0 and then lays the card over it. Going past the end shows the

@@ -1,5 +1,4 @@
 #pragma warning disable 0219, 0649
-using ExplorateurPlus.Multimedia;
 using Microsoft.Win32;
 using System;
 using System.Collections.Generic;
@@ -26,6 +25,7 @@ using System.Windows.Media;
 using System.Windows.Media.Effects;
 using System.Windows.Media.Media3D;
 using ToolTip = System.Windows.Controls.ToolTip;
+using TextBlock = System.Windows.Controls.TextBlock;
 using System.Windows.Controls;
 using UglyToad.PdfPig;
 using UglyToad.PdfPig.Content;

@@ -162,32 +162,6 @@ namespace ExplorateurPlus
             remove { cll -= value; }
         }
 
-        private async System.Threading.Tasks.Task EditCameraTimeline(GalleryCameraSetting setting)
-        {
-            if (disposed || galleryRoute == null) return;
-            Pause();
-            Func<double, double, double, double, bool, bool> preview = delegate(double seconds, double opening,
-                double galleryStart, double galleryEnd, bool previewFraming)
-            {
-                // The preview callback always reports success.
-                SeekCameraTimeline(seconds, opening, galleryStart, galleryEnd, previewFraming); return true;
-            };
-            bool success = await new GalleryCameraTimelineWindow(
-                Window.GetWindow(this), language => L10n.Language = language, () => cameraKeys,
-                delegate(GalleryCameraKey[] keys) { SetCameraKeys(keys == null ? null : (GalleryCameraKey[])keys.Clone()); },
-                preview, setting,
-                OpeningCard == null ? 0d : OpeningCard.Duration,
-                ClosingCard == null ? 0d : ClosingCard.Duration,
-                cameraMoveImages, CameraMoveTip, PakMediaLoader.PreviewBitmap,
-                SlideshowGallery.ReadResource, SlideshowGallery.ReadResource, PrefsStore.NoteDocumentActivity,
-                delegate(GalleryTimelineViewState state) { if (cll != null) cll(state); },
-                CameraTimelineViewState).ShowDialogAsync();
-            // The timeline is rebuilt after the dialog because keys and card durations may have
-            // changed. The dialog result is passed on as previewFraming.
-            RefreshCameraTimeline();
-            if (galleryActive) MoveGallery(galleryTime, success);
-        }
-
         private void SeekCameraTimeline(double seconds, double opening, double galleryStart, double galleryEnd, bool previewFraming = false)
         {
             if (disposed || galleryRoute == null) return;
