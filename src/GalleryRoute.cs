@@ -14,6 +14,10 @@ namespace ExplorateurPlus {
         const double ReliefFadeLead = .5;
         const double ReliefFadeTail = 2.0;
         internal const double ArrivalHold = 1.0;
+        /// <summary>Where a tour entered from the cards starts: the first artwork (its opening stop).</summary>
+        internal static readonly Func<GalleryRoute,double> FichesStart=route=>route.OpeningStart;
+        /// <summary>The end of the tour.</summary>
+        internal static readonly Func<GalleryRoute,double> TourEnd=route=>route.Duration;
         readonly double[] stops, holds;
         readonly bool[] selectedStops, reducedRates;
         readonly List<int> backroomsOrder;
@@ -446,7 +450,7 @@ namespace ExplorateurPlus {
             if(beat==0)offset=ContinuousOffset(layout,index,offset);
             else if(rearWall)offset=Math.Min(offset,2.75-home.X);
             // In beat mode the departure equals the arrival, so one offset point is reused.
-            var left=AlongWall(layout,home,-offset),right=beat==0?AlongWall(layout,home,offset):left;
+            GalleryPose left=AlongWall(layout,home,-offset),right=beat==0?AlongWall(layout,home,offset):left;
             AddFramingVisit(left,home,right);
         }
         static double ContinuousOffset(GalleryLayout layout,int index,double offset) {

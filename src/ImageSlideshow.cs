@@ -242,7 +242,7 @@ public sealed class ImageSlideshow : IDisposable
             musicIndex = Math.Max(0, Array.IndexOf(SlideshowMusic.Keys, profile.Music)); musicChoice.SelectedIndex=musicIndex;
             showTrack();
             volume.Value=profile.MusicVolume; help.IsChecked=profile.ShowTooltips; dialog.Tag=(object)profile.ShowTooltips; UiSettings.SetTooltipScope(dialog, profile.ShowTooltips); view.OpeningCard=title=profile.Opening??new SlideshowTitle();view.ClosingCard=ending=profile.Ending??new SlideshowTitle();view.ApplyMetadataOptions(profile.Comments ?? new SlideshowCommentOptions(), profile.FileTitle ?? new SlideshowCommentOptions(), profile.MetadataSingleLine);
-            view.SetGallery(profile.Gallery,profile.GallerySpeed,profile.GalleryGuided,profile.GalleryPause ?? 2,profile.GalleryAppearance,profile.GalleryBpm);
+            view.ApplyGallerySettings(profile.Gallery,profile.GallerySpeed,profile.GalleryGuided,profile.GalleryPause ?? 2,profile.GalleryAppearance,profile.GalleryBpm);
             // Saved bounds are applied only outside fullscreen. Otherwise they would resize the
             // borderless maximized window.
             if (dialog.WindowStyle!=WindowStyle.None) { dialog.WindowState=WindowState.Normal; SavedWindowBounds.Restore(dialog,profile.Window); }

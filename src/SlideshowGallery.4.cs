@@ -178,7 +178,7 @@ namespace ExplorateurPlus
                 }
                 else
                 {
-                    var style = mount.Support == ArtworkSupport.Sellette ? GalleryStands.Style.Classic : mount.Support == ArtworkSupport.Pedestal ? GalleryStands.PedestalStyle(a.Path) : GalleryStands.Style.Box;
+                    var style = mount.Support == ArtworkSupport.Sellette ? GalleryStands.Style.IonicColumn : mount.Support == ArtworkSupport.Pedestal ? GalleryStands.PedestalStyle(a.Path) : GalleryStands.Style.PanelledSocle;
                     double sellatteSpan = mount.Support == ArtworkSupport.Sellette ? Math.Max(0.11, Math.Min(0.22, halfWidth + 0.03)) : half;
                     var stand = GalleryStands.Build(panel, point, style, height, sellatteSpan, .26);
                     half = stand.Half; back = stand.Back; front = stand.Front; plaqueTop = stand.PlaqueTop; plaqueDepth = stand.PlaqueDepth; shaftRadius = stand.ShaftRadius;
@@ -318,7 +318,7 @@ namespace ExplorateurPlus
             else
             {
                 var lit = BitmapMaterial(LitArtwork(photo, source, photoHalfWidth, top, bottom));
-                var surface = AddOpticalSurface(panel, artworkOptics, FaceMesh(point, -photoHalfWidth, photoHalfWidth, top, bottom, .0355, SpotLit(source) ? lit : unlit), light: true);
+                var surface = AddOpticalSurface(panel, artworkOptics, FaceMesh(point, -photoHalfWidth, photoHalfWidth, top, bottom, .0355, SpotLit(source) ? lit : unlit), editableLight: true);
                 // Both materials are kept so the surface can switch when its spot turns on or off.
                 litArtworks[index] = new LitSurface { Spot = source, Surface = surface, Lit = lit, Unlit = unlit };
             }

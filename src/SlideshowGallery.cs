@@ -295,8 +295,6 @@ namespace ExplorateurPlus
 			}
 		}
 
-		internal static readonly BitmapSource BackroomsSurface = ReadResource("Backrooms-dalle-surface.png");
-
 		static Material Paint(Color color)
 		{
 			var material = new DiffuseMaterial(new SolidColorBrush(color));

@@ -110,12 +110,20 @@ namespace ExplorateurPlus
         /// <summary>Texture scale in percent, 25..300; 0 (never set) or an invalid value gives 100.</summary>
         internal static double TextureScale(double percent) { return percent <= 0 ? 100 : Clamp(percent, 25, 300, 100); }
 
-        /// <summary>Reads a surface texture chosen by the user, frozen, at up to 1024 pixels.</summary>
+        /// <summary>
+        /// Reads a surface texture chosen by the user, frozen, at up to 1024 pixels on its longest
+        /// side; a file that is not a readable picture throws.
+        /// </summary>
         internal static BitmapSource ReadTexture(string path)
         {
-            BitmapSource texture = SlideshowVideo.Decode(path, 1024);
-            if (texture == null) throw new InvalidDataException(L10n.T("Cette image de texture est illisible."));
-            if (!texture.IsFrozen) texture.Freeze();
+            BitmapFrame frame;
+            using (var file = File.Open(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
+                frame = BitmapDecoder.Create(file, BitmapCreateOptions.None, BitmapCacheOption.OnLoad).Frames[0];
+            BitmapSource texture = frame;
+            double scale = Math.Min(1, 1024.0 / Math.Max(1, Math.Max(frame.PixelWidth, frame.PixelHeight)));
+            if (scale < 1) texture = new TransformedBitmap(frame, new System.Windows.Media.ScaleTransform(scale, scale));
+            texture = new WriteableBitmap(texture);
+            texture.Freeze();
             return texture;
         }
     }

@@ -54,7 +54,7 @@ namespace ExplorateurPlus
         }
 
         // Refait la liste des images en retirant les titres et commentaires exclus.
-        private async Task RebuildSequence(bool opening, bool debounce)
+        private async Task RebuildSequence(bool opening, bool debounce = false)
         {
             if (disposed) return;
             // Cancel any rebuild still running, so only the latest call writes the sequence.
@@ -196,7 +196,7 @@ namespace ExplorateurPlus
             // applied or a card is open.
             if (applyingGallery || activeCard != null) return;
             if (GalleryEnabled) await StartGalleryCore(route => 0D, true, false);
-            else await SwitchGallery();
+            else await DisplayGalleryFrom();
         }
 
         // Lit les œuvres de la séquence avec leurs titres, dimensions et commentaires.

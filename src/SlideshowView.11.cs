@@ -22,14 +22,13 @@ namespace ExplorateurPlus
             // UI thread.
             GalleryArtwork[] picturesInGallery = preparedPaths == sequence
                 ? galleryArt
-                : await Task.Run(() => GalleryImageBuilder.LoadArtworks(
-                    sequence, BackroomsCore.AverageTexelsPerWall)).ConfigureAwait(true);
+                : await Task.Run(() => ReadGalleryArtworks(sequence)).ConfigureAwait(true);
             if (disposed || paths != sequence || !BackroomsEnabled) return;
             SlideshowGalleryAppearance settings = CaptureGalleryAppearance();
             BackroomsModel selected = BackroomsDialog.Choose(window, currentBackrooms,
                 BackroomsLibrary,
-                (model, scale) => MeasureBackroomsGeometry(model, scale, picturesInGallery, settings),
-                model => MeasureBackroomsArtwork(model, picturesInGallery, settings),
+                (model, scale) => BackroomsFramesAtHeight(picturesInGallery, settings, model, scale),
+                model => GalleryLayout.BackroomsSupports(picturesInGallery, model),
                 settings.Gap, settings.Height, settings.FloorLine, sequence,
                 out BackroomsModel[] library, out double height);
             if (selected == null) return;
@@ -70,7 +69,7 @@ namespace ExplorateurPlus
             if (applyingGallery) return;
             // Index 0 keeps its texture; only the others are cleared.
             for (int index = 1; index < surfaceMaterials.Length; ++index) surfaceMaterials[index].Texture = null;
-            if (galleryActive) UpdateGalleryLayout(false);
+            if (galleryActive) RestartGalleryKeepingTime(false);
             else if (galleryPreparation != null) await StartGalleryCore(route => 0, true, false).ConfigureAwait(true);
         }
 

@@ -18,7 +18,7 @@ namespace ExplorateurPlus
 {
 public sealed partial class SlideshowView : Grid,IDisposable
 {
-async void ApplyGallerySettings(bool enabled,double speed,bool guided,double pause,SlideshowGalleryAppearance appearance,double bpm)
+internal async void ApplyGallerySettings(bool enabled,double speed,bool guided,double pause,SlideshowGalleryAppearance appearance,double bpm)
 {
 appearance=appearance??new SlideshowGalleryAppearance();
 applyingGallery=true;
@@ -70,7 +70,7 @@ finally{applyingGallery=false;}
 // Starting or stopping the tour happens after applyingGallery is cleared, including when a setter
 // above throws.
 if(enabled&&!firstRun&&!filtering&&activeCard==null)await StartGalleryCore(route=>0,true,false);
-else if(!enabled&&(galleryActive||galleryPreparation!=null))await SwitchGallery();
+else if(!enabled&&(galleryActive||galleryPreparation!=null))await DisplayGalleryFrom();
 }
 async Task DisplayGalleryFrom()
 {
@@ -78,7 +78,7 @@ if(disposed||firstRun||filtering||activeCard!=null||paths.Length==0)return;
 var at=Math.Max(0,position);
 LeaveGallery();await DisplayAsync(at,false,1,false,true);
 }
-async Task StartGalleryCore(Func<GalleryRoute,double> time,bool reset,bool fromOpening)
+async Task StartGalleryCore(Func<GalleryRoute,double> time,bool reset=false,bool fromOpening=false)
 {
 // && binds tighter than ||, so this also returns when the tour is inactive, this is not a reset,
 // and a preparation is already pending.

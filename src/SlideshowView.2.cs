@@ -196,7 +196,7 @@ public sealed partial class SlideshowView : Grid, IDisposable {
 
  private async void Seek() {
   if (moving || disposed || paths.Length == 0) return;
-  if (galleryActive) await SeekGallery();
+  if (galleryActive) await SeekGallery(progress.Value / paths.Length);
   else if (position == -1) await BeginAsync(); else await DisplayAsync(position, false, 1, fallbackBackward: true);
  }
 
@@ -301,7 +301,7 @@ public sealed partial class SlideshowView : Grid, IDisposable {
   LeaveGallery(); ClearComment();
   ended = false; playing = true; NotifyPlaying();
   if (OpeningCard != null && OpeningCard.HasContent) { await PlayOpening(); return; }
-  if (GalleryEnabled) await StartOrPrepareGallery(true);
+  if (GalleryEnabled) await StartGalleryCore(route => 0, true);
   else await DisplayAsync(0, true, 1);
  }
  /// <summary>

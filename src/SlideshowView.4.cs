@@ -71,13 +71,7 @@ namespace ExplorateurPlus
             // The row ends up as its first child, then mode, Backrooms designs, and guided tour.
             // Insert at 1 needs the row to hold at least one child already.
             row.Children.Insert(1, galleryMode);
-            backroomsButton = Ui.Button(BackupUi.T("Modèles Backrooms…", "Backrooms designs…"), async () =>
-            {
-                BackroomsModel selected = await BackroomsCatalog.Choose(this, currentBackrooms);
-                // A null choice keeps the current design. After a new design, folder stops are
-                // reloaded from a fresh snapshot before the route is rebuilt.
-                if (selected != null) { currentBackrooms = selected; LoadFolderStops(CaptureGalleryAppearance()); UpdateGalleryRoute(); }
-            });
+            backroomsButton = Ui.Button(BackupUi.T("Modèles Backrooms…", "Backrooms designs…"), () => ChooseBackrooms(backroomsButton, null));
             backroomsButton.Margin = new Thickness(0, 0, 9, 4);
             row.Children.Insert(2, backroomsButton);
             galleryGuided = HelpTips.Tip(new CheckBox { Content = BackupUi.T("Visite guidée", "Guided tour"), IsChecked = guided, Margin = new Thickness(0, 0, 9, 4), VerticalAlignment = VerticalAlignment.Center }, "Oriente la caméra face aux tableaux.", "Faces the camera toward the artworks.", 420);
@@ -120,11 +114,11 @@ namespace ExplorateurPlus
             shadowBox.Checked += (sender, e) => gallery.SetShadow(EffectiveShadowDensity);
             shadowBox.Unchecked += (sender, e) => gallery.SetShadow(EffectiveShadowDensity);
             shadowDensity.ValueChanged += (sender, e) => gallery.SetShadow(EffectiveShadowDensity);
-            Action update = null;
+            Action update = () => RefreshGalleryControls(rate, label, pauseCaption, pauseLabel, galleryRhythm, classic);
             // In classic mode (index 0) speed changes are ignored. With a stop time above zero the
             // slider value is sent as a speed factor. With continuous movement it is first
             // converted by GalleryVolume.SpeedForSeconds.
-            gallerySpeed.ValueChanged += (sender, e) => { if (galleryMode.SelectedIndex != 0) { rate.Text = Clamp(gallerySpeed.Value, 0.1, 3, 1, 2).ToString("0.00", CultureInfo.CurrentCulture) + "×"; gallery.SetSpeed(GalleryStopSeconds > 0 ? ClampGallerySpeed(gallerySpeed.Value) : GalleryVolume.SpeedForSeconds(gallerySpeed.Value)); } };
+            gallerySpeed.ValueChanged += (sender, e) => { if (galleryMode.SelectedIndex != 0) { rate.Text = Clamp(gallerySpeed.Value, 0.1, 3, 1, 2).ToString("0.00", CultureInfo.CurrentCulture) + "×"; gallery.SetSpeed(GalleryStopSeconds > 0 ? ClampGallerySpeed(gallerySpeed.Value) : GalleryVolume.SpeedForSeconds(gallerySpeed.Value)); UpdateGalleryRoute(); } };
             // Each entry index is twice its seconds, so index 7 gives 3.5 s. With no selection the
             // index is -1, which clamps to 0 s.
             galleryManualStop.SelectionChanged += (sender, e) => { galleryPause = Math.Max(0, Math.Min(20, galleryManualStop.SelectedIndex)) / 2.0; gallery.SetPause(GalleryStopSeconds); update(); UpdateGalleryRoute(); };

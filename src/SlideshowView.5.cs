@@ -58,7 +58,7 @@ namespace ExplorateurPlus
             {
                 // No layout pass runs while updatingRoomSpacing is set, so a change made during
                 // that update does not start another relayout.
-                if (!updatingRoomSpacing) UpdateGalleryLayout(true);
+                if (!updatingRoomSpacing) RestartGalleryKeepingTime(true);
             };
             // This percentage applies outside Backrooms. In Backrooms the value is stored in
             // currentBackrooms.ImageScalePercent instead.
@@ -110,7 +110,7 @@ namespace ExplorateurPlus
                     currentBackrooms.ImageScalePercent = value;
                 }
                 else standardGalleryImageScale = value;
-                UpdateGalleryLayout(false);
+                RestartGalleryKeepingTime(false);
             };
             ConfigureGalleryDistance(distanceControls, appearance.Distance);
             Grid cameraGrid = ConfigureCameraGroup(materials, appearance);

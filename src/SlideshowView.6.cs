@@ -137,7 +137,7 @@ namespace ExplorateurPlus
                 // The timer is stopped inside its own tick, so each schedule call leads to at most
                 // one layout update.
                 ceilingHeightRefresh.Stop();
-                UpdateGalleryLayout(true);
+                RestartGalleryKeepingTime(true);
             };
             // The timer is stopped on unload so a pending tick cannot update the layout of a view
             // that has been removed.
@@ -347,7 +347,7 @@ namespace ExplorateurPlus
                 combined, BackupUi.T("Largeur cadre", "Frame width"), 1, 5, appearance.FrameWidth * 100,
                 "Règle la largeur visible de la bordure du cadre, de 1 à 5 cm.",
                 "Sets the width of the visible frame border from 1 to 5 cm.", "cm", .5);
-            galleryFrameWidth.ValueChanged += (s, e) => UpdateGalleryLayout(true);
+            galleryFrameWidth.ValueChanged += (s, e) => RestartGalleryKeepingTime(true);
             var ceilingControls = new StackPanel { VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, 0, 4) };
             combined.Children.Add(ceilingControls);
             galleryCeilingHeight = AddGalleryDistance(

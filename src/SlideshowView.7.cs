@@ -10,6 +10,7 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Documents;
 using System.Windows.Threading;
 using Microsoft.Win32;
+using BitmapAlphaMode = Windows.Graphics.Imaging.BitmapAlphaMode;
 
 namespace ExplorateurPlus
 {
@@ -361,7 +362,7 @@ namespace ExplorateurPlus
             // Slider limits are ±180 for Pan, ±80 for Tilt and ±100 for the percentage moves.
             double range = setting == GalleryCameraSetting.Pan ? 180 : setting == GalleryCameraSetting.Tilt ? 80 : 100;
             var slider = new Slider { Minimum = -range, Maximum = range, Width = 80, SmallChange = 1, LargeChange = 10, VerticalAlignment = VerticalAlignment.Center, Focusable = false };
-            SliderFocus.SetDefault(slider);
+            SliderFocus.SetDefault(slider, 0);
             System.Windows.Automation.AutomationProperties.SetName(slider, name + " (" + unit + ")");
             cameraSliders[setting] = slider;
             slider.ValueChanged += (s, e) =>

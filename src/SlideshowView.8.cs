@@ -109,7 +109,8 @@ public sealed partial class SlideshowView : Grid, IDisposable
     }
     Slider AddGalleryDistance(Panel row, string label, double min, double max, double value,
         string tip, string englishTip, string unit = "m", double step = .05, string caption = null,
-        GalleryCameraSetting? timelineSetting = null, bool alignEffects = false, string zeroText = null)
+        GalleryCameraSetting? timelineSetting = null, bool alignEffects = false, string automaticLabel = null,
+        bool suffixAfterValue = true)
     {
         // Only non-metre sliders snap to their step. Metre sliders move freely.
         var slider = new Slider { Minimum = min, Maximum = max, Value = value, Width = 85,
@@ -122,12 +123,12 @@ public sealed partial class SlideshowView : Grid, IDisposable
         var readout = new Run();
         valueText.Inlines.Add(readout);
         // When a timeline link is shown it already carries the label, so the readout omits it.
-        // zeroText replaces values below half a step; with step .05, anything under .025 reads as
-        // zeroText.
+        // automaticLabel replaces values below half a step; with step .05, anything under .025
+        // reads as automaticLabel. The unit follows the value unless suffixAfterValue is off.
         Action update = () => readout.Text = (timelineSetting == null ? caption ?? label : "")
             + " · "
-            + (zeroText != null && slider.Value < step / 2 ? zeroText : slider.Value.ToString("0.##")
-                + (unit.Length == 0 ? "" : " " + unit));
+            + (automaticLabel != null && slider.Value < step / 2 ? automaticLabel : unit.Length == 0 ? slider.Value.ToString("0.##")
+                : suffixAfterValue ? slider.Value.ToString("0.##") + " " + unit : unit + " " + slider.Value.ToString("0.##"));
         slider.ValueChanged += delegate { update(); };
         update();
         var combined = new StackPanel { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center };
@@ -355,7 +356,7 @@ public sealed partial class SlideshowView : Grid, IDisposable
     /// camera at the matching point of the new route instead of jumping. With retainArtwork the
     /// camera stays on the current artwork.
     /// </summary>
-    void UpdateGalleryRoute(bool restart, bool retainArtwork = false)
+    void UpdateGalleryRoute(bool restart = false, bool retainArtwork = false)
     {
         if (applyingGallery || !galleryActive || galleryEnding || disposed)
             return;
@@ -428,7 +429,7 @@ public sealed partial class SlideshowView : Grid, IDisposable
             caption.ToolTip = null;
             UpdateControls();
         }
-        FillGallery();
+        GalleryLoadRun();
     }
     internal Func<string, string> GalleryDimensionsTitle => path =>
     {
