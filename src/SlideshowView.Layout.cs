@@ -194,7 +194,7 @@ namespace ExplorateurPlus
             galleryBlock.Children.Add(new Expander { Header = BackupUi.T("Lumière et effets", "Light and effects"), Content = effects });
             galleryBlock.Children.Add(new Expander { Header = BackupUi.T("Optique", "Optics"), Content = optics });
             ConfigureGallery(pictures, galleryRow, travelling, galleryRhythm, classic, decor, effects, optics, galleryEnabled,
-                gallerySpeedValue, guided, pause, galleryBpm, appearance, null);
+                gallerySpeedValue, guided, pause, galleryBpm, appearance, customReader);
             galleryMode.SelectionChanged += cmx;
             galleryBpmBox.TextChanged += cmw;
             galleryMode.SelectionChanged += (s, e) => ChangeGalleryLayout(() => { });
