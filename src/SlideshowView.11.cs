@@ -22,14 +22,13 @@ namespace ExplorateurPlus
             // UI thread.
             GalleryArtwork[] picturesInGallery = preparedPaths == sequence
                 ? galleryArt
-                : await Task.Run(() => GalleryImageBuilder.LoadArtworks(
-                    sequence, BackroomsCore.AverageTexelsPerWall)).ConfigureAwait(true);
+                : await Task.Run(() => ReadGalleryArtworks(sequence)).ConfigureAwait(true);
             if (disposed || paths != sequence || !BackroomsEnabled) return;
-            GalleryAppearance settings = CaptureGalleryAppearance();
+            SlideshowGalleryAppearance settings = CaptureGalleryAppearance();
             BackroomsModel selected = BackroomsDialog.Choose(window, currentBackrooms,
                 BackroomsLibrary,
-                (model, scale) => MeasureBackroomsGeometry(model, scale, picturesInGallery, settings),
-                model => MeasureBackroomsArtwork(model, picturesInGallery, settings),
+                (model, scale) => BackroomsFramesAtHeight(picturesInGallery, settings, model, scale),
+                model => GalleryLayout.BackroomsSupports(picturesInGallery, model),
                 settings.Gap, settings.Height, settings.FloorLine, sequence,
                 out BackroomsModel[] library, out double height);
             if (selected == null) return;
@@ -46,7 +45,7 @@ namespace ExplorateurPlus
             if (!object.ReferenceEquals(BackroomsLibrary, library))
             {
                 BackroomsLibrary = library;
-                if (BackroomsLibraryChanged != null) BackroomsLibraryChanged(library);
+                if (clk != null) clk(library);
             }
             await StartGalleryCore(route => 0, true, false).ConfigureAwait(true);
         }
@@ -65,32 +64,12 @@ namespace ExplorateurPlus
             RefreshMaterial(surface);
         }
 
-        async Task<Tuple<string, BitmapSource>> ChooseGalleryTexture(bool surface)
-        {
-            var dlg = new OpenFileDialog
-            {
-                CheckFileExists = true,
-                Filter = BackupUi.T("Images", "Images") + "|*.png;*.jpg;*.jpeg;*.bmp;*.gif;*.tif;*.tiff;*.webp|*.*|*.*"
-            };
-            if (dlg.ShowDialog(System.Windows.Window.GetWindow(this)) != true) return null;
-            // Frame textures are decoded at no more than 1024; other surfaces use the wider limit.
-            int limit = surface ? GallerySurfaceDecodeLimit : 1024;
-            BitmapSource image = await System.Threading.Tasks.Task.Run(() => SlideshowVideo.Decode(dlg.FileName, limit)).ConfigureAwait(true);
-            if (disposed) return null;
-            if (image == null)
-            {
-                ShowMessage(BackupUi.T("Cette image de texture est illisible.", "This texture image could not be opened."));
-                return null;
-            }
-            return Tuple.Create(dlg.FileName, image);
-        }
-
         async void UnloadSurfaceMaterials(object sender, System.Windows.RoutedEventArgs e)
         {
             if (applyingGallery) return;
             // Index 0 keeps its texture; only the others are cleared.
             for (int index = 1; index < surfaceMaterials.Length; ++index) surfaceMaterials[index].Texture = null;
-            if (galleryActive) UpdateGalleryLayout(false);
+            if (galleryActive) RestartGalleryKeepingTime(false);
             else if (galleryPreparation != null) await StartGalleryCore(route => 0, true, false).ConfigureAwait(true);
         }
 
@@ -136,7 +115,7 @@ namespace ExplorateurPlus
                         System.Windows.Window.GetWindow(this), setting, cameraKeys, total,
                         playhead, (page, value) =>
                             page.SamplePathTime(itinerary, value, opening, start, span),
-                        edited => cameraKeys = edited, seconds =>
+                        edited => { cameraKeys = edited; cpq(edited); }, seconds =>
                         {
                             lastPreview = seconds;
                             SeekCameraTimeline(seconds, opening, start, start + itinerary.Duration, true);
@@ -145,7 +124,7 @@ namespace ExplorateurPlus
                     if (view != null)
                     {
                         CameraTimelineViewState = view;
-                        if (CameraTimelineViewStateChanged != null) CameraTimelineViewStateChanged(view);
+                        if (cll != null) cll(view);
                     }
                     if (keys == null) return;
                     SetCameraKeys(keys);

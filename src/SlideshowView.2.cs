@@ -196,7 +196,7 @@ public sealed partial class SlideshowView : Grid, IDisposable {
 
  private async void Seek() {
   if (moving || disposed || paths.Length == 0) return;
-  if (galleryActive) await SeekGallery();
+  if (galleryActive) await SeekGallery(progress.Value / paths.Length);
   else if (position == -1) await BeginAsync(); else await DisplayAsync(position, false, 1, fallbackBackward: true);
  }
 
@@ -301,18 +301,8 @@ public sealed partial class SlideshowView : Grid, IDisposable {
   LeaveGallery(); ClearComment();
   ended = false; playing = true; NotifyPlaying();
   if (OpeningCard != null && OpeningCard.HasContent) { await PlayOpening(); return; }
-  if (GalleryEnabled) await StartOrPrepareGallery(true);
+  if (GalleryEnabled) await StartGalleryCore(route => 0, true);
   else await DisplayAsync(0, true, 1);
- }
- internal async void GoToEnd() {
-  if (paths.Length == 0) return; version++; timer.Stop(); ResetDecode(); position = paths.Length - 1;
-  if (GalleryEnabled) {
-   if (!galleryActive) await MoveGalleryTo(GalleryRoute.TourEnd, 1);
-   ended = false; playing = true; NotifyPlaying(); if (!phase.IsRunning) phase.Start(); UpdateControls(); ScheduleTick();
-   return;
-  }
-  // Shows the last picture and then stops playback, so the slideshow is at its end.
-  await DisplayAsync(position, false, -1, false); CompletePlayback();
  }
  /// <summary>
  /// From a card, any move goes forward to the first picture. Going back past the first picture with

@@ -10,6 +10,7 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Documents;
 using System.Windows.Threading;
 using Microsoft.Win32;
+using BitmapAlphaMode = Windows.Graphics.Imaging.BitmapAlphaMode;
 
 namespace ExplorateurPlus
 {
@@ -160,32 +161,6 @@ namespace ExplorateurPlus
             // Handlers are kept in cll, which the timeline window's state callback invokes.
             add { cll += value; }
             remove { cll -= value; }
-        }
-
-        private async System.Threading.Tasks.Task EditCameraTimeline(GalleryCameraSetting setting)
-        {
-            if (disposed || galleryRoute == null) return;
-            Pause();
-            Func<double, double, double, double, bool, bool> preview = delegate(double seconds, double opening,
-                double galleryStart, double galleryEnd, bool previewFraming)
-            {
-                // The preview callback always reports success.
-                SeekCameraTimeline(seconds, opening, galleryStart, galleryEnd, previewFraming); return true;
-            };
-            bool success = await new GalleryCameraTimelineWindow(
-                Window.GetWindow(this), language => L10n.Language = language, () => cameraKeys,
-                delegate(GalleryCameraKey[] keys) { SetCameraKeys(keys == null ? null : (GalleryCameraKey[])keys.Clone()); },
-                preview, setting,
-                OpeningCard == null ? 0d : OpeningCard.Duration,
-                ClosingCard == null ? 0d : ClosingCard.Duration,
-                cameraMoveImages, CameraMoveTip, PakMediaLoader.PreviewBitmap,
-                SlideshowGallery.ReadResource, SlideshowGallery.ReadResource, PrefsStore.NoteDocumentActivity,
-                delegate(GalleryTimelineViewState state) { if (cll != null) cll(state); },
-                CameraTimelineViewState).ShowDialogAsync();
-            // The timeline is rebuilt after the dialog because keys and card durations may have
-            // changed. The dialog result is passed on as previewFraming.
-            RefreshCameraTimeline();
-            if (galleryActive) MoveGallery(galleryTime, success);
         }
 
         private void SeekCameraTimeline(double seconds, double opening, double galleryStart, double galleryEnd, bool previewFraming = false)
@@ -387,7 +362,7 @@ namespace ExplorateurPlus
             // Slider limits are ±180 for Pan, ±80 for Tilt and ±100 for the percentage moves.
             double range = setting == GalleryCameraSetting.Pan ? 180 : setting == GalleryCameraSetting.Tilt ? 80 : 100;
             var slider = new Slider { Minimum = -range, Maximum = range, Width = 80, SmallChange = 1, LargeChange = 10, VerticalAlignment = VerticalAlignment.Center, Focusable = false };
-            SliderFocus.SetDefault(slider);
+            SliderFocus.SetDefault(slider, 0);
             System.Windows.Automation.AutomationProperties.SetName(slider, name + " (" + unit + ")");
             cameraSliders[setting] = slider;
             slider.ValueChanged += (s, e) =>
