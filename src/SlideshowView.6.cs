@@ -1,5 +1,4 @@
 #pragma warning disable 0219, 0649
-using ExplorateurPlus.Multimedia;
 using Microsoft.Win32;
 using System;
 using System.Collections.Generic;
