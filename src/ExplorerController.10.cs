@@ -49,7 +49,7 @@ namespace ExplorateurPlus
             TransferJournal journal=null;
             CopyPlan plan=null; TransferAnnotations annotationBefore=null;
             try{
-                var plan2=await Task.Run(()=>CopyPlanner.Create(sources, destination, move, token));
+                var plan2=await Task.Run(()=>CopyEngine.Plan(sources, destination, token));
                 token.ThrowIfCancellationRequested();
                 bar.IsIndeterminate=false;
                 // A dismissed conflict dialog returns null. This is treated as cancellation and
@@ -84,9 +84,10 @@ namespace ExplorateurPlus
                 SetText("TransferTitle", move ? "Déplacement en cours…" : "Copie en cours…");
                 // Progress is created here on the UI thread, so OnProgress runs there.
                 var progress=new Progress<CopyProgress>(OnProgress);
-                // Copy runs on the thread pool, so the quick access refresh is posted back to the
-                // dispatcher.
-                var r=await Task.Run(()=>CopyOperations.Copy(plan2.Sources, plan2.Destination, move, policy, TransferVerification.Disabled, progress, token, journal,()=>window.Dispatcher.BeginInvoke(new Action(RefreshQuickAccess)), directMove));
+                // Copy runs on the thread pool, without upload verification; the quick access
+                // is refreshed back on the window's thread once it ends.
+                var r=await Task.Run(()=>CopyEngine.ExecuteAsync(plan2, policy, progress, token, move, journal, directMove));
+                RefreshQuickAccess();
                 lastResult=r;
                 annotationBefore=new TransferAnnotations(store.Read(), plan2);
                 try{

@@ -223,7 +223,7 @@ namespace ExplorateurPlus
                 bool hasExclusions = SyncSafety.HasSelection(ExcludedPathsBox.Text);
                 if (hasExclusions)
                 {
-                    if (SpecialFiles.Path.Equals(operationSources, sources, StringComparer.OrdinalIgnoreCase))
+                    if (SpecialFiles.Path.Equals(operationSources, SyncSafety.Entries(ExcludedPathsBox.Text), StringComparer.OrdinalIgnoreCase))
                         throw new InvalidOperationException("Revoyez l’exclusion du fichier ou du dossier sélectionné.");
                     operationSources = FileOperations.ExpandDirectory(operationSources, ExcludedPathsBox.Text).ToArray();
                     if (operationSources.Length == 0) throw new InvalidOperationException("Tous les éléments sélectionnés sont exclus du déplacement.");

@@ -91,6 +91,19 @@ namespace ExplorateurPlus
             });
         }
 
+        /// <summary>How two paths of the file system are compared: Windows ignores case.</summary>
+        private const StringComparison PathComparison = StringComparison.OrdinalIgnoreCase;
+
+        /// <summary>The system folders in which a transfer never replaces a file.</summary>
+        private static IEnumerable<string> ProtectedFolders
+        {
+            get
+            {
+                return new[] { Environment.SpecialFolder.Windows, Environment.SpecialFolder.ProgramFiles, Environment.SpecialFolder.ProgramFilesX86, Environment.SpecialFolder.CommonApplicationData }
+                    .Select(Environment.GetFolderPath).Where(path => path.Length > 0).Distinct(StringComparer.OrdinalIgnoreCase);
+            }
+        }
+
         /// <summary>Full path without trailing separators, so "X:\" gives "X:".</summary>
         private static string NormalizePath(string path)
         {
