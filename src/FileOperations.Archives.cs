@@ -75,7 +75,7 @@ namespace ExplorateurPlus
             var files = items.Where(item => !item.Folder).ToList();
             var state = new CopyProgress { TotalFiles = files.Count, TotalBytes = files.Sum(item => new FileInfo(item.Path).Length), Destination = destination };
             var watch = Stopwatch.StartNew();
-            string temp = Path.Combine(Path.GetDirectoryName(destination), "." + string.Format(CultureInfo.InvariantCulture, "explorateurplus-{0:N}.tmp", Guid.NewGuid()));
+            string temp = Path.Combine(Path.GetDirectoryName(destination), ".rbdb-zip-" + Guid.NewGuid().ToString("N") + ".tmp");
             var prints = new List<Tuple<string, string, string>>();
             try
             {

@@ -102,7 +102,7 @@ namespace ExplorateurPlus
             bool exists = File.Exists(destination);
             if (exists != (plan.Before != null) || (exists && !plan.Before.Same(BackupStamp.Read(destination, false, token))))
                 throw new IOException(L10n.T("L’archive a changé depuis l’analyse. Relancez la compression."));
-            string temp = Path.Combine(folder, "." + string.Format(CultureInfo.InvariantCulture, "explorateurplus-{0:N}.tmp", Guid.NewGuid()));
+            string temp = Path.Combine(folder, ".rbdb-zip-" + Guid.NewGuid().ToString("N") + ".tmp");
             long total = Math.Max(1, plan.Sources.Sum(source => source.Stamp == null ? 0 : source.Stamp.Length)), done = 0;
             int count = plan.Sources.Count;
             try
