@@ -94,7 +94,7 @@ namespace ExplorateurPlus
         private static readonly System.Collections.Concurrent.ConcurrentDictionary<string, FileAttributes> Flags =
             new System.Collections.Concurrent.ConcurrentDictionary<string, FileAttributes>(StringComparer.OrdinalIgnoreCase);
 
-        internal static FileAttributes Get(string folder) { return Flags.GetOrAdd(folder.TrimEnd('\\'), File.GetAttributes); }
+        internal static FileAttributes Get(string folder) { return Flags.GetOrAdd(folder.Length > 3 ? folder.TrimEnd('\\') : folder, File.GetAttributes); }
 
         internal static void Invalidate() { Flags.Clear(); }
     }
