@@ -77,7 +77,7 @@ namespace ExplorateurPlus
                 && (criteria != 2 || Within(file.Length, minK, maxK, 1L << 10));
             bool numbered = sameFolder || duplicateInPlace;
             return Transfer(sources, destination, Exclusions(excluded), total, accepts, numbered ? 1 : ifExists, incremental && !numbered, protectedFolders, flatten, foldersOnly,
-                false, directMove, file => { if (clearArchive) File.SetAttributes(file, File.GetAttributes(file) & ~FileAttributes.Archive); }, progress, token);
+                false, directMove, numbered, file => { if (clearArchive) File.SetAttributes(file, File.GetAttributes(file) & ~FileAttributes.Archive); }, progress, token);
         }
 
         /// <summary>
@@ -90,14 +90,14 @@ namespace ExplorateurPlus
         {
             Regex patterns = Patterns(filter);
             return Transfer(sources, destination, Exclusions(excluded), 0, file => patterns == null || patterns.IsMatch(file.Name), conflict, false,
-                null, false, false, true, true, null, progress, token);
+                null, false, false, true, true, false, null, progress, token);
         }
 
         private sealed class WalkItem { internal string Path, Relative; internal bool Folder; }
 
         private static CopyReport Transfer(string[] sources, string destination, HashSet<string> exclusions, int total, Func<FileInfo, bool> accepts,
             int ifExists, bool incremental, Dictionary<string, int> protectedFolders, bool flatten, bool foldersOnly, bool move, bool directMove,
-            Action<string> afterCopy, IProgress<CopyProgress> progress, CancellationToken token)
+            bool duplicateRoots, Action<string> afterCopy, IProgress<CopyProgress> progress, CancellationToken token)
         {
             var watch = Stopwatch.StartNew();
             int copied = 0, replaced = 0, skipped = 0, failed = 0, processed = 0;
@@ -106,10 +106,17 @@ namespace ExplorateurPlus
             List<WalkItem> items = Walk(sources, exclusions, token).ToList();
             if (total <= 0) total = items.Count(item => !item.Folder);
             string[] guarded = (protectedFolders ?? new Dictionary<string, int>()).Keys.Select(CopyEngine.Normalize).ToArray();
+            // A duplicated item takes a numbered name, and what a duplicated folder holds follows it.
+            var roots = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
             foreach (WalkItem item in items)
             {
                 token.ThrowIfCancellationRequested();
-                string target = Path.Combine(destination, flatten ? Path.GetFileName(item.Relative) : item.Relative);
+                int cut = item.Relative.IndexOf(Path.DirectorySeparatorChar);
+                string rootName = cut < 0 ? item.Relative : item.Relative.Substring(0, cut), renamed;
+                if (cut < 0 && duplicateRoots && item.Folder && Directory.Exists(Path.Combine(destination, rootName)))
+                    roots[rootName] = Path.GetFileName(Numbered(Path.Combine(destination, rootName)));
+                string relative = roots.TryGetValue(rootName, out renamed) ? renamed + item.Relative.Substring(rootName.Length) : item.Relative;
+                string target = Path.Combine(destination, flatten ? Path.GetFileName(relative) : relative);
                 if (item.Folder)
                 {
                     if (move) folders.Add(item.Path);
