@@ -636,7 +636,7 @@ public sealed partial class FilePane : Border
         string start, bool excludeNamesakes = false)
     {
         // The image scan runs off the UI thread so the progress strip keeps animating.
-        return await Task.Run(() => ImageScan.Ordered(path, includeSubfolders, start, excludeNamesakes));
+        return await Task.Run(() => SlideshowFiles.FolderSequence(path, includeSubfolders, start, null, excludeNamesakes));
     }
 
     private void ShowSlideshowScan(string message, bool active)
