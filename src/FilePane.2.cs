@@ -75,39 +75,14 @@ namespace ExplorateurPlus {
             zip.Items.Add(byName);
             zip.Items.Add(quick);
             menu.Items.Add(zip);
-            Action<bool> compress = delegate(bool open) {
-                FileItem target = focused();
-                FileItem[] items = selection();
-                Task<Func<bool>> decide = PackageForm.BeginCompression(target, items, open);
-                // A null task ends the command here, and the pane is never used.
-                if (decide == null) {
-                    return;
-                }
-                // Both the prompt and the follow-up run through the current synchronization
-                // context, so this must be called on the UI thread.
-                // FromCurrentSynchronizationContext throws if there is none.
-                usePane(delegate() {
-                    Task.Factory.StartNew<FileItem[]>(
-                        () => PackageForm.PromptThenCompress(target, items, ResolveKinds(items), decide),
-                        System.Threading.CancellationToken.None,
-                        TaskCreationOptions.None,
-                        TaskScheduler.FromCurrentSynchronizationContext()).ContinueWith(delegate(Task<FileItem[]> t) {
-                            FileItem[] targets = t.ResultOrDefault();
-                            if (targets != null && targets.Length > 0) {
-                                // The folder is refreshed before selecting, so the new archive
-                                // entries exist in the list when they are selected.
-                                RefreshFoldersOnly();
-                                SelectItems(targets);
-                            }
-                        }, TaskScheduler.FromCurrentSynchronizationContext());
-                });
-            };
-            byName.Click += delegate { compress(false); };
-            quick.Click += delegate { compress(true); };
+            // The menu runs through ZipMenu, which hands the request to the pane's host
+            // (ZipRequested): name prompt, conflicts, progress, undo and selection of the archive.
+            ZipMenu zipMenu = new ZipMenu { zip = zip, quick = quick, pane = this, selection = selection, focused = focused, usePane = usePane };
+            zipMenu.compress = zipMenu.Run;
+            byName.Click += zipMenu.OnZip;
+            quick.Click += zipMenu.OnQuickZip;
             // The quick label is rebuilt on every open so it matches the current selection.
-            menu.Opened += delegate {
-                quick.Header = PackageForm.QuickZipLabel(selection(), ResolveKinds(selection()));
-            };
+            menu.Opened += zipMenu.OnOpened;
         }
 
         private bool ExclusionActive { get { return searching && searchExcludesMatches; } }
