@@ -91,7 +91,7 @@ namespace ExplorateurPlus
             private readonly List<string> paths;
             private readonly ImageViewerHost host;
             private int index;
-            private readonly Image image = new Image { Stretch = Stretch.None, RenderTransformOrigin = new Point(0, 0) };
+            private readonly Image image = new Image { Stretch = Stretch.Fill, RenderTransformOrigin = new Point(0, 0) };
             private readonly Canvas stage = new Canvas { ClipToBounds = true, Background = Brushes.Transparent };
             private readonly TextBlock caption = new TextBlock { Foreground = Brushes.White, Margin = new Thickness(12, 6, 12, 6), TextTrimming = TextTrimming.CharacterEllipsis };
             private readonly TextBlock info = new TextBlock { Foreground = Brushes.White, Background = new SolidColorBrush(Color.FromArgb(0xC0, 0, 0, 0)), Padding = new Thickness(14), Visibility = Visibility.Collapsed, HorizontalAlignment = HorizontalAlignment.Right, VerticalAlignment = VerticalAlignment.Top, Margin = new Thickness(0, 40, 12, 0), TextWrapping = TextWrapping.Wrap, MaxWidth = 420 };
