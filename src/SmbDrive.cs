@@ -74,14 +74,25 @@ namespace ExplorateurPlus
             uint length = 2048; var value = new StringBuilder((int)length);
             return WNetGetConnectionW(letter, value, ref length) == 0 ? value.ToString() : null;
         }
-        internal void Disconnect()
+        /// <summary>
+        /// Disconnects the drive of this letter mapped to the host. With permanent set, Windows also
+        /// forgets it for the next logon.
+        /// </summary>
+        internal static void Disconnect(string host, string letter, bool permanent)
+        {
+            var drive = Active().FirstOrDefault(value => value.Letter == letter && string.Equals(value.Host, host, StringComparison.OrdinalIgnoreCase));
+            if (drive == null) throw new IOException(BackupUi.T("La lettre n’est plus associée à ce partage.", "The drive letter is no longer mapped to this share."));
+            drive.Disconnect(permanent);
+        }
+        internal void Disconnect() { Disconnect(false); }
+        void Disconnect(bool permanent)
         {
             // The letter must still point at this share, so a letter remapped elsewhere since
             // listing is never removed.
             if (!string.Equals(ConnectedPath(Letter), Path, StringComparison.OrdinalIgnoreCase)) throw new IOException(BackupUi.T("La lettre n’est plus associée à ce partage.", "The drive letter is no longer mapped to this share."));
             // Without forcing, the call fails instead of dropping the connection while files are
             // open.
-            var result = WNetCancelConnection2W(Letter, 0, false);
+            var result = WNetCancelConnection2W(Letter, permanent ? 1u : 0u, false);
             if (result != 0) throw new Win32Exception((int)result);
         }
         internal static IEnumerable<SmbDrive> Active()

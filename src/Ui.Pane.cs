@@ -1,6 +1,6 @@
 namespace ExplorateurPlus
 {
-    // Dialog helpers that the file pane uses.
+    // Dialog helpers that the file pane and the slideshow use.
     public static partial class Ui
     {
         /// <summary>A dialog of a fixed height, whose content scrolls or stretches inside it.</summary>
@@ -32,6 +32,12 @@ namespace ExplorateurPlus
             panel.Children.Add(ok);
             dialog.Content = panel;
             dialog.ShowDialog();
+        }
+
+        /// <summary>A modal message with one OK button over the owner, in the current theme's colours.</summary>
+        public static void Info(string message, System.Windows.Window owner)
+        {
+            Warning(owner, message, ThemeManager.IsDark);
         }
     }
 }
