@@ -89,8 +89,6 @@ namespace ExplorateurPlus
             Profiles = BackupUi.Grid("Nom|Name|180", "Mode|ModeText|95", "Destination|DestinationText|390",
                 "Prochaine exécution|NextText|155", "Dernier résultat|LastResultText|270");
             Profiles.Name = "BackupProfiles";
-            // The profile list header keeps the look of the other grids unless a skin defines its own style.
-            if (Window.TryFindResource("BackupProfileColumnHeader") == null) Window.Resources["BackupProfileColumnHeader"] = new Style(typeof(System.Windows.Controls.Primitives.DataGridColumnHeader), Profiles.ColumnHeaderStyle);
             Profiles.ColumnHeaderStyle = (Style)Window.FindResource("BackupProfileColumnHeader");
             Profiles.CanUserResizeColumns = true;
             RestoreProfileWidths();

@@ -275,13 +275,13 @@ namespace ExplorateurPlus
 
         /// <summary>
         /// HTTPS to the box: the name must match and the chain must end at one of the Freebox
-        /// roots; without them every certificate is refused.
+        /// roots; while no root is shipped, the chain must be one that Windows trusts.
         /// </summary>
         static bool TrustBox(object sender, X509Certificate certificate, X509Chain chain, SslPolicyErrors errors)
         {
             if (certificate == null || (errors & (SslPolicyErrors.RemoteCertificateNameMismatch | SslPolicyErrors.RemoteCertificateNotAvailable)) != 0) return false;
             var trusted = Roots();
-            if (trusted.Length == 0) return false;
+            if (trusted.Length == 0) return errors == SslPolicyErrors.None;
             using (var own = new X509Chain())
             {
                 own.ChainPolicy.RevocationMode = X509RevocationMode.NoCheck;
