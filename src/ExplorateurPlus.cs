@@ -267,7 +267,8 @@ namespace ExplorateurPlus
             bytes = 0;
             Match match = Regex.Match(text.Trim().ToLowerInvariant(), @"^(?<n>[0-9]+(?:[.,][0-9]+)?)\s*(?<u>[kmgt]?)(?:[ob]|io|ib)?$");
             decimal amount;
-            if (!match.Success || !Number(match.Groups["n"].Value, out amount)) return false;
+            // The one separator of the digits is a decimal point, whatever the culture.
+            if (!match.Success || !decimal.TryParse(match.Groups["n"].Value.Replace(',', '.'), NumberStyles.Number, CultureInfo.InvariantCulture, out amount)) return false;
             // The index in " kmgt" is the power of 1024, and no unit gives 0. For example, "1,5
             // Mo" gives 1.5 × 1024 × 1024 = 1572864 bytes.
             int power = " kmgt".IndexOf(match.Groups["u"].Value.Length == 0 ? ' ' : match.Groups["u"].Value[0]);
