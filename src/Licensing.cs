@@ -384,7 +384,7 @@ namespace ExplorateurPlus
             {
                 // The imported key is not kept in a key container after disposal.
                 rsa.PersistKeyInCsp = false;
-                rsa.FromXmlString(publicKey);
+                try { rsa.FromXmlString(publicKey); } catch (System.Security.XmlSyntaxException) { return false; }
                 // A key holding private parts, or shorter than 2048 bits, is rejected.
                 return rsa.PublicOnly && rsa.KeySize >= 2048 && rsa.VerifyData(data, "SHA256", signature);
             }
