@@ -146,7 +146,9 @@ namespace ExplorateurPlus
             lock (running)
             {
                 Task<FolderSizeResult> task;
-                if (running.TryGetValue(key, out task)) return task;
+                // A finished measurement whose entry is not removed yet is not shared: the size may
+                // have been forgotten since.
+                if (running.TryGetValue(key, out task) && !task.IsCompleted) return task;
                 task = Task.Run(() =>
                 {
                     FolderSizeResult result = Measure(path, CancellationToken.None);
