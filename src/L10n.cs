@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Windows;
 using System.Windows.Controls;
 
@@ -44,10 +45,18 @@ namespace ExplorateurPlus
             return F(format, args);
         }
 
-        /// <summary>Formats a count into the text.</summary>
+        /// <summary>Formats a count into the text, in the plural from two on.</summary>
         public static string FormatPlural(string format, long count)
         {
-            return string.Format(Culture, T(format), count);
+            string text = T(format);
+            // A French text is written in the singular: from two on, the noun after the count and
+            // the closing participle or adjective take the plural "s".
+            if (Language != "en" && Math.Abs(count) >= 2)
+            {
+                text = Regex.Replace(text, @"(\{0\} \p{L}+)(?<![sxz])\b", "$1s");
+                text = Regex.Replace(text, @"(?<=\p{L}{2})(?<![sxz])\b(?=\W*$)", "s");
+            }
+            return string.Format(Culture, text, count);
         }
 
         static CultureInfo Culture { get { return CultureInfo.GetCultureInfo(Language == "en" ? "en-GB" : "fr-FR"); } }

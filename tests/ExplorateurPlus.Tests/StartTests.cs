@@ -28,6 +28,9 @@ public class L10nTests
             L10n.Language = "de";
             Assert.Equal("Corbeille", L10n.T("Corbeille"));
             Assert.Equal("1 sur 2,5", L10n.F("{0} sur {1}", 1, 2.5));
+            // A French count text is written in the singular and takes the plural from two on.
+            Assert.Equal("3 chemins de fichier copiés.", L10n.FormatPlural("{0} chemin de fichier copié.", 3));
+            Assert.Equal("1 fichier copié.", L10n.FormatPlural("{0} fichier copié.", 1));
         }
         finally { L10n.Language = former; }
     }
