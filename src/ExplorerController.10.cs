@@ -49,7 +49,8 @@ namespace ExplorateurPlus
             TransferJournal journal=null;
             CopyPlan plan=null; TransferAnnotations annotationBefore=null;
             try{
-                var plan2=await Task.Run(()=>CopyEngine.Plan(sources, destination, token));
+                var suffix=duplicateInPlace ? store.Read().DuplicateFileSuffix : null;
+                var plan2=await Task.Run(()=>CopyEngine.Plan(sources, destination, token, suffix));
                 token.ThrowIfCancellationRequested();
                 bar.IsIndeterminate=false;
                 // A dismissed conflict dialog returns null. This is treated as cancellation and
@@ -146,8 +147,8 @@ namespace ExplorateurPlus
                         // Pairs that involve remote drives rename the drive favorites instead.
                         Action<bool> relocateFavorites=shortcutUndo=>{foreach(var moved in folders){FtpDrive fromDrive,toDrive;string fromRemote,toRemote;if(store.PathReferenceTransfer(moved.Item1,moved.Item2,ftp.Active(),out fromDrive,out fromRemote,out toDrive,out toRemote)){if(fromDrive!=null)ftp.RenameFavoriteTarget(fromDrive,fromRemote);if(toDrive!=null)ftp.RenameFavoriteTarget(toDrive,toRemote);}else if(shortcutUndo?store.MovePathReferences(moved.Item2,moved.Item1):store.MovePathReferences(moved.Item1,moved.Item2))RefreshQuickAccess();}};
                         editHistory.RecordApplied(move ? "le déplacement" : "la copie",
-                            async()=>{await Task.Run(()=>recovery.Rollback());relocateFavorites(true);},
-                            async()=>{await Task.Run(()=>recovery.Replay());relocateFavorites(false);},
+                            async()=>{await Task.Run(()=>recovery.Rollback());relocateFavorites(true);if(annotationBefore!=null&&afterAnnotations!=null)annotationBefore.Restore(store,afterAnnotations);},
+                            async()=>{await Task.Run(()=>recovery.Replay());relocateFavorites(false);if(annotationBefore!=null&&afterAnnotations!=null)afterAnnotations.Restore(store,annotationBefore);},
                             recovery.Dispose);
                     }else journal.Dispose();
                 }

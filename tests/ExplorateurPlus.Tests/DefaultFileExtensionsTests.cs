@@ -1,5 +1,4 @@
 using System.Linq;
-using System.Reflection;
 using ExplorateurPlus;
 using Xunit;
 
@@ -9,8 +8,7 @@ public class DefaultFileExtensionsTests
     public void NewProfileReadsTheShippedExtensionColours()
     {
         // LocalStore.Read gives a profile without a file these options.
-        var options = (FileExtensionOptions)typeof(FileExtensionOptions)
-            .GetMethod("ForNewProfile", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, null);
+        var options = FileExtensionOptions.ForNewProfile();
         Assert.True(options.ShowExtensions);
         Assert.True(options.ColorExtensions);
         Assert.Contains(options.Rules, rule => rule.Extension == ".pdf" && rule.Color.StartsWith("#") && rule.Color.Length == 7);
