@@ -210,7 +210,6 @@ namespace ExplorateurPlus
             cancelButton.Click += (s, e) => Cancel();
             reportButton.Click += (s, e) => { if (lastResult != null) Ui.ShowReport(window, lastResult); };
             Find<MenuItem>("DuplicateSearchMenu").Click += (s, e) => FindDuplicates();
-            HookArchiveAndDuplicateMenus();
             Find<MenuItem>("NamesTransformMenu").Click += (s, e) =>
             {
                 FilePane pane = activePane;

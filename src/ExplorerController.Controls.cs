@@ -40,21 +40,6 @@ namespace ExplorateurPlus
             TheButtonClipItSha = Find<TextBlock>("TheButtonClipItSha");
         }
 
-        /// <summary>
-        /// Menus of jobs that the main menus do not name: the duplicate comparison between the
-        /// tabs of both panes (DuplicateSearchDialog) and the protected or quick archives. They
-        /// are hooked when the window holds them.
-        /// </summary>
-        private void HookArchiveAndDuplicateMenus()
-        {
-            MenuItem duplicateTabs = Find<MenuItem>("DuplicateTabsMenu");
-            if (duplicateTabs != null) duplicateTabs.Click += (s, e) => TogglePairedVideos();
-            MenuItem protectedArchive = Find<MenuItem>("ProtectedArchiveMenu");
-            if (protectedArchive != null) protectedArchive.Click += async (s, e) => { if (activePane != null && !busy) await CreateArchiveAsync(activePane, false); };
-            MenuItem quickArchive = Find<MenuItem>("QuickArchiveMenu");
-            if (quickArchive != null) quickArchive.Click += async (s, e) => { if (activePane != null && !busy) await CreateArchiveAsync(activePane, true); };
-        }
-
         /// <summary>The number typed in a box, 0 when it holds none.</summary>
         private static int Number(TextBox box) { return Ui.ReadInt(box.Text); }
 

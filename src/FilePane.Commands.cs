@@ -117,12 +117,6 @@ namespace ExplorateurPlus
             ShowSlideshowScan(string.Format(BackupUi.T("Recherche des images… {0} trouvée(s)", "Looking for images… {0} found"), images), true);
         }
 
-        /// <summary>The kind of each item, as the ZIP form names them: folder or media kind.</summary>
-        static string[] ResolveKinds(FileItem[] items)
-        {
-            return (items ?? new FileItem[0]).Select(item => item.IsDirectory ? "Dossier" : MediaHints.Kind(item.FullPath)).ToArray();
-        }
-
         /// <summary>
         /// A pane without a folder slideshow host is a view of settings; it cannot show the
         /// folder plaques of a slideshow.

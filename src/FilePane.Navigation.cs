@@ -171,21 +171,6 @@ namespace ExplorateurPlus
                 || (Files.ContextMenu != null && Files.ContextMenu.IsOpen);
         }
 
-        /// <summary>Relists the folder shown, so items written in it appear.</summary>
-        private void RefreshFoldersOnly()
-        {
-            if (CurrentPath != null && !searching) foldersRefresh = NavigateAsync(CurrentPath, false, true);
-        }
-
-        /// <summary>Selects the given items once the pending relisting has ended.</summary>
-        private async void SelectItems(FileItem[] targets)
-        {
-            await foldersRefresh;
-            var paths = new HashSet<string>(targets.Select(item => item.FullPath), StringComparer.OrdinalIgnoreCase);
-            FileItem[] rows = Files.Items.Cast<FileItem>().Where(item => paths.Contains(item.FullPath)).ToArray();
-            if (rows.Length > 0 && ((PaneFileList)Files).SelectFiles(rows)) Files.ScrollIntoView(rows[0]);
-        }
-
         private async void StartSearch()
         {
             await SearchAsync(filter.Text);

@@ -185,11 +185,5 @@ namespace ExplorateurPlus
             menu.Items.Add(item);
             return item;
         }
-
-        /// <summary>The result of a task that ran to completion, else the default value.</summary>
-        internal static T ResultOrDefault<T>(this Task<T> task)
-        {
-            return task.Status == TaskStatus.RanToCompletion ? task.Result : default(T);
-        }
     }
 }

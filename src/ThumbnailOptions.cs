@@ -1,12 +1,6 @@
 using System.Drawing.Imaging;
 using System.Windows;
 using Microsoft.Win32;
-using static ExplorateurPlus.ClipboardImage;
-using static ExplorateurPlus.FileTypeIcons;
-using static ExplorateurPlus.ImageUtils;
-using static ExplorateurPlus.NativeIcons;
-using static ExplorateurPlus.ThumbnailProvider;
-using static ExplorateurPlus.ThumbnailStore;
 namespace ExplorateurPlus {
   /// <summary>
   /// The user's thumbnail choices by file kind. Every kind is enabled by default.
