@@ -33,7 +33,7 @@ namespace ExplorateurPlus
             scope.SetValue(TooltipScopeProperty, show);
         }
 
-        internal static CheckBox TooltipToggle(FrameworkElement scope, bool show, Action<bool> save = null)
+        internal static CheckBox TooltipToggle(FrameworkElement scope, bool show, Action<bool> save)
         {
             SetTooltipScope(scope, show);
             var check = HelpTips.Tip(new CheckBox { Content = BackupUi.T("Afficher les bulles d’aide", "Show tooltips"), IsChecked = show,
