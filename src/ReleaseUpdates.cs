@@ -65,7 +65,7 @@ namespace ExplorateurPlus
             foreach (ReleaseDownload offer in offers)
             {
                 // The window may have closed while an earlier offer was open.
-                if (owner != null && !owner.IsLoaded) return;
+                if (!owner.IsLoaded) return;
                 switch (Ask(owner, offer))
                 {
                     case Choice.Download:
@@ -175,7 +175,7 @@ namespace ExplorateurPlus
         static void Report(Window owner, Action<string> status, string text, MessageBoxImage image)
         {
             if (status != null) status(text);
-            if (owner != null) MessageBox.Show(owner, text, L10n.T("Mises à jour"), MessageBoxButton.OK, image);
+            MessageBox.Show(owner, text, L10n.T("Mises à jour"), MessageBoxButton.OK, image);
         }
 
         enum Choice { Close, Download, RemindLater }
@@ -183,10 +183,7 @@ namespace ExplorateurPlus
         static Choice Ask(Window owner, ReleaseDownload offer)
         {
             var choice = Choice.Close;
-            string title = L10n.T("Mise à jour disponible");
-            Window dialog = owner == null
-                ? new Window { Title = title, Width = 520, SizeToContent = SizeToContent.Height, WindowStartupLocation = WindowStartupLocation.CenterScreen, ResizeMode = ResizeMode.NoResize }
-                : Ui.Dialog(owner, title, 520);
+            Window dialog = Ui.Dialog(owner, L10n.T("Mise à jour disponible"), 520);
             var panel = new StackPanel { Margin = new Thickness(24) };
             panel.Children.Add(Ui.Text(offer.IsManual
                 ? L10n.F("Une nouvelle version du mode d’emploi détaillé (PDF) est disponible : {0}.", offer.PublishedVersion)
