@@ -16,7 +16,6 @@ namespace ExplorateurPlus
     {
         public string Name { get; set; }
         public string Path { get; set; }
-        public string Remark { get; set; }
     }
 
     /// <summary>
@@ -46,7 +45,7 @@ namespace ExplorateurPlus
         internal static PublishedFolder[] PublishedFolders()
         {
             var found = new System.Collections.Generic.List<PublishedFolder>();
-            using (var searcher = new ManagementObjectSearcher(@"root\cimv2", "SELECT Name, Path, Description, Type FROM Win32_Share"))
+            using (var searcher = new ManagementObjectSearcher(@"root\cimv2", "SELECT Name, Path, Type FROM Win32_Share"))
             using (var shares = searcher.Get())
             {
                 foreach (ManagementObject share in shares)
@@ -57,7 +56,7 @@ namespace ExplorateurPlus
                         var name = Convert.ToString(share["Name"]);
                         var path = Convert.ToString(share["Path"]);
                         if (string.IsNullOrEmpty(name) || name.EndsWith("$", StringComparison.Ordinal) || string.IsNullOrEmpty(path)) continue;
-                        found.Add(new PublishedFolder { Name = name, Path = path, Remark = Convert.ToString(share["Description"]) });
+                        found.Add(new PublishedFolder { Name = name, Path = path });
                     }
             }
             return found.OrderBy(share => share.Name, StringComparer.CurrentCultureIgnoreCase).ToArray();
