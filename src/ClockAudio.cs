@@ -169,11 +169,14 @@ namespace ExplorateurPlus
     {
         const int Rate = 22050;
 
-        internal static ClockClip Tick(bool tock)
+        internal static ClockClip Tick(bool tock) { return Wave(TickSamples(tock, Rate * 40 / 1000)); }
+
+        /// <summary>A tick (or a tock) at the start of length samples.</summary>
+        static double[] TickSamples(bool tock, int length)
         {
-            var samples = new double[Rate * 40 / 1000];
+            var samples = new double[length];
             Tone(samples, 0, tock ? 1250 : 1900, 0.04, 0.5, 0.0015);
-            return Wave(samples);
+            return samples;
         }
 
         /// <summary>strikes calls of the cuckoo, or strikes of the bell; nothing for Silent.</summary>
@@ -202,12 +205,7 @@ namespace ExplorateurPlus
         {
             var parts = new System.Collections.Generic.List<double[]>();
             if (tickTock)
-                for (int i = 0; i < 4; i++)
-                {
-                    var second = new double[Rate / 2];
-                    Tone(second, 0, i % 2 == 0 ? 1900 : 1250, 0.04, 0.5, 0.0015);
-                    parts.Add(second);
-                }
+                for (int i = 0; i < 4; i++) parts.Add(TickSamples(i % 2 == 1, Rate / 2));
             ClockClip strikes = Chime(chime, 3);
             if (strikes != null) parts.Add(Samples(strikes.Wave));
             return parts.Count == 0 ? null : Wave(parts.SelectMany(part => part).ToArray());
