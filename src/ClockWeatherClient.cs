@@ -18,7 +18,12 @@ namespace ExplorateurPlus {
   /// 48.8566 and 48.8649 share the key "48.86".
   /// </summary>
   public static string Key(ClockOptions opts){return opts.WeatherLatitude.Value.ToString("0.00",CultureInfo.InvariantCulture)+","+opts.WeatherLongitude.Value.ToString("0.00",CultureInfo.InvariantCulture);}
-  public static Uri Url(ClockOptions opts){string[] c=Key(opts).Split(',');return new Uri("https://api.open-meteo.com/v1/forecast?latitude="+c[0]+"&longitude="+c[1]+"&current=temperature_2m,apparent_temperature,relative_humidity_2m,weather_code,wind_speed_10m,is_day&temperature_unit=celsius&wind_speed_unit=kmh&timezone=GMT&timeformat=unixtime&forecast_days=1");}
+  /// <summary>
+  /// The forecast service; the EXPLORATEURPLUS_WEATHER_URL environment variable points it elsewhere,
+  /// such as a stand-in on this machine.
+  /// </summary>
+  public static string Service{get{string setting=Environment.GetEnvironmentVariable("EXPLORATEURPLUS_WEATHER_URL");return String.IsNullOrWhiteSpace(setting)?"https://api.open-meteo.com/v1/forecast":setting.Trim();}}
+  public static Uri Url(ClockOptions opts){string[] c=Key(opts).Split(',');return new Uri(Service+"?latitude="+c[0]+"&longitude="+c[1]+"&current=temperature_2m,apparent_temperature,relative_humidity_2m,weather_code,wind_speed_10m,is_day&temperature_unit=celsius&wind_speed_unit=kmh&timezone=GMT&timeformat=unixtime&forecast_days=1");}
   /// <summary>
   /// Uses the wall clock, unlike Read, which uses its utc argument.
   /// </summary>

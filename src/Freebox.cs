@@ -49,12 +49,17 @@ namespace ExplorateurPlus
         readonly string root, tokenFile;
 
         /// <summary>
-        /// root: the box's address, null for mafreebox.freebox.fr over HTTPS. tokenFile: null for
-        /// %LOCALAPPDATA%\Browser++\freebox.xml.
+        /// root: the box's address, null for the setting EXPLORATEURPLUS_FREEBOX_URL, else
+        /// mafreebox.freebox.fr over HTTPS. tokenFile: null for %LOCALAPPDATA%\Browser++\freebox.xml.
         /// </summary>
         internal FreeboxWifi(string root, string tokenFile)
         {
-            this.root = (string.IsNullOrWhiteSpace(root) ? DefaultRoot : root).TrimEnd('/');
+            if (string.IsNullOrWhiteSpace(root))
+            {
+                var setting = Environment.GetEnvironmentVariable("EXPLORATEURPLUS_FREEBOX_URL");
+                root = string.IsNullOrWhiteSpace(setting) ? DefaultRoot : setting.Trim();
+            }
+            this.root = root.TrimEnd('/');
             this.tokenFile = tokenFile ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Browser++", "freebox.xml");
         }
 
