@@ -240,43 +240,28 @@ namespace ExplorateurPlus
         }
     }
 
-    // Inline editor for a comment cell: an Adorner on the cell holding a TextBox that wraps
-    // and scrolls beyond its maximum height.
+    // Inline editor shared by the comment cell and the name label: an Adorner over the element
+    // holding a TextBox.
     //
-    // Enter saves, Shift+Enter inserts a new line, Escape cancels; losing focus saves,
-    // except when focus moves to a menu. Closing happens only once.
-    sealed class CommentAdorner : Adorner
+    // Enter saves, Escape cancels; losing focus saves, except when focus moves to a menu.
+    // Closing happens only once.
+    abstract class InlineEditAdorner : Adorner
     {
         private readonly VisualCollection visuals;
-        private readonly TextBox editor;
+        protected readonly TextBox editor;
         private readonly AdornerLayer layer;
-        private readonly double width;
+        protected readonly double width;
         private bool closed, saving;
 
-        public CommentAdorner(FrameworkElement cell, string current, AdornerLayer owner,
-                              double available, Func<string, System.Threading.Tasks.Task<bool>> commit,
-                              Action finished) : base(cell)
+        protected InlineEditAdorner(FrameworkElement element, TextBox box, AdornerLayer owner, double available,
+                                    Func<string, System.Threading.Tasks.Task<bool>> commit, Action finished) : base(element)
         {
             layer = owner;
-            // Width is at least 300 when space allows and never under 160. A 120 px cell with 900
-            // available gives 300; with 100 available it gives 160.
-            width = Math.Max(160.0, Math.Min(Math.Max(cell.ActualWidth, 300.0), available));
+            width = available;
             visuals = new VisualCollection(this);
-            editor = new TextBox
-            {
-                Text = current ?? "", Padding = new Thickness(3),
-                MinHeight = 30, MaxHeight = 160,
-                TextWrapping = TextWrapping.Wrap, AcceptsReturn = true,
-                MaxLength = ItemComments.MaxLength,
-                VerticalScrollBarVisibility = System.Windows.Controls.ScrollBarVisibility.Auto,
-                ToolTip = Ui.HelpTip(BackupUi.T(
-                    "Entrée pour valider · Maj+Entrée pour aller à la ligne · Échap pour annuler · Texte vide pour effacer",
-                    "Enter to save · Shift+Enter for a new line · Escape to cancel · Empty text to clear"), 480)
-            };
+            editor = box;
             visuals.Add(editor);
 
-            // This compares the raw editor text, not the normalized value, so adding only
-            // whitespace still commits.
             var initial = editor.Text;
             // The closed flag makes removal and finished run only once.
             Action close = () => { if (closed) return; closed = true; layer.Remove(this); finished(); };
@@ -286,12 +271,13 @@ namespace ExplorateurPlus
                 // LostKeyboardFocus; the saving flag here and in that handler keeps one commit
                 // from starting a second.
                 if (closed || saving) return;
-                if (editor.Text == initial) { close(); return; } // no change: just close
+                string next = Edited(editor.Text, initial);
+                if (next == null) { close(); return; } // nothing to save: just close
                 saving = true; editor.IsEnabled = false;
                 bool ok = false;
                 // The finally block resets saving whatever commit does. A false result keeps the
                 // editor open, enabled and focused for another try.
-                try { ok = await commit(editor.Text); } finally
+                try { ok = await commit(next); } finally
                 {
                     saving = false;
                     if (ok) close();
@@ -303,9 +289,9 @@ namespace ExplorateurPlus
             editor.PreviewKeyDown += async (s, e) =>
             {
                 if (e.Key == Key.Escape) { e.Handled = true; Cancel(); return; }
-                // Shift+Enter is left unhandled so the TextBox, with AcceptsReturn, inserts the
-                // new line.
-                if (e.Key == Key.Enter && (Keyboard.Modifiers & ModifierKeys.Shift) == 0)
+                // Shift+Enter is left unhandled in a box that accepts returns, so the TextBox
+                // inserts the new line.
+                if (e.Key == Key.Enter && !(editor.AcceptsReturn && (Keyboard.Modifiers & ModifierKeys.Shift) != 0))
                     { e.Handled = true; await save(); }
                 else if (e.Key == Key.F2) e.Handled = true; // F2 is swallowed while editing
             };
@@ -323,19 +309,56 @@ namespace ExplorateurPlus
             {
                 if (closed) return;
                 editor.Focus(); Keyboard.Focus(editor);
-                editor.CaretIndex = editor.Text.Length; // caret at the end
+                Focused();
             }));
         }
         public Action Cancel { get; private set; }
+
+        /// <summary>The text to commit, or null when the edit only closes.</summary>
+        protected abstract string Edited(string text, string initial);
+
+        /// <summary>Places the caret or the selection once the editor has the focus.</summary>
+        protected abstract void Focused();
 
         protected override int VisualChildrenCount { get { return visuals.Count; } }
         protected override Visual GetVisualChild(int index) { return visuals[index]; }
         protected override Size MeasureOverride(Size constraint)
         {
-            // The height matches the editor's MaxHeight; taller text scrolls.
-            editor.Measure(new Size(width, 160));
+            // The height stops at the editor's MaxHeight; taller text scrolls.
+            editor.Measure(new Size(width, editor.MaxHeight));
             return editor.DesiredSize;
         }
+    }
+
+    // Inline editor for a comment cell: a TextBox that wraps and scrolls beyond its maximum
+    // height. Shift+Enter inserts a new line.
+    sealed class CommentAdorner : InlineEditAdorner
+    {
+        // Width is at least 300 when space allows and never under 160. A 120 px cell with 900
+        // available gives 300; with 100 available it gives 160.
+        public CommentAdorner(FrameworkElement cell, string current, AdornerLayer owner,
+                              double available, Func<string, System.Threading.Tasks.Task<bool>> commit,
+                              Action finished)
+            : base(cell, new TextBox
+            {
+                Text = current ?? "", Padding = new Thickness(3),
+                MinHeight = 30, MaxHeight = 160,
+                TextWrapping = TextWrapping.Wrap, AcceptsReturn = true,
+                MaxLength = ItemComments.MaxLength,
+                VerticalScrollBarVisibility = System.Windows.Controls.ScrollBarVisibility.Auto,
+                ToolTip = Ui.HelpTip(BackupUi.T(
+                    "Entrée pour valider · Maj+Entrée pour aller à la ligne · Échap pour annuler · Texte vide pour effacer",
+                    "Enter to save · Shift+Enter for a new line · Escape to cancel · Empty text to clear"), 480)
+            }, owner, Math.Max(160.0, Math.Min(Math.Max(cell.ActualWidth, 300.0), available)), commit, finished)
+        {
+        }
+
+        // This compares the raw editor text, not the normalized value, so adding only whitespace
+        // still commits.
+        protected override string Edited(string text, string initial) { return text == initial ? null : text; }
+
+        protected override void Focused() { editor.CaretIndex = editor.Text.Length; } // caret at the end
+
         protected override Size ArrangeOverride(Size finalSize)
         {
             // 3 px above the cell's top edge
