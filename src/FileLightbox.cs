@@ -227,7 +227,7 @@ namespace ExplorateurPlus
                 try
                 {
                     LightboxKind kind = Kind(item);
-                    if (kind == LightboxKind.Image) ShowVisual(await Task.Run(() => ReadImage(item.FullPath), token), true);
+                    if (kind == LightboxKind.Image) ShowVisual(await Task.Run(() => ImageViewer.Decode(item.FullPath), token), true);
                     else if (kind == LightboxKind.Video)
                     {
                         BitmapSource frame = await Task.Run(() => ThumbnailService.VideoPreview(item.FullPath), token);
@@ -305,19 +305,6 @@ namespace ExplorateurPlus
             private static TextBlock Message(string text)
             {
                 return new TextBlock { Text = text, Foreground = Brushes.White, FontSize = 16, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(30) };
-            }
-
-            /// <summary>The picture decoded once, turned as its orientation tag asks.</summary>
-            private static BitmapSource ReadImage(string path)
-            {
-                using (var file = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
-                {
-                    BitmapFrame frame = BitmapDecoder.Create(file, BitmapCreateOptions.PreservePixelFormat | BitmapCreateOptions.IgnoreColorProfile, BitmapCacheOption.OnLoad).Frames[0];
-                    int angle = ImageViewer.OrientationAngle(frame);
-                    BitmapSource result = angle == 0 ? (BitmapSource)frame : new TransformedBitmap(frame, new RotateTransform(angle));
-                    result.Freeze();
-                    return result;
-                }
             }
         }
     }

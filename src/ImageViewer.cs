@@ -76,6 +76,19 @@ namespace ExplorateurPlus
             return 0;
         }
 
+        /// <summary>The picture decoded once and frozen, turned as its orientation tag asks.</summary>
+        internal static BitmapSource Decode(string path)
+        {
+            using (var file = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
+            {
+                BitmapFrame frame = BitmapDecoder.Create(file, BitmapCreateOptions.PreservePixelFormat, BitmapCacheOption.OnLoad).Frames[0];
+                int angle = OrientationAngle(frame);
+                BitmapSource result = angle == 0 ? (BitmapSource)frame : new TransformedBitmap(frame, new RotateTransform(angle));
+                result.Freeze();
+                return result;
+            }
+        }
+
         internal static void Show(Window owner, List<FileItem> items, string path, ImageViewerHost host)
         {
             var shown = items.Where(item => !item.IsDirectory && !item.IsNetworkShare && !string.IsNullOrEmpty(item.FullPath)
@@ -212,18 +225,6 @@ namespace ExplorateurPlus
                         return;
                     }
                     index = next;
-                }
-            }
-
-            private static BitmapSource Decode(string path)
-            {
-                using (var file = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
-                {
-                    BitmapFrame frame = BitmapDecoder.Create(file, BitmapCreateOptions.PreservePixelFormat, BitmapCacheOption.OnLoad).Frames[0];
-                    int angle = OrientationAngle(frame);
-                    BitmapSource result = angle == 0 ? (BitmapSource)frame : new TransformedBitmap(frame, new RotateTransform(angle));
-                    result.Freeze();
-                    return result;
                 }
             }
 
