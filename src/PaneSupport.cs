@@ -42,38 +42,16 @@ namespace ExplorateurPlus
     /// <summary>Modal message and input boxes of the pane.</summary>
     internal static class Dialogs
     {
-        internal static Task ShowMessage(string message, string title = null, Window owner = null)
+        internal static Task ShowMessage(string message, Window owner = null)
         {
-            var dialog = Ui.Dialog(owner, title ?? "Browser++", 460);
-            var panel = new StackPanel { Margin = new Thickness(22) };
-            panel.Children.Add(Ui.Text(message, 14, "#192C43"));
-            var ok = Ui.Button("OK", () => dialog.Close());
-            ok.IsDefault = ok.IsCancel = true;
-            ok.HorizontalAlignment = HorizontalAlignment.Right;
-            panel.Children.Add(ok);
-            dialog.Content = panel;
-            dialog.ShowDialog();
+            Ui.Info(message, owner);
             return Task.FromResult(0);
         }
 
         /// <summary>Returns the text entered, or null when the box is cancelled.</summary>
         internal static Task<string> ShowInput(string title, string initial, Window owner = null)
         {
-            var dialog = Ui.Dialog(owner, title, 460);
-            var panel = new StackPanel { Margin = new Thickness(22) };
-            var input = new TextBox { Text = initial ?? "", Padding = new Thickness(3), Margin = new Thickness(0, 0, 0, 14), MaxLength = 255 };
-            panel.Children.Add(input);
-            var buttons = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right };
-            var ok = Ui.Button("OK", () => dialog.DialogResult = true);
-            ok.IsDefault = true;
-            var cancel = Ui.Button("Annuler", () => dialog.DialogResult = false);
-            cancel.IsCancel = true;
-            buttons.Children.Add(ok);
-            buttons.Children.Add(cancel);
-            panel.Children.Add(buttons);
-            dialog.Content = panel;
-            dialog.Loaded += (s, e) => { input.Focus(); input.SelectAll(); };
-            return Task.FromResult(dialog.ShowDialog() == true ? input.Text : null);
+            return Task.FromResult(BackupUi.Prompt(owner, title, initial ?? ""));
         }
     }
 
