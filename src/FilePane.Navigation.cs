@@ -13,8 +13,6 @@ namespace ExplorateurPlus
     // Navigation, remembered positions, folder watching and search starts of the pane.
     public sealed partial class FilePane : Border
     {
-        private Task<bool> foldersRefresh = Task.FromResult(true);
-
         /// <summary>Opens a folder without waiting; remember puts the folder left on the back history.</summary>
         public void Navigate(string path, bool remember = true)
         {

@@ -17,7 +17,7 @@ namespace ExplorateurPlus
         internal static string NewFolderTitle { get { return L10n.T("Nouveau dossier"); } }
 
         /// <summary>How the panes navigate; folder icons are edited in the standard mode.</summary>
-        internal static BrowserNavigationMode NavigationMode { get; set; }
+        internal static BrowserNavigationMode NavigationMode { get { return BrowserNavigationMode.Standard; } }
 
         /// <summary>The computer itself (This PC): an entry without a folder path, or a shell name.</summary>
         internal static bool IsThisPCItem(FileItem item)
