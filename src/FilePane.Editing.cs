@@ -15,7 +15,8 @@ namespace ExplorateurPlus
         private async Task<bool> SaveCommentsAsync(FileItem[] selected, string text)
         {
             // This only warns. The write to Windows properties is still attempted. The dialogs
-            // raise savingComments themselves while they wait here, so it is not a refusal.
+            // raise savingComments themselves while they wait here and lower it after, so it is
+            // not a refusal.
             bool available = personalStore != null && personalStore.IsAvailable;
             if (!available) { Ui.Warning(this, BackupUi.T("Impossible d’ouvrir la mémoire persistante locale. Le commentaire est conservé provisoirement si le changement se fait avec l’option Rechercher.", "Cannot open the local persistent memory. The comment is stored temporarily when changed through Search."), IsDarkTheme(this)); }
             string comment = ItemComments.Normalize(text);
@@ -37,7 +38,6 @@ namespace ExplorateurPlus
                         () => WriteCommentsAsync(undo),
                         () => WriteCommentsAsync(undo.ToDictionary(p => p.Key, p => comment, StringComparer.OrdinalIgnoreCase)));
             }
-            savingComments = false;
             return ok;
         }
 
