@@ -73,15 +73,13 @@ namespace ExplorateurPlus
     internal static class BackupFolderCreation
     {
         /// <summary>
-        /// Creates one folder in parent and returns its path. The name must be a single valid
-        /// name; an existing item of that name throws unless existingAllowed and it is a folder.
+        /// Creates one folder in parent and returns its path. The name must pass the program's name
+        /// rules; an existing item of that name throws unless existingAllowed and it is a folder.
         /// </summary>
         internal static string CreateChild(string parent, string name, CancellationToken token, bool existingAllowed = false)
         {
             name = (name ?? "").Trim();
-            if (name.Length == 0 || name == "." || name == ".." || name.EndsWith(".", StringComparison.Ordinal)
-                || name.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0)
-                throw new ArgumentException(L10n.T("Nom de dossier invalide : ") + name);
+            PropertyEditor.ValidateName(name);
             token.ThrowIfCancellationRequested();
             CopyEngine.CheckNoLinks(parent);
             string path = Path.Combine(parent, name);
