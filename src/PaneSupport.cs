@@ -17,7 +17,7 @@ namespace ExplorateurPlus
         internal static string NewFolderTitle { get { return L10n.T("Nouveau dossier"); } }
 
         /// <summary>How the panes navigate; folder icons are edited in the standard mode.</summary>
-        internal static BrowserNavigationMode NavigationMode { get; set; }
+        internal static BrowserNavigationMode NavigationMode { get { return BrowserNavigationMode.Standard; } }
 
         /// <summary>The computer itself (This PC): an entry without a folder path, or a shell name.</summary>
         internal static bool IsThisPCItem(FileItem item)
@@ -42,38 +42,16 @@ namespace ExplorateurPlus
     /// <summary>Modal message and input boxes of the pane.</summary>
     internal static class Dialogs
     {
-        internal static Task ShowMessage(string message, string title = null, Window owner = null)
+        internal static Task ShowMessage(string message, Window owner = null)
         {
-            var dialog = Ui.Dialog(owner, title ?? "Browser++", 460);
-            var panel = new StackPanel { Margin = new Thickness(22) };
-            panel.Children.Add(Ui.Text(message, 14, "#192C43"));
-            var ok = Ui.Button("OK", () => dialog.Close());
-            ok.IsDefault = ok.IsCancel = true;
-            ok.HorizontalAlignment = HorizontalAlignment.Right;
-            panel.Children.Add(ok);
-            dialog.Content = panel;
-            dialog.ShowDialog();
+            Ui.Info(message, owner);
             return Task.FromResult(0);
         }
 
         /// <summary>Returns the text entered, or null when the box is cancelled.</summary>
         internal static Task<string> ShowInput(string title, string initial, Window owner = null)
         {
-            var dialog = Ui.Dialog(owner, title, 460);
-            var panel = new StackPanel { Margin = new Thickness(22) };
-            var input = new TextBox { Text = initial ?? "", Padding = new Thickness(3), Margin = new Thickness(0, 0, 0, 14), MaxLength = 255 };
-            panel.Children.Add(input);
-            var buttons = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right };
-            var ok = Ui.Button("OK", () => dialog.DialogResult = true);
-            ok.IsDefault = true;
-            var cancel = Ui.Button("Annuler", () => dialog.DialogResult = false);
-            cancel.IsCancel = true;
-            buttons.Children.Add(ok);
-            buttons.Children.Add(cancel);
-            panel.Children.Add(buttons);
-            dialog.Content = panel;
-            dialog.Loaded += (s, e) => { input.Focus(); input.SelectAll(); };
-            return Task.FromResult(dialog.ShowDialog() == true ? input.Text : null);
+            return Task.FromResult(BackupUi.Prompt(owner, title, initial ?? ""));
         }
     }
 
@@ -95,15 +73,13 @@ namespace ExplorateurPlus
     internal static class BackupFolderCreation
     {
         /// <summary>
-        /// Creates one folder in parent and returns its path. The name must be a single valid
-        /// name; an existing item of that name throws unless existingAllowed and it is a folder.
+        /// Creates one folder in parent and returns its path. The name must pass the program's name
+        /// rules; an existing item of that name throws unless existingAllowed and it is a folder.
         /// </summary>
         internal static string CreateChild(string parent, string name, CancellationToken token, bool existingAllowed = false)
         {
             name = (name ?? "").Trim();
-            if (name.Length == 0 || name == "." || name == ".." || name.EndsWith(".", StringComparison.Ordinal)
-                || name.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0)
-                throw new ArgumentException(L10n.T("Nom de dossier invalide : ") + name);
+            PropertyEditor.ValidateName(name);
             token.ThrowIfCancellationRequested();
             CopyEngine.CheckNoLinks(parent);
             string path = Path.Combine(parent, name);
