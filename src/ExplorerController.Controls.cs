@@ -162,7 +162,7 @@ namespace ExplorateurPlus
             SetText("TransferTitle", move ? "Déplacement terminé" : "Copie terminée");
             SetText("CountLabel", string.Format(L10n.T("{0} élément(s) sélectionné(s) · {1} traité(s)"), selected, processed));
             SetText("TransferDetail", string.Format(L10n.T("{0:0.0} s"), stopwatch.Elapsed.TotalSeconds));
-            Status(L10n.T("Opération terminée.") + (report == null ? "" : " " + report));
+            Status(L10n.T("Opération terminée.") + " " + report);
         }
     }
 }
