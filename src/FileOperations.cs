@@ -62,7 +62,8 @@ namespace ExplorateurPlus
         /// beside a numbered copy (1), replaced (2) or replaced when older (3); an incremental copy
         /// skips the files already there with the same size and date; a file inside a protected
         /// folder is never replaced. Copies into the sources' own folder, and duplicates, always
-        /// take a numbered name. clearArchive clears the Archive attribute of each copied source.
+        /// take a numbered name. clearArchive clears the Archive attribute of each copied source;
+        /// directMove only concerns a move, so a copy leaves it unread.
         /// </summary>
         internal static CopyReport CopyDirectContents(string[] sources, string destination, bool sameFolder, int total, string nameText, string filter,
             int criteria, int minSize, int maxSize, int minK, int maxK, int ifExists, string excluded, bool incremental,
@@ -77,7 +78,7 @@ namespace ExplorateurPlus
                 && (criteria != 2 || Within(file.Length, minK, maxK, 1L << 10));
             bool numbered = sameFolder || duplicateInPlace;
             return Transfer(sources, destination, Exclusions(excluded), total, accepts, numbered ? 1 : ifExists, incremental && !numbered, protectedFolders, flatten, foldersOnly,
-                false, directMove, numbered, file => { if (clearArchive) File.SetAttributes(file, File.GetAttributes(file) & ~FileAttributes.Archive); }, progress, token);
+                false, numbered, file => { if (clearArchive) File.SetAttributes(file, File.GetAttributes(file) & ~FileAttributes.Archive); }, progress, token);
         }
 
         /// <summary>
@@ -90,14 +91,13 @@ namespace ExplorateurPlus
         {
             Regex patterns = Patterns(filter);
             return Transfer(sources, destination, Exclusions(excluded), 0, file => patterns == null || patterns.IsMatch(file.Name), conflict, false,
-                null, false, false, true, true, false, null, progress, token);
+                null, false, false, true, false, null, progress, token);
         }
 
         private sealed class WalkItem { internal string Path, Relative; internal bool Folder; }
 
         private static CopyReport Transfer(string[] sources, string destination, HashSet<string> exclusions, int total, Func<FileInfo, bool> accepts,
-            int ifExists, bool incremental, Dictionary<string, int> protectedFolders, bool flatten, bool foldersOnly, bool move, bool directMove,
-            bool duplicateRoots, Action<string> afterCopy, IProgress<CopyProgress> progress, CancellationToken token)
+            int ifExists, bool incremental, Dictionary<string, int> protectedFolders, bool flatten, bool foldersOnly, bool move, bool duplicateRoots, Action<string> afterCopy, IProgress<CopyProgress> progress, CancellationToken token)
         {
             var watch = Stopwatch.StartNew();
             int copied = 0, replaced = 0, skipped = 0, failed = 0, processed = 0;
@@ -139,7 +139,7 @@ namespace ExplorateurPlus
                         if (ifExists == 1) target = Numbered(target);
                     }
                     bool replacing = File.Exists(target);
-                    if (move && directMove && !replacing && string.Equals(Path.GetPathRoot(item.Path), Path.GetPathRoot(target), StringComparison.OrdinalIgnoreCase))
+                    if (move && !replacing && string.Equals(Path.GetPathRoot(item.Path), Path.GetPathRoot(target), StringComparison.OrdinalIgnoreCase))
                         File.Move(item.Path, target);
                     else
                     {
