@@ -147,8 +147,7 @@ namespace ExplorateurPlus
         /// </summary>
         private bool ExcludesSourceDirectories(string[] sources)
         {
-            var excluded = new HashSet<string>((ExcludedPathsBox.Text ?? "").Split(new[] { ';', '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries)
-                .Select(path => path.Trim()).Where(path => path.Length > 0).Select(NormalizePath), StringComparer.OrdinalIgnoreCase);
+            var excluded = new HashSet<string>(SyncSafety.Entries(ExcludedPathsBox.Text).Select(NormalizePath), StringComparer.OrdinalIgnoreCase);
             var folders = sources.Where(Directory.Exists).ToArray();
             return folders.Length > 0 && folders.All(folder => excluded.Contains(NormalizePath(folder)));
         }
