@@ -9,7 +9,6 @@ namespace ExplorateurPlus
     internal sealed class ClassifiedItem
     {
         internal string Path { get; set; }
-        internal bool IsDirectory { get; set; }
         /// <summary>A symbolic link, junction or shortcut (.lnk, .url): it names another item.</summary>
         internal bool IsLink { get; set; }
     }
@@ -17,7 +16,6 @@ namespace ExplorateurPlus
     /// <summary>The items directly in a folder, classified; empty when the folder cannot be read.</summary>
     internal sealed class ClassifiedDirectory
     {
-        internal string Path { get; set; }
         internal List<ClassifiedItem> Items { get; private set; }
         internal ClassifiedDirectory() { Items = new List<ClassifiedItem>(); }
     }
@@ -42,14 +40,13 @@ namespace ExplorateurPlus
 
         internal static ClassifiedDirectory Classified(string path)
         {
-            var result = new ClassifiedDirectory { Path = path };
+            var result = new ClassifiedDirectory();
             try
             {
                 foreach (FileSystemInfo item in new DirectoryInfo(path).EnumerateFileSystemInfos())
                     result.Items.Add(new ClassifiedItem
                     {
                         Path = item.FullName,
-                        IsDirectory = (item.Attributes & FileAttributes.Directory) != 0,
                         IsLink = (item.Attributes & FileAttributes.ReparsePoint) != 0
                             || ((item.Attributes & FileAttributes.Directory) == 0 && ShortcutExtensions.Contains(item.Extension, StringComparer.OrdinalIgnoreCase))
                     });
