@@ -1,19 +1,16 @@
-using System;
-
 namespace ExplorateurPlus
 {
     /// <summary>
     /// Identifiers of the standard dialog buttons. The values are those Windows gives to IDOK,
-    /// IDCANCEL, IDYES and IDNO, so Convert.ToInt32 yields the id a task dialog reports.
+    /// IDCANCEL and IDYES, so Convert.ToInt32 yields the id a task dialog reports.
     /// </summary>
-    public enum ButtonType { Ok = 1, Cancel = 2, Yes = 6, No = 7 }
+    public enum ButtonType { Ok = 1, Cancel = 2, Yes = 6 }
 
-    /// <summary>Standard buttons a task dialog adds after its own buttons.</summary>
-    [Flags]
-    public enum TaskDialogCommonButtons { None = 0, Ok = 1, Yes = 2, No = 4, Cancel = 8 }
+    /// <summary>Standard buttons a task dialog would add after its own: its callers give all theirs.</summary>
+    public enum TaskDialogCommonButtons { None }
 
     /// <summary>The main icon of a task dialog.</summary>
-    public enum VistaTaskDialogIcon { None, Information, Warning, Error, Shield }
+    public enum VistaTaskDialogIcon { None, Warning }
 
     /// <summary>A button of a task dialog: the id it reports and its caption.</summary>
     public sealed class TaskDialogButton

@@ -99,8 +99,8 @@ namespace ExplorateurPlus
         }
 
         /// <summary>
-        /// A modal dialog with a message, an icon and one button per entry of buttons, followed by
-        /// the requested common buttons. Closing it without a choice reports Cancel.
+        /// A modal dialog with a message, a warning mark when asked, and one button per entry of
+        /// buttons. Closing it without a choice reports Cancel.
         /// </summary>
         internal static Task<TaskDialogResult> TaskDialogAsync(Window owner, string title, string content,
             TaskDialogCommonButtons common, TaskDialogButton[] buttons, VistaTaskDialogIcon icon)
@@ -111,22 +111,15 @@ namespace ExplorateurPlus
             var actions = new WrapPanel { HorizontalAlignment = HorizontalAlignment.Right, Margin = new Thickness(0, 8, 0, 0) };
             DockPanel.SetDock(actions, Dock.Bottom);
             root.Children.Add(actions);
-            string glyph = icon == VistaTaskDialogIcon.Warning ? "⚠" : icon == VistaTaskDialogIcon.Error ? "⛔"
-                : icon == VistaTaskDialogIcon.Information ? "ℹ" : icon == VistaTaskDialogIcon.Shield ? "🛡" : null;
-            if (glyph != null)
+            if (icon == VistaTaskDialogIcon.Warning)
             {
-                var mark = Text(glyph, 28, icon == VistaTaskDialogIcon.Information ? "#087F78" : "#B45309");
+                var mark = Text("⚠", 28, "#B45309");
                 mark.Margin = new Thickness(0, 0, 16, 0);
                 DockPanel.SetDock(mark, Dock.Left);
                 root.Children.Add(mark);
             }
             root.Children.Add(Text(content, 14, "#192C43"));
-            var all = new List<TaskDialogButton>(buttons ?? new TaskDialogButton[0]);
-            if ((common & TaskDialogCommonButtons.Ok) != 0) all.Add(new TaskDialogButton(Convert.ToInt32(ButtonType.Ok), "OK"));
-            if ((common & TaskDialogCommonButtons.Yes) != 0) all.Add(new TaskDialogButton(Convert.ToInt32(ButtonType.Yes), L10n.T("Oui")));
-            if ((common & TaskDialogCommonButtons.No) != 0) all.Add(new TaskDialogButton(Convert.ToInt32(ButtonType.No), L10n.T("Non")));
-            if ((common & TaskDialogCommonButtons.Cancel) != 0) all.Add(new TaskDialogButton(Convert.ToInt32(ButtonType.Cancel), L10n.T("Annuler")));
-            foreach (var entry in all)
+            foreach (var entry in buttons)
             {
                 int id = entry.ButtonId;
                 var button = new Button { Content = entry.ButtonText, Margin = new Thickness(8, 0, 0, 0), Padding = new Thickness(14, 5, 14, 5) };
