@@ -11,9 +11,7 @@ namespace ExplorateurPlus
     /// </summary>
     public sealed class HistoryAction
     {
-        public string Kind { get; private set; }
         public string Label { get; private set; }
-        public string Detail { get; private set; }
         public string[] Sources { get; private set; }
         public string[] Destinations { get; private set; }
         public bool Irreversible { get; private set; }
@@ -21,9 +19,10 @@ namespace ExplorateurPlus
         public string Title { get; internal set; }
         public int Count { get { return Sources == null ? 0 : Sources.Length; } }
 
+        /// <summary>kind and detail name the action for its recorder; the history tells Label.</summary>
         public HistoryAction(string kind, string label, string detail, string[] sources, string[] destinations, bool irreversible)
         {
-            Kind = kind; Label = label; Detail = detail;
+            Label = label;
             Sources = sources ?? new string[0]; Destinations = destinations; Irreversible = irreversible;
         }
 
