@@ -117,11 +117,10 @@ namespace ExplorateurPlus
                 foreach (DuplicateTab tab in all)
                 {
                     PathPolicy.DirectoryScanLimit limit = scan(tab, includeSubfolders, skippedDetails, collection.Entries);
-                    if (limit != null && !ReferenceEquals(limit, skippedDetails)) skippedDetails.SkippedItems += limit.SkippedItems;
+                    if (limit != null && !ReferenceEquals(limit, skippedDetails)) collection.SkippedItems += limit.SkippedItems;
                 }
                 // The same file reached from two tabs counts once.
                 collection.Entries = collection.Entries.GroupBy(entry => entry.Path, StringComparer.OrdinalIgnoreCase).Select(group => group.First()).ToList();
-                collection.SkippedItems = 0;
                 lastDuplicateScan = collection;
                 return collection;
             });
