@@ -17,29 +17,11 @@ namespace ExplorateurPlus
             return string.IsNullOrEmpty(name) ? path : name;
         }
 
-        /// <summary>The bytes an item holds (a folder: all its files); -1 when it no longer exists.</summary>
+        /// <summary>The bytes an item holds (a folder: all its files, as FolderSizes measures them); -1 when it no longer exists.</summary>
         internal static long DisplaySize(string path)
         {
             if (File.Exists(path)) return new FileInfo(path).Length;
-            if (!Directory.Exists(path)) return -1;
-            long size = 0;
-            var pending = new Stack<DirectoryInfo>();
-            pending.Push(new DirectoryInfo(path));
-            while (pending.Count > 0)
-            {
-                DirectoryInfo folder = pending.Pop();
-                try
-                {
-                    foreach (FileSystemInfo child in folder.EnumerateFileSystemInfos())
-                    {
-                        if ((child.Attributes & FileAttributes.ReparsePoint) != 0) continue;
-                        var file = child as FileInfo;
-                        if (file != null) size += file.Length; else pending.Push((DirectoryInfo)child);
-                    }
-                }
-                catch (IOException) { } catch (UnauthorizedAccessException) { }
-            }
-            return size;
+            return Directory.Exists(path) ? FolderSizes.Measure(path, System.Threading.CancellationToken.None).Bytes : -1;
         }
 
         /// <summary>The full path when the item lies on a drive of this PC; null on the network.</summary>
