@@ -1,5 +1,3 @@
-using System.ComponentModel;
-
 namespace ExplorateurPlus
 {
     public sealed partial class FileItem
@@ -7,8 +5,8 @@ namespace ExplorateurPlus
         int iconVersion;
 
         /// <summary>
-        /// Raised after the item's kind or look changed, so that the icons bound to it are drawn
-        /// again.
+        /// Bumped after the item’s kind or look changed: every binding to the item reads it again
+        /// (NotifyFileChanged), since IsDirectory tells no change of its own.
         /// </summary>
         public int IconVersion
         {
@@ -16,7 +14,7 @@ namespace ExplorateurPlus
             set
             {
                 iconVersion = value;
-                if (PropertyChanged != null) PropertyChanged(this, new PropertyChangedEventArgs("IconVersion"));
+                NotifyFileChanged();
             }
         }
     }
