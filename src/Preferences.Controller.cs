@@ -4,7 +4,7 @@ namespace ExplorateurPlus
 {
     public sealed partial class Preferences
     {
-        /// <summary>The compression last chosen for archives, offered first the next time.</summary>
+        /// <summary>The compression an archive is offered with first (Optimal unless the preferences file says otherwise).</summary>
         public CompressionLevel ArchiveCompressionLevel { get; set; }
 
         /// <summary>
