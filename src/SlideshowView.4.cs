@@ -115,13 +115,12 @@ namespace ExplorateurPlus
             shadowBox.Unchecked += (sender, e) => gallery.SetShadow(EffectiveShadowDensity);
             shadowDensity.ValueChanged += (sender, e) => gallery.SetShadow(EffectiveShadowDensity);
             Action update = () => RefreshGalleryControls(rate, label, pauseCaption, pauseLabel, galleryRhythm, classic);
-            // In classic mode (index 0) speed changes are ignored. With a stop time above zero the
-            // slider value is sent as a speed factor. With continuous movement it is first
-            // converted by GalleryVolume.SpeedForSeconds.
-            gallerySpeed.ValueChanged += (sender, e) => { if (galleryMode.SelectedIndex != 0) { rate.Text = Clamp(gallerySpeed.Value, 0.1, 3, 1, 2).ToString("0.00", CultureInfo.CurrentCulture) + "×"; gallery.SetSpeed(GalleryStopSeconds > 0 ? ClampGallerySpeed(gallerySpeed.Value) : GalleryVolume.SpeedForSeconds(gallerySpeed.Value)); UpdateGalleryRoute(); } };
+            // In classic mode (index 0) speed changes are ignored. Otherwise the route is rebuilt,
+            // and CreateGalleryRoute reads the new speed from the slider.
+            gallerySpeed.ValueChanged += (sender, e) => { if (galleryMode.SelectedIndex != 0) { rate.Text = Clamp(gallerySpeed.Value, 0.1, 3, 1, 2).ToString("0.00", CultureInfo.CurrentCulture) + "×"; UpdateGalleryRoute(); } };
             // Each entry index is twice its seconds, so index 7 gives 3.5 s. With no selection the
             // index is -1, which clamps to 0 s.
-            galleryManualStop.SelectionChanged += (sender, e) => { galleryPause = Math.Max(0, Math.Min(20, galleryManualStop.SelectedIndex)) / 2.0; gallery.SetPause(GalleryStopSeconds); update(); UpdateGalleryRoute(); };
+            galleryManualStop.SelectionChanged += (sender, e) => { galleryPause = Math.Max(0, Math.Min(20, galleryManualStop.SelectedIndex)) / 2.0; update(); UpdateGalleryRoute(); };
             // The route is rebuilt on every keystroke, not only when focus leaves the box.
             galleryBpmBox.TextChanged += (sender, e) => UpdateGalleryRoute();
             // Assigning the property to itself runs its setter again on the value read from the
