@@ -50,18 +50,24 @@ namespace ExplorateurPlus
 
         public static void Restore(Window window, Preferences p)
         {
+            if (p.HasWindowPlacement) Restore(window, p.WindowLeft, p.WindowTop, p.WindowWidth, p.WindowHeight, p.WindowMaximized);
+        }
+
+        /// <summary>Puts a window at saved normal bounds, kept inside the virtual screen, then maximizes it if it was.</summary>
+        internal static void Restore(Window window, double left, double top, double savedWidth, double savedHeight, bool maximized)
+        {
             // Saved values that are NaN or infinite leave the window's own defaults untouched.
-            if (!p.HasWindowPlacement || !Finite(p.WindowWidth) || !Finite(p.WindowHeight) || !Finite(p.WindowLeft) || !Finite(p.WindowTop)) return;
-            double width = Math.Min(SystemParameters.VirtualScreenWidth, Math.Max(window.MinWidth, p.WindowWidth));
-            double height = Math.Min(SystemParameters.VirtualScreenHeight, Math.Max(window.MinHeight, p.WindowHeight));
+            if (!Finite(savedWidth) || !Finite(savedHeight) || !Finite(left) || !Finite(top)) return;
+            double width = Math.Min(SystemParameters.VirtualScreenWidth, Math.Max(window.MinWidth, savedWidth));
+            double height = Math.Min(SystemParameters.VirtualScreenHeight, Math.Max(window.MinHeight, savedHeight));
             window.WindowStartupLocation = WindowStartupLocation.Manual;
             window.Width = width; window.Height = height;
             // Clamped inside the virtual screen: left 0, width 1920, window 800, saved 1500 gives
             // 1120.
-            window.Left = Math.Max(SystemParameters.VirtualScreenLeft, Math.Min(p.WindowLeft, SystemParameters.VirtualScreenLeft + SystemParameters.VirtualScreenWidth - width));
-            window.Top = Math.Max(SystemParameters.VirtualScreenTop, Math.Min(p.WindowTop, SystemParameters.VirtualScreenTop + SystemParameters.VirtualScreenHeight - height));
+            window.Left = Math.Max(SystemParameters.VirtualScreenLeft, Math.Min(left, SystemParameters.VirtualScreenLeft + SystemParameters.VirtualScreenWidth - width));
+            window.Top = Math.Max(SystemParameters.VirtualScreenTop, Math.Min(top, SystemParameters.VirtualScreenTop + SystemParameters.VirtualScreenHeight - height));
             // Applied after the normal bounds, which become the bounds restored from maximized.
-            if (p.WindowMaximized) window.WindowState = WindowState.Maximized;
+            if (maximized) window.WindowState = WindowState.Maximized;
         }
 
         public static void Save(Window window, Preferences p)
