@@ -22,7 +22,7 @@ namespace ExplorateurPlus
 
         private sealed class Style
         {
-            internal string French, English; // English is the text L10n gives for French
+            internal string French; // translated by L10n
             internal uint Wall, Dado, Floor, Ceiling, Skirting;
             internal double DadoTop, AboveDado, TopClearance;
             internal bool Tiles, Stripes;
@@ -30,13 +30,13 @@ namespace ExplorateurPlus
 
         private static readonly Style[] styles =
         {
-            new Style { French = "Backrooms · papier peint jaune", English = "Backrooms · yellow wallpaper", Wall = 0xC9B96A, Floor = 0x8E7F4E, Ceiling = 0xD9D3B4, Skirting = 0x7A6B3C, Tiles = true, Stripes = true },
-            new Style { French = "Bureau · moquette grise", English = "Office · grey carpet", Wall = 0xD8D6CF, Floor = 0x5E6064, Ceiling = 0xE6E6E2, Skirting = 0x4A4B4E, Tiles = true },
-            new Style { French = "Lambris de chêne", English = "Oak panelling", Wall = 0xE4D8BF, Dado = 0x7B5634, Floor = 0x6B4A2C, Ceiling = 0xEFE9DC, Skirting = 0x4F3520, DadoTop = 0.95, AboveDado = 0.12, TopClearance = 0.3 },
-            new Style { French = "Galerie blanche", English = "White gallery", Wall = 0xF1F0EC, Floor = 0xB9B4AA, Ceiling = 0xF7F7F5, Skirting = 0xDCDAD4 },
-            new Style { French = "Salon vert à cimaise", English = "Green salon with chair rail", Wall = 0x55705B, Dado = 0xD9D2C0, Floor = 0x5A3B28, Ceiling = 0xEDE8DA, Skirting = 0xC9C0AA, DadoTop = 0.85, AboveDado = 0.1, TopClearance = 0.35 },
-            new Style { French = "Béton brut", English = "Bare concrete", Wall = 0x9A9893, Floor = 0x6F6D69, Ceiling = 0xA7A5A0, Skirting = 0x62605C },
-            new Style { French = "Briques rouges", English = "Red brick", Wall = 0x8E4A36, Floor = 0x4A4037, Ceiling = 0xD8D2C6, Skirting = 0x3A302A, Stripes = true }
+            new Style { French = "Backrooms · papier peint jaune", Wall = 0xC9B96A, Floor = 0x8E7F4E, Ceiling = 0xD9D3B4, Skirting = 0x7A6B3C, Tiles = true, Stripes = true },
+            new Style { French = "Bureau · moquette grise", Wall = 0xD8D6CF, Floor = 0x5E6064, Ceiling = 0xE6E6E2, Skirting = 0x4A4B4E, Tiles = true },
+            new Style { French = "Lambris de chêne", Wall = 0xE4D8BF, Dado = 0x7B5634, Floor = 0x6B4A2C, Ceiling = 0xEFE9DC, Skirting = 0x4F3520, DadoTop = 0.95, AboveDado = 0.12, TopClearance = 0.3 },
+            new Style { French = "Galerie blanche", Wall = 0xF1F0EC, Floor = 0xB9B4AA, Ceiling = 0xF7F7F5, Skirting = 0xDCDAD4 },
+            new Style { French = "Salon vert à cimaise", Wall = 0x55705B, Dado = 0xD9D2C0, Floor = 0x5A3B28, Ceiling = 0xEDE8DA, Skirting = 0xC9C0AA, DadoTop = 0.85, AboveDado = 0.1, TopClearance = 0.35 },
+            new Style { French = "Béton brut", Wall = 0x9A9893, Floor = 0x6F6D69, Ceiling = 0xA7A5A0, Skirting = 0x62605C },
+            new Style { French = "Briques rouges", Wall = 0x8E4A36, Floor = 0x4A4037, Ceiling = 0xD8D2C6, Skirting = 0x3A302A, Stripes = true }
         };
 
         internal static string[] StyleNames()
