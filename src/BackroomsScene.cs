@@ -181,19 +181,11 @@ namespace ExplorateurPlus
             return material;
         }
 
+        /// <summary>A quad whose texture coordinates run in metres, width along the first edge.</summary>
         private static GeometryModel3D Quad(Point3D p0, Point3D p1, Point3D p2, Point3D p3, Material material,
             double width, double height, bool freeze = true)
         {
-            var mesh = new MeshGeometry3D
-            {
-                Positions = new Point3DCollection { p0, p1, p2, p3 },
-                TextureCoordinates = new PointCollection { new Point(0, 0), new Point(width, 0), new Point(width, height), new Point(0, height) },
-                TriangleIndices = new Int32Collection { 0, 1, 2, 0, 2, 3 }
-            };
-            mesh.Freeze();
-            var model = new GeometryModel3D(mesh, material) { BackMaterial = material };
-            if (freeze) model.Freeze();
-            return model;
+            return SlideshowGallery.Quad(p0, p1, p2, p3, material, 0, width, 0, height, freeze);
         }
 
         private static GeometryModel3D Horizontal(Point c, double halfX, double halfZ, double y, Material material)
