@@ -19,11 +19,7 @@ namespace ExplorateurPlus
     /// </summary>
     internal static partial class SlideshowVideo
     {
-        /// <summary>Same rule as BackupUi.T: English only when the language is "en", else French through L10n.</summary>
-        private static string T(string fr, string en)
-        {
-            return L10n.Language == "en" && en != null ? en : L10n.T(fr);
-        }
+        private static string T(string fr, string en) { return BackupUi.T(fr, en); }
 
         #region Frame rate and size
 
