@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
 using System.Windows.Media;
-using System.Windows.Media.Imaging;
 using System.Windows.Media.Media3D;
 
 namespace ExplorateurPlus
@@ -68,7 +67,7 @@ namespace ExplorateurPlus
         {
             internal static readonly Material LitLamp = MakeLitLamp();
             internal static readonly Material DarkLamp = Paint(0x6E6C62);
-            internal static readonly ImageSource Slab = ReadSlab();
+            internal static readonly ImageSource Slab = SlideshowGallery.ReadResource("Backrooms-dalle-surface.png");
 
             private static Material MakeLitLamp()
             {
@@ -77,17 +76,6 @@ namespace ExplorateurPlus
                 group.Children.Add(new EmissiveMaterial(new SolidColorBrush(Color.FromRgb(255, 252, 226))));
                 group.Freeze();
                 return group;
-            }
-
-            private static ImageSource ReadSlab()
-            {
-                using (var stream = typeof(BackroomsScene).Assembly.GetManifestResourceStream("Backrooms-dalle-surface.png"))
-                {
-                    if (stream == null) return null;
-                    var frame = BitmapFrame.Create(stream, BitmapCreateOptions.None, BitmapCacheOption.OnLoad);
-                    frame.Freeze();
-                    return frame;
-                }
             }
         }
 
