@@ -122,12 +122,7 @@ namespace ExplorateurPlus
 
         private static Color ToColor(uint rgb) { return Color.FromRgb((byte)(rgb >> 16), (byte)(rgb >> 8), (byte)rgb); }
 
-        private static Material Paint(uint rgb)
-        {
-            var material = new DiffuseMaterial(new SolidColorBrush(ToColor(rgb)));
-            material.Freeze();
-            return material;
-        }
+        private static Material Paint(uint rgb) { return SlideshowGallery.Paint(ToColor(rgb)); }
 
         private static Material Glass()
         {

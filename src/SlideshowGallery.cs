@@ -295,7 +295,7 @@ namespace ExplorateurPlus
 			}
 		}
 
-		static Material Paint(Color color)
+		internal static Material Paint(Color color)
 		{
 			var material = new DiffuseMaterial(new SolidColorBrush(color));
 			material.Freeze();
