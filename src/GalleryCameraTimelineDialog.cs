@@ -25,15 +25,14 @@ namespace ExplorateurPlus
             internal List<GalleryCameraKey> Keys;
 
             /// <summary>
-            /// The route time that a clip time shows: the route starts at start on the clip clock
-            /// (after the opening card and its reveal) and ends at span; before and after, the tour
-            /// waits at its ends.
+            /// The route time that a clip time shows, as SeekCameraTimeline places the preview: the
+            /// route runs from start on the clip clock to span; after an opening card the tour shows
+            /// no time before its OpeningStart, and after span it waits at its end.
             /// </summary>
             internal double SamplePathTime(GalleryRoute route, double clipSeconds, double opening, double start, double span)
             {
-                if (clipSeconds <= start) return opening > 0 ? route.OpeningStart : 0;
                 if (clipSeconds >= span) return route.Duration;
-                return Math.Max(0, Math.Min(route.Duration, clipSeconds - start));
+                return Math.Max(opening > 0 ? route.OpeningStart : 0, Math.Min(route.Duration, clipSeconds - start));
             }
         }
 
