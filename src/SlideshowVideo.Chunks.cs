@@ -156,28 +156,11 @@ namespace ExplorateurPlus
             return string.Format(CultureInfo.CurrentCulture, T("{0} demandés, {1} accordés", "{0} requested, {1} granted"), requested, granted);
         }
 
-        [StructLayout(LayoutKind.Sequential)]
-        private sealed class MemoryStatus
-        {
-            internal uint Length = (uint)Marshal.SizeOf(typeof(MemoryStatus));
-            internal uint Load;
-            internal ulong TotalPhysical, AvailablePhysical, TotalPageFile, AvailablePageFile, TotalVirtual, AvailableVirtual, AvailableExtended;
-        }
-
-        [DllImport("kernel32.dll", SetLastError = true)]
-        [return: MarshalAs(UnmanagedType.Bool)]
-        private static extern bool GlobalMemoryStatusEx([In, Out] MemoryStatus status);
-
         /// <summary>Installed memory in GB; 8 when Windows cannot tell.</summary>
         private static double PhysicalMemoryGb()
         {
-            try
-            {
-                MemoryStatus status = new MemoryStatus();
-                if (GlobalMemoryStatusEx(status)) return status.TotalPhysical / (1024.0 * 1024 * 1024);
-            }
-            catch (Exception) { }
-            return 8;
+            SystemTelemetry.MemoryState memory = SystemTelemetry.ReadMemory();
+            return memory != null ? memory.Total / (1024.0 * 1024 * 1024) : 8;
         }
 
         #endregion

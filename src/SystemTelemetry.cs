@@ -221,7 +221,7 @@ namespace ExplorateurPlus
             catch (Exception ex) when (ex is DllNotFoundException || ex is EntryPointNotFoundException) { return null; }
         }
 
-        private static MemoryState ReadMemory()
+        internal static MemoryState ReadMemory()
         {
             try
             {
