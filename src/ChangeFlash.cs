@@ -17,7 +17,7 @@ namespace ExplorateurPlus
         /// <summary>The colour of a changed size, the same as the folder sizes of the lists.</summary>
         internal static Color SizeColor
         {
-            get { return ThemeManager.IsDark ? Color.FromRgb(255, 213, 79) : Color.FromRgb(208, 94, 0); }
+            get { return ((SolidColorBrush)FilePane.FolderSizeBrushFor(null)).Color; }
         }
 
         internal static void Start(UIElement target, Color colour)

@@ -242,7 +242,7 @@ namespace ExplorateurPlus {
       return brush;
     }
 
-    static Brush FolderSizeBrushFor(Brush foreground) {
+    internal static Brush FolderSizeBrushFor(Brush foreground) {
       // Weighted luminance: a white foreground gives 255 > 128, which means light text on a dark
       // background, so the on-dark brush is used. Brushes that are not solid fall back to the
       // theme.
