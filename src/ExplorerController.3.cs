@@ -68,7 +68,7 @@ namespace ExplorateurPlus
                     sensors.Summary(null, interval, false, true), gpuAvailable);
                 UpdateSystemMetric("RamGraphHost", systemTelemetry.ShowRam,
                     systemTelemetry.Memory == null ? "RAM : —" : systemTelemetry.Memory.Summary, true);
-            });
+            }, new DispatcherSynchronizationContext(window.Dispatcher));
             ((ContentControl)Find<ContentControl>("CpuGraphHost")).Content = CpuHistoryGraph.CreateView(
                 systemTelemetry.History, () => systemTelemetry.IntervalSeconds, "CPU", () => systemTelemetry.CpuDescription);
             ((ContentControl)Find<ContentControl>("GpuGraphHost")).Content = CpuHistoryGraph.CreateView(

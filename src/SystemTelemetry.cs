@@ -120,14 +120,14 @@ namespace ExplorateurPlus
         internal MemoryState Memory { get; private set; }
         internal int IntervalSeconds { get { return interval; } }
 
-        internal SystemTelemetry(Action<double?, HardwareSnapshot> update)
+        internal SystemTelemetry(Action<double?, HardwareSnapshot> update, SynchronizationContext context)
         {
             this.update = update;
-            context = SynchronizationContext.Current ?? new SynchronizationContext();
+            this.context = context;
             ShowCpu = ShowGpu = ShowRam = true;
         }
 
-        internal static int ClampInterval(int seconds) { return seconds <= 0 ? DefaultInterval : Math.Min(60, seconds); }
+        internal static int ClampInterval(int seconds) { return seconds <= 0 ? DefaultInterval : Math.Min(15, seconds); }
 
         internal void Configure(Preferences preferences)
         {
