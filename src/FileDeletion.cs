@@ -63,7 +63,7 @@ namespace ExplorateurPlus {
       // SHFileOperation takes NUL-separated paths ending with a double NUL.
       IntPtr from=Marshal.StringToHGlobalUni(string.Join("\0",paths)+"\0\0");
       try {
-        Operation op=new Operation{Owner=owner,Function=3,From=from,Flags=(ushort)(0x2000|(onlyFiles?0x1000:0)|(permanent?0x0010:0x4010))};
+        Operation op=new Operation{Owner=owner,Function=3,From=from,Flags=(ushort)(0x2000|(onlyFiles?0x1000:0)|(permanent?0x0010:0x4050))};
         // A cancelled operation returns false instead of an error.
         int error=SHFileOperation(ref op);if(op.Aborted)return false;
         if(error!=0)throw new IOException("Windows n’a pas pu supprimer tous les éléments (code "+error+").");
