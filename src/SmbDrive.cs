@@ -101,8 +101,8 @@ namespace ExplorateurPlus
             {
                 var letter = drive.TrimEnd('\\');
                 var remote = ConnectedPath(letter);
-                // Drives whose host starts with "BraviNix-" are left out of this list.
-                if (NetworkPath.IsShareRoot(remote) && !NetworkPath.HostOf(remote).StartsWith("BraviNix-", StringComparison.OrdinalIgnoreCase)) yield return new SmbDrive(letter, remote);
+                // Drives whose host starts with "RBDBrowser-" (the FTP mounts, FtpMounts) are left out of this list.
+                if (NetworkPath.IsShareRoot(remote) && !NetworkPath.HostOf(remote).StartsWith("RBDBrowser-", StringComparison.OrdinalIgnoreCase)) yield return new SmbDrive(letter, remote);
             }
         }
     }
