@@ -140,7 +140,7 @@ namespace ExplorateurPlus
                 if (Math.Abs((local - hour).TotalSeconds) < 5 && hour != lastChimeLocal && options.HourlyChime != ClockChime.Silent)
                 {
                     lastChimeLocal = hour;
-                    int strikes = hour.Hour % 12 == 0 ? 12 : hour.Hour % 12;
+                    int strikes = options.HourlyChime == ClockChime.Cuckoo ? 1 : hour.Hour % 12 == 0 ? 12 : hour.Hour % 12;
                     ClockClip clip = ClockSounds.Chime(options.HourlyChime, strikes);
                     if (playback.Play(clip)) busyUntilUtc = utcNow() + clip.Duration;
                 }
