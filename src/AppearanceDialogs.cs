@@ -198,7 +198,7 @@ namespace ExplorateurPlus
             Check(page, "Afficher les bulles d’aide", "Show help tooltips", current.TooltipsEnabled, readers, (p, v) => p.TooltipsEnabled = v);
             Check(page, "Seulement sur les en-têtes de colonnes", "Only on column headers", current.TooltipsColumnHeadersOnly, readers, (p, v) => p.TooltipsColumnHeadersOnly = v);
             Check(page, "Lire les bulles à voix haute", "Read tooltips aloud", current.TooltipsSpoken, readers, (p, v) => p.TooltipsSpoken = v);
-            Number(page, "Durée d’affichage (secondes)", "Display time (seconds)", current.TooltipDurationSeconds, 1, 60, readers, (p, v) => p.TooltipDurationSeconds = v);
+            Number(page, "Durée d’affichage (secondes)", "Display time (seconds)", current.TooltipDurationSeconds, UiSettings.MinimumTooltipSeconds, UiSettings.MaximumTooltipSeconds, readers, (p, v) => p.TooltipDurationSeconds = v);
             Field(page, "Couleur des bulles (#RRGGBB, vide : thème)", "Tooltip colour (#RRGGBB, empty: theme)", current.TooltipColor, readers, (p, v) =>
             {
                 if (v.Length > 0 && !CustomThemeOptions.IsHex(v)) throw new ArgumentException(BackupUi.T("Couleur des bulles : saisissez #RRGGBB.", "Tooltip colour: enter #RRGGBB."));
@@ -238,10 +238,10 @@ namespace ExplorateurPlus
         private static StackPanel MediaPage(Preferences current, List<Action<Preferences>> readers)
         {
             var page = new StackPanel();
-            Number(page, "Écoute automatique d’un morceau (secondes)", "Automatic audio preview (seconds)", current.AudioAutoPlaySeconds, 0, 600, readers, (p, v) => p.AudioAutoPlaySeconds = v);
-            Number(page, "Fondu entre morceaux (secondes)", "Audio crossfade (seconds)", current.AudioCrossfadeSeconds, 0, 30, readers, (p, v) => p.AudioCrossfadeSeconds = v);
-            Number(page, "Aperçu automatique d’une vidéo (secondes)", "Automatic video preview (seconds)", current.VideoAutoPlaySeconds, 0, 600, readers, (p, v) => p.VideoAutoPlaySeconds = v);
-            Number(page, "Fondu entre vidéos (secondes)", "Video crossfade (seconds)", current.VideoCrossfadeSeconds, 0, 30, readers, (p, v) => p.VideoCrossfadeSeconds = v);
+            Number(page, "Écoute automatique d’un morceau (secondes)", "Automatic audio preview (seconds)", current.AudioAutoPlaySeconds, AudioPreview.ClampDuration(0), AudioPreview.ClampDuration(int.MaxValue), readers, (p, v) => p.AudioAutoPlaySeconds = v);
+            Number(page, "Fondu entre morceaux (secondes)", "Audio crossfade (seconds)", current.AudioCrossfadeSeconds, AudioPreview.ClampFade(0), AudioPreview.ClampFade(int.MaxValue), readers, (p, v) => p.AudioCrossfadeSeconds = v);
+            Number(page, "Aperçu automatique d’une vidéo (secondes)", "Automatic video preview (seconds)", current.VideoAutoPlaySeconds, AudioPreview.ClampDuration(0), AudioPreview.ClampDuration(int.MaxValue), readers, (p, v) => p.VideoAutoPlaySeconds = v);
+            Number(page, "Fondu entre vidéos (secondes)", "Video crossfade (seconds)", current.VideoCrossfadeSeconds, AudioPreview.ClampFade(0), AudioPreview.ClampFade(int.MaxValue), readers, (p, v) => p.VideoCrossfadeSeconds = v);
             Choice(page, "Moteur vidéo", "Video engine", new[] { VlcRuntime.Windows, VlcRuntime.Vlc }, new[] { "Windows", "VLC" },
                 VlcRuntime.Normalize(current.VideoEngine), readers, (p, v) => p.VideoEngine = v);
             page.Children.Add(Ui.Text(BackupUi.T("Diaporama", "Slideshow"), 16, "#192C43"));
@@ -259,7 +259,7 @@ namespace ExplorateurPlus
             Check(page, "Processeur (CPU)", "Processor (CPU)", current.ShowCpuInfo, readers, (p, v) => p.ShowCpuInfo = v);
             Check(page, "Carte graphique (GPU)", "Graphics card (GPU)", current.ShowGpuInfo, readers, (p, v) => p.ShowGpuInfo = v);
             Check(page, "Mémoire (RAM)", "Memory (RAM)", current.ShowRamInfo, readers, (p, v) => p.ShowRamInfo = v);
-            Number(page, "Intervalle de mesure (secondes)", "Sampling interval (seconds)", current.SystemSamplingSeconds, 1, 60, readers, (p, v) => p.SystemSamplingSeconds = v);
+            Number(page, "Intervalle de mesure (secondes)", "Sampling interval (seconds)", current.SystemSamplingSeconds, 1, SystemTelemetry.ClampInterval(int.MaxValue), readers, (p, v) => p.SystemSamplingSeconds = v);
             return page;
         }
 
@@ -275,13 +275,13 @@ namespace ExplorateurPlus
             page.Children.Add(Ui.Text(BackupUi.T("Réglages d’apparence", "Appearance settings"), 16, "#192C43"));
             page.Children.Add(Ui.Text(BackupUi.T("Thème, couleurs des onglets, des dossiers et des groupes, profils de colonnes, horloge et commentaires.", "Theme, tab, folder and group colours, column profiles, clock and comments."), 13, "#64748B"));
             var skin = new WrapPanel { Margin = new Thickness(0, 0, 0, 16) };
-            skin.Children.Add(BackupUi.Button(BackupUi.T("Exporter…", "Export…"), () => SettingsFileDialogs.Export(owner, "Browser++_reglages.json", path =>
+            skin.Children.Add(BackupUi.Button(BackupUi.T("Exporter…", "Export…"), () => SettingsFileDialogs.Export(owner, SettingsJson.SkinFile, path =>
             {
                 var snapshot = Copy(current);
                 foreach (var read in readers) read(snapshot);
                 SettingsJson.Write(path, SkinArchive.Capture(snapshot));
             })));
-            var import = BackupUi.Button(BackupUi.T("Importer…", "Import…"), () => SettingsFileDialogs.Import(owner, "Browser++_reglages.json", path =>
+            var import = BackupUi.Button(BackupUi.T("Importer…", "Import…"), () => SettingsFileDialogs.Import(owner, SettingsJson.SkinFile, path =>
             {
                 SkinArchive archive = SettingsJson.ReadSkin(path);
                 SkinSections sections = SettingsFileDialogs.ChooseSections(owner, archive.Available());

@@ -62,4 +62,14 @@ public class SystemMonitorTests
         history.Add(90, 10);
         Assert.Equal(new double[] { 25, 60, 61, 90 }, history.Samples.Select(s => s.Seconds));
     }
+
+    [Fact]
+    public void SamplingKeepsTheHelpsOneToFifteenSeconds()
+    {
+        var telemetry = new SystemTelemetry(delegate { }, null);
+        telemetry.Configure(new Preferences { SystemSamplingSeconds = 60 });
+        Assert.Equal(15, telemetry.IntervalSeconds);
+        telemetry.Configure(new Preferences { SystemSamplingSeconds = 0 });
+        Assert.Equal(SystemTelemetry.DefaultInterval, telemetry.IntervalSeconds);
+    }
 }
