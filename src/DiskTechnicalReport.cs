@@ -29,14 +29,17 @@ namespace ExplorateurPlus
 
         static string T(string french, string english) { return BackupUi.T(french, english); }
 
+        /// <summary>A value Windows does not give reads "Non disponible", as the help says.</summary>
+        static string Value(string text) { return string.IsNullOrWhiteSpace(text) ? T("Non disponible", "Unavailable") : text.Trim(); }
+
         static string Bytes(ulong value) { return Ui.FormatBytes((long)Math.Min(value, (ulong)long.MaxValue)) + " (" + value.ToString("N0", CultureInfo.CurrentCulture) + T(" octets)", " bytes)"); }
 
         internal static DiskTechnicalReport Read(CancellationToken token)
         {
             List<DiskMap> disks = DiskLayout.Read(token, true);
             token.ThrowIfCancellationRequested();
-            // The identity of each disk, by disk number. A failed hardware query leaves it out
-            // rather than stopping the report.
+            // The identity of each disk, by disk number. A failed hardware query marks it
+            // unavailable rather than stopping the report.
             Dictionary<uint, DriveHardwareInfo> hardware = null;
             try { DriveHardware.Read(out hardware); } catch (Exception error) when (!(error is OperationCanceledException)) { }
             token.ThrowIfCancellationRequested();
@@ -44,23 +47,24 @@ namespace ExplorateurPlus
             int partitions = 0;
             foreach (DiskMap disk in disks)
             {
-                var section = new Section { Title = T("Disque ", "Disk ") + disk.Number + (disk.Model.Length > 0 ? " · " + disk.Model : "") };
+                var section = new Section { Title = T("Disque ", "Disk ") + disk.Number + " · " + Value(disk.Model) };
                 section.Lines.Add(T("Capacité : ", "Capacity: ") + Bytes(disk.Size));
-                if (disk.Style.Length > 0) section.Lines.Add(T("Table de partitions : ", "Partition table: ") + disk.Style);
+                section.Lines.Add(T("Table de partitions : ", "Partition table: ") + Value(disk.Style));
                 section.Lines.Add(T("Bus : ", "Bus: ") + disk.Bus + (disk.Virtual ? T(" · disque virtuel", " · virtual disk") : ""));
-                if (disk.LogicalSector > 0 || disk.PhysicalSector > 0)
-                    section.Lines.Add(string.Format(T("Secteurs : {0} octets logiques · {1} octets physiques", "Sectors: {0} bytes logical · {1} bytes physical"), disk.LogicalSector, disk.PhysicalSector));
-                if (disk.Health >= 0) section.Lines.Add(T("État de santé : ", "Health: ") + Health(disk.Health));
+                section.Lines.Add(disk.LogicalSector > 0 || disk.PhysicalSector > 0 ? string.Format(T("Secteurs : {0} octets logiques · {1} octets physiques", "Sectors: {0} bytes logical · {1} bytes physical"), disk.LogicalSector, disk.PhysicalSector)
+                    : T("Secteurs : ", "Sectors: ") + Value(null));
+                section.Lines.Add(T("État de santé : ", "Health: ") + (disk.Health >= 0 ? Health(disk.Health) : Value(null)));
                 if (disk.Offline || disk.ReadOnly)
                     section.Lines.Add(string.Join(" · ", new[] { disk.Offline ? T("Hors ligne", "Offline") : null, disk.ReadOnly ? T("Lecture seule", "Read-only") : null }.Where(text => text != null)));
                 DriveHardwareInfo identity;
                 if (hardware != null && disk.Number >= 0 && hardware.TryGetValue((uint)disk.Number, out identity) && identity != null)
                 {
-                    if (!string.IsNullOrWhiteSpace(identity.Manufacturer)) section.Lines.Add(T("Fabricant : ", "Manufacturer: ") + identity.Manufacturer.Trim() + (identity.BrandInferred ? T(" (déduit du modèle)", " (inferred from the model)") : ""));
-                    if (!string.IsNullOrWhiteSpace(identity.Serial)) section.Lines.Add(T("Numéro de série : ", "Serial number: ") + identity.Serial.Trim());
+                    section.Lines.Add(T("Fabricant : ", "Manufacturer: ") + Value(identity.Manufacturer) + (identity.BrandInferred ? T(" (déduit du modèle)", " (inferred from the model)") : ""));
+                    section.Lines.Add(T("Numéro de série : ", "Serial number: ") + Value(identity.Serial));
                     section.Lines.Add(T("Support : ", "Media: ") + identity.Media + (identity.SpindleRpm > 0 ? " · " + identity.SpindleRpm + T(" tr/min", " rpm") : "") + " · " + T("Connexion : ", "Connection: ") + identity.Connection);
                     if (!string.IsNullOrWhiteSpace(identity.PcieLink)) section.Lines.Add(T("Lien PCIe : ", "PCIe link: ") + identity.PcieLink);
                 }
+                else section.Lines.Add(T("Fabricant, numéro de série et support : ", "Manufacturer, serial number and media: ") + Value(null));
                 if (disk.Note.Length > 0) section.Lines.Add(disk.Note);
                 foreach (DiskSlice part in disk.LayoutKnown ? disk.Slices() : disk.Partitions.OrderBy(p => p.Offset).ToList())
                 {
@@ -96,18 +100,18 @@ namespace ExplorateurPlus
 
         static string Describe(DiskSlice part)
         {
-            var parts = new List<string> { part.Unallocated ? part.Label : T("Partition ", "Partition ") + part.Number + (part.Label.Length > 0 && part.Label != T("Partition ", "Partition ") + part.Number ? " · " + part.Label : "") };
+            var parts = new List<string> { part.Unallocated ? part.Label : T("Partition ", "Partition ") + part.Number + (part.Letter != null ? " (" + part.Letter + ")" : "") + T(" · volume ", " · volume ") + Value(part.VolumeName) };
             parts.Add(T("début ", "offset ") + part.Offset.ToString("N0", CultureInfo.CurrentCulture));
             parts.Add(Bytes(part.Size));
-            if (part.FileSystem.Length > 0) parts.Add(part.FileSystem);
+            if (!part.Unallocated) parts.Add(T("système de fichiers ", "file system ") + Value(part.FileSystem));
             if (part.Kind.Length > 0) parts.Add(part.Kind);
-            if (part.FreeBytes.HasValue) parts.Add(T("libre ", "free ") + Ui.FormatBytes((long)Math.Min(part.FreeBytes.Value, (ulong)long.MaxValue)));
+            if (!part.Unallocated) parts.Add(T("libre ", "free ") + (part.FreeBytes.HasValue ? Ui.FormatBytes((long)Math.Min(part.FreeBytes.Value, (ulong)long.MaxValue)) : Value(null)));
             if (part.Boot) parts.Add(T("démarrage", "boot"));
             if (part.System) parts.Add(T("système", "system"));
             if (part.Hidden) parts.Add(T("cachée", "hidden"));
             if (part.ReadOnly) parts.Add(T("lecture seule", "read-only"));
             var paths = (part.AccessPaths ?? new string[0]).Where(path => !string.IsNullOrWhiteSpace(path)).ToArray();
-            if (paths.Length > 0) parts.Add(T("accès ", "access ") + string.Join(" ; ", paths));
+            if (!part.Unallocated) parts.Add(T("accès ", "access ") + Value(string.Join(" ; ", paths)));
             return string.Join(" · ", parts);
         }
 

@@ -14,7 +14,7 @@ namespace ExplorateurPlus {
     /// folder that cannot be listed is counted and left empty.
     /// </summary>
     internal static class DiskUsageScanner {
-        internal const int LargestCount = 500;
+        internal const int LargestCount = 300;
 
         [DllImport("kernel32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
         static extern uint GetCompressedFileSizeW(string path, out uint high);
