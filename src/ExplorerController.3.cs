@@ -209,7 +209,7 @@ namespace ExplorateurPlus
             Find<Button>("RefreshButton").Click += (s, e) => networkSidebar.Refresh(true);
             cancelButton.Click += (s, e) => Cancel();
             reportButton.Click += (s, e) => { if (lastResult != null) Ui.ShowReport(window, lastResult); };
-            Find<MenuItem>("DuplicateSearchMenu").Click += (s, e) => FindDuplicates();
+            Find<MenuItem>("DuplicateSearchMenu").Click += (s, e) => TogglePairedVideos();
             Find<MenuItem>("NamesTransformMenu").Click += (s, e) =>
             {
                 FilePane pane = activePane;

@@ -571,6 +571,6 @@ namespace ExplorateurPlus
         /// With no stored result, the report button does nothing.
         /// </summary>
         void OnReportClick(object s, RoutedEventArgs e) { if (lastResult != null) Ui.ShowReport(window, lastResult); }
-        void OnFindDuplicatesClick(object s, RoutedEventArgs e) { FindDuplicates(); }
+        void OnFindDuplicatesClick(object s, RoutedEventArgs e) { TogglePairedVideos(); }
     }
 }

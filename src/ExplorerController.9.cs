@@ -29,10 +29,15 @@ namespace ExplorateurPlus
             if (ReferenceEquals(owner, left) && leftHidden) TogglePane(true);
             if (ReferenceEquals(owner, right) && rightHidden) TogglePane(false);
             Activate(ownerPane);
+            string folder = Path.GetDirectoryName(selected.Path)!;
             // Focus is deferred to ContextIdle priority so it runs after pending layout, and only
-            // when navigation succeeded.
-            if (await ownerPane.NavigateAsync(Path.GetDirectoryName(selected.Path)!, true))
+            // when navigation succeeded. The result is then selected and a pane command from the
+            // row menu runs on it.
+            if (await ownerPane.NavigateAsync(folder, true))
+            {
                 await window.Dispatcher.InvokeAsync(() => { ownerPane.Focus(); }, DispatcherPriority.ContextIdle);
+                OpenDuplicatePane(folder, selected, dialog, ownerPane);
+            }
         }
 
         private async Task<BatchTextOperation> ExecuteTextPlanAsync(BatchTextPlan plan,
