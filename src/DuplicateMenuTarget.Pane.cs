@@ -7,7 +7,5 @@ namespace ExplorateurPlus
     {
         /// <summary>When the item was last copied or duplicated from its menu (UTC).</summary>
         internal DateTime ModifiedAt;
-        /// <summary>Whether the menu offers to paste for this item.</summary>
-        internal bool PasteValue;
     }
 }

@@ -19,7 +19,7 @@ public sealed partial class FilePane : Border
     /// <summary>
     /// A null target builds the pane's own menu, which adds Space preview, Shift+F2, title,
     /// comment, new folder and extension colour. A non-null target stamps ModifiedAt on copy and
-    /// duplicate, and takes its paste state from the target. Most handlers call activated(this)
+    /// duplicate, and hands paste to the target's pane. Most handlers call activated(this)
     /// first, so the action applies to this pane.
     /// </summary>
     ContextMenu CreateFileMenu(DuplicateMenuTarget target, Action copy, Action paste, Action move,
@@ -314,7 +314,7 @@ public sealed partial class FilePane : Border
         moveItem.Click += (sender, e) => { activated(this); move(); };
         menu.Items.Add(moveItem);
         var pasteItem = new MenuItem { Header = L10n.T("Coller dans ce dossier"), InputGestureText = "Ctrl+V" };
-        pasteItem.Click += (sender, e) => { activated(this); paste(); };
+        pasteItem.Click += (sender, e) => { activated(this); menuActions.usePane(paste); };
         menu.Items.Add(pasteItem);
         var duplicateItem = HelpTips.Tip(new MenuItem
         {
@@ -553,9 +553,9 @@ public sealed partial class FilePane : Border
             copyPath.IsEnabled = Files.SelectedItems.OfType<FileItem>().Any();
             moveItem.IsEnabled = normal && permitted && !NetworkPath.IsRootFolder(item);
             // The pane's own menu pastes into a focused folder from the app clipboard. A duplicate
-            // target only needs a focused item and relies on its PasteValue.
+            // target only needs a focused item: the paste goes to the folder of its file.
             pasteItem.IsEnabled = (target == null ? item != null && item.IsDirectory : item != null)
-                && permitted && (target == null ? store.Load().HasClipboardItems() : target.PasteValue);
+                && permitted && store.Load().HasClipboardItems();
             pasteItem.Header = target == null && store.Load().HasClipboardItems()
                 ? L10n.T("Coller dans ce dossier") : L10n.T("Coller un presse-papiers") + "…";
             pasteItem.InputGestureText = target == null && store.Load().HasClipboardItems()
