@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
@@ -12,12 +11,11 @@ namespace ExplorateurPlus
 {
     /// <summary>
     /// Results of the duplicate search of the Tools menu: the groups of duplicate files of the
-    /// scanned tabs, by name, size or content, narrowed by extension, year or size range. A
-    /// double-click shows the file in Windows Explorer.
+    /// scanned tabs, by name or content, narrowed by extension, year or size range.
     /// </summary>
     internal static class DuplicateResultDialog
     {
-        private static readonly string[] Criteria = { "Nom", "Taille", "Contenu" };
+        private static readonly string[] Criteria = { "Nom", "Contenu" };
 
         internal static void Show(Window owner, DuplicateTab[] leftTabs, DuplicateTab[] rightTabs, DuplicateFilterOptions options,
             Func<DuplicateEntry, DuplicateEntry, bool> compare, int omitted,
@@ -38,7 +36,7 @@ namespace ExplorateurPlus
                 return box;
             };
             ComboBox criteria = filter(BackupUi.T("Comparer par", "Match by"), new string[0]);
-            criteria.ItemsSource = new[] { BackupUi.T("Nom", "Name"), BackupUi.T("Taille", "Size"), BackupUi.T("Contenu (SHA-256)", "Contents (SHA-256)") };
+            criteria.ItemsSource = new[] { BackupUi.T("Nom", "Name"), BackupUi.T("Contenu (SHA-256)", "Contents (SHA-256)") };
             criteria.SelectedIndex = 0;
             ComboBox extension = filter(BackupUi.T("Extension", "Extension"), options.ExtensionGroups);
             ComboBox year = filter(BackupUi.T("Année", "Year"), options.DateGroups);
@@ -60,11 +58,6 @@ namespace ExplorateurPlus
                 Tuple.Create(BackupUi.T("Modifié", "Modified"), "ModifiedLabel", 120.0), Tuple.Create(BackupUi.T("Dossier", "Folder"), "Folder", 400.0) })
                 view.Columns.Add(new GridViewColumn { Header = column.Item1, Width = column.Item3, DisplayMemberBinding = new Binding(column.Item2) });
             list.View = view;
-            list.MouseDoubleClick += delegate
-            {
-                var entry = list.SelectedItem as DuplicateEntry;
-                if (entry != null) Process.Start(new ProcessStartInfo("explorer.exe", "/select,\"" + entry.Path + "\"") { UseShellExecute = true });
-            };
             root.Children.Add(list);
             window.Content = root;
 

@@ -50,7 +50,7 @@ namespace ExplorateurPlus
         internal string[] DateGroups = new string[0];
         internal string[] SizeRanges = new string[0];
         /// <summary>Whether files only count as duplicates when their sizes are equal too.</summary>
-        internal bool SameByteSize = true;
+        internal bool SameByteSize;
     }
 
     public sealed partial class ExplorerController
@@ -94,17 +94,13 @@ namespace ExplorateurPlus
         }
 
         /// <summary>
-        /// Asks whether subfolders are searched, drops the tabs whose folder no longer exists, then
-        /// scans every tab off the window's thread. Null when the user cancels.
+        /// Drops the tabs whose folder no longer exists, then scans every tab with its subfolders
+        /// off the window's thread.
         /// </summary>
         private Task<DuplicateScanCollection> PrepareDuplicateScanAsync(Window owner, ref DuplicateTab[] leftTabs, ref DuplicateTab[] rightTabs,
             string[] allowedExtensions, Func<DuplicateTab, bool, PathPolicy.DirectoryScanLimit, List<DuplicateEntry>, PathPolicy.DirectoryScanLimit> scan,
             PathPolicy.DirectoryScanLimit skippedRoots, PathPolicy.DirectoryScanLimit skippedDetails)
         {
-            MessageBoxResult answer = MessageBox.Show(owner, BackupUi.T("Inclure les sous-dossiers des onglets ?", "Include the tabs’ subfolders?"),
-                L10n.T("Recherche de doublons"), MessageBoxButton.YesNoCancel, MessageBoxImage.Question, MessageBoxResult.Yes);
-            if (answer == MessageBoxResult.Cancel) return Task.FromResult<DuplicateScanCollection>(null);
-            bool includeSubfolders = answer == MessageBoxResult.Yes;
             var collection = new DuplicateScanCollection();
             Func<DuplicateTab[], DuplicateTab[]> existing = tabs => tabs.Where(tab => Directory.Exists(tab.Path)).ToArray();
             DuplicateTab[] keptLeft = existing(leftTabs), keptRight = existing(rightTabs);
@@ -116,7 +112,7 @@ namespace ExplorateurPlus
             {
                 foreach (DuplicateTab tab in all)
                 {
-                    PathPolicy.DirectoryScanLimit limit = scan(tab, includeSubfolders, skippedDetails, collection.Entries);
+                    PathPolicy.DirectoryScanLimit limit = scan(tab, true, skippedDetails, collection.Entries);
                     if (limit != null && !ReferenceEquals(limit, skippedDetails)) collection.SkippedItems += limit.SkippedItems;
                 }
                 // The same file reached from two tabs counts once.
@@ -158,15 +154,15 @@ namespace ExplorateurPlus
                 : Ui.FormatBytes(SizeLimits[range - 1]) + " – " + Ui.FormatBytes(SizeLimits[range]);
         }
 
-        /// <summary>Two files are duplicates by name when their names match, ignoring case, and their sizes are equal.</summary>
+        /// <summary>Two files are duplicates by name when their names match, ignoring case.</summary>
         private static bool CompareDuplicates(DuplicateEntry first, DuplicateEntry second)
         {
-            return string.Equals(first.Name, second.Name, StringComparison.OrdinalIgnoreCase) && first.Length == second.Length;
+            return string.Equals(first.Name, second.Name, StringComparison.OrdinalIgnoreCase);
         }
 
         /// <summary>
         /// Groups the scanned files (reusableEntries, or the last scan) by the criteria: "Nom"
-        /// (file name), "Taille" (size) or "Contenu" (SHA-256 of files of equal size). With
+        /// (file name) or "Contenu" (SHA-256 of files of equal size). With
         /// sameByteSize, name groups also require equal sizes. Only groups of two files or more
         /// are kept, numbered from 1; omitted is reported in the progress text.
         /// </summary>
@@ -178,8 +174,7 @@ namespace ExplorateurPlus
             {
                 StringComparer names = ignoreCase ? StringComparer.OrdinalIgnoreCase : StringComparer.Ordinal;
                 IEnumerable<IGrouping<string, DuplicateEntry>> groups;
-                if (criteria == "Taille") groups = source.GroupBy(entry => entry.Length.ToString());
-                else if (criteria == "Contenu")
+                if (criteria == "Contenu")
                 {
                     var hashed = new List<Tuple<string, DuplicateEntry>>();
                     var candidates = source.GroupBy(entry => entry.Length).Where(group => group.Count() > 1).SelectMany(group => group).ToArray();
