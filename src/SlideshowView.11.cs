@@ -115,7 +115,7 @@ namespace ExplorateurPlus
                         System.Windows.Window.GetWindow(this), setting, cameraKeys, total,
                         playhead, (page, value) =>
                             page.SamplePathTime(itinerary, value, opening, start, span),
-                        edited => { cameraKeys = edited; cpq(edited); }, seconds =>
+                        edited => cpq(edited), seconds =>
                         {
                             lastPreview = seconds;
                             SeekCameraTimeline(seconds, opening, start, start + itinerary.Duration, true);
