@@ -24,18 +24,18 @@ namespace ExplorateurPlus
             internal string French; // translated by L10n
             internal uint Wall, Dado, Floor, Ceiling, Skirting;
             internal double DadoTop, AboveDado, TopClearance;
-            internal bool Tiles, Stripes;
+            internal bool Tiles, Stripes, HungAboveDado;
         }
 
         private static readonly Style[] styles =
         {
-            new Style { French = "Backrooms · papier peint jaune", Wall = 0xC9B96A, Floor = 0x8E7F4E, Ceiling = 0xD9D3B4, Skirting = 0x7A6B3C, Tiles = true, Stripes = true },
-            new Style { French = "Bureau · moquette grise", Wall = 0xD8D6CF, Floor = 0x5E6064, Ceiling = 0xE6E6E2, Skirting = 0x4A4B4E, Tiles = true },
-            new Style { French = "Lambris de chêne", Wall = 0xE4D8BF, Dado = 0x7B5634, Floor = 0x6B4A2C, Ceiling = 0xEFE9DC, Skirting = 0x4F3520, DadoTop = 0.95, AboveDado = 0.12, TopClearance = 0.3 },
-            new Style { French = "Galerie blanche", Wall = 0xF1F0EC, Floor = 0xB9B4AA, Ceiling = 0xF7F7F5, Skirting = 0xDCDAD4 },
-            new Style { French = "Salon vert à cimaise", Wall = 0x55705B, Dado = 0xD9D2C0, Floor = 0x5A3B28, Ceiling = 0xEDE8DA, Skirting = 0xC9C0AA, DadoTop = 0.85, AboveDado = 0.1, TopClearance = 0.35 },
-            new Style { French = "Béton brut", Wall = 0x9A9893, Floor = 0x6F6D69, Ceiling = 0xA7A5A0, Skirting = 0x62605C },
-            new Style { French = "Briques rouges", Wall = 0x8E4A36, Floor = 0x4A4037, Ceiling = 0xD8D2C6, Skirting = 0x3A302A, Stripes = true }
+            new Style { French = "Backrooms", Wall = 0xC9B96A, Floor = 0x8E7F4E, Ceiling = 0xD9D3B4, Skirting = 0x7A6B3C, Tiles = true, Stripes = true },
+            new Style { French = "Béton sombre", Wall = 0x55534F, Floor = 0x3F3E3B, Ceiling = 0x5F5D59, Skirting = 0x34332F },
+            new Style { French = "Cube blanc", Wall = 0xF4F4F2, Floor = 0xDEDCD7, Ceiling = 0xFAFAF8, Skirting = 0xE8E6E1 },
+            new Style { French = "Salon bleu à dorures", Wall = 0x2E4A7D, Dado = 0x263F6B, Floor = 0x5A3B28, Ceiling = 0xEDE8DA, Skirting = 0xC9A445, DadoTop = 0.9, AboveDado = 0.1, TopClearance = 0.3 },
+            new Style { French = "Salon bleu canard à verrière", Wall = 0x1F5E66, Floor = 0x5A3B28, Ceiling = 0xD6E6EA, Skirting = 0x17474D },
+            new Style { French = "Salon noir à moulures", Wall = 0x1E1E20, Dado = 0x2A2A2D, Floor = 0x4A3426, Ceiling = 0xE6E2D8, Skirting = 0x3C3C40, DadoTop = 0.9, AboveDado = 0.1, TopClearance = 0.3, HungAboveDado = true },
+            new Style { French = "Salon rouge à dorures", Wall = 0x7B1F24, Dado = 0x62181C, Floor = 0x4A3426, Ceiling = 0xEDE8DA, Skirting = 0xC9A445, DadoTop = 0.9, AboveDado = 0.1, TopClearance = 0.3, HungAboveDado = true }
         };
 
         internal static string[] StyleNames()
@@ -51,6 +51,9 @@ namespace ExplorateurPlus
 
         /// <summary>Margin kept between the dado and the bottom of a hung picture.</summary>
         internal static double AboveDado(int decor) { return styles[StyleIndex(decor)].AboveDado; }
+
+        /// <summary>Whether pictures start above the dado on Auto (the black and the red salons).</summary>
+        internal static bool HungAboveDado(int decor) { return styles[StyleIndex(decor)].HungAboveDado; }
 
         /// <summary>Room the decor's cornice needs above the pictures; 0 when it has none.</summary>
         internal static double TopClearance(int decor) { return styles[StyleIndex(decor)].TopClearance; }

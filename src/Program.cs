@@ -629,8 +629,9 @@ namespace ExplorateurPlus
         {
             if (floorLine > 0) return floorLine;
             int decor = model == null ? 0 : model.Decor;
-            double dado = BackroomsScene.DadoTop(decor);
-            // With a dado, the bottom sits its AboveDado margin over it, never under StackBottom.
+            double dado = BackroomsScene.HungAboveDado(decor) ? BackroomsScene.DadoTop(decor) : 0;
+            // Where pictures hang above the dado, the bottom sits its AboveDado margin over it,
+            // never under StackBottom.
             return dado > 0 ? Math.Max(StackBottom, dado + BackroomsScene.AboveDado(decor)) : StackBottom;
         }
 
