@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Text.RegularExpressions;
 using System.Xml.Serialization;
 using ExplorateurPlus;
 using Xunit;
@@ -40,5 +41,21 @@ public class SlideshowChunkWorkerTests : IDisposable
                 Appearance = new SlideshowGalleryAppearance { WallImage = wall, FloorImage = picture }, Ffmpeg = ffmpeg
             });
         Assert.Equal(new[] { picture, wall }, SlideshowVideo.ReferencedFiles(job, ffmpeg));
+    }
+
+    // SlideshowBlender writes these values in scene.json (with each material, mesh and spot aim) and frames.jsonl
+    // (with the mystery shadow); the Blender script it writes beside them reads every one. SlideshowBlender itself
+    // holds WPF materials, which Mono cannot load, so the script is read from the resource it copies.
+    [Fact]
+    public void TheBlenderScriptReadsEveryValueTheExportWrites()
+    {
+        string script;
+        using (var reader = new StreamReader(typeof(SlideshowVideo).Assembly.GetManifestResourceStream("BackroomsEevee.py")))
+            script = reader.ReadToEnd();
+        foreach (string name in new[] { "width", "height", "fps", "frameCount", "materials", "meshes", "dim", "advancedSpots",
+            "spotAims", "motionBlur", "quality", "focusStrength", "image", "color", "emit", "alpha", "opacity", "normal", "role",
+            "material", "vertices", "uv", "triangles", "light", "lamp", "target", "radius", "position", "look", "up", "fov",
+            "brightness", "ceiling", "spot", "focus", "shadow", "dark", "ambient" })
+            Assert.Matches("[\\[(]\"" + name + "\"", script);
     }
 }
