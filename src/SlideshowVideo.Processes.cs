@@ -95,10 +95,18 @@ namespace ExplorateurPlus
             coresRow.Children.Add(new TextBlock { Text = T("Cœurs prêtés", "Cores lent"), VerticalAlignment = VerticalAlignment.Center });
             List<string> choices = new List<string> { string.Format(CultureInfo.CurrentCulture, T("Automatique ({0})", "Automatic ({0})"), MaxWorkers()) };
             for (int core = 1; core <= MaxRenderCores; core++) choices.Add(core.ToString(CultureInfo.CurrentCulture));
-            int cores = ReadAgentCores();
+            // The agent's cores and Blender come from the program's preferences; unreadable ones give the defaults.
+            LocalStore store = new LocalStore(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Donnees", "preferences.xml"));
+            Preferences preferences;
+            try { preferences = store.Read(); } catch (Exception) { preferences = new Preferences(); }
+            int cores = Math.Max(0, preferences.SlideshowRenderAgentCores);
             ComboBox coreChoice = new ComboBox { ItemsSource = choices, MinWidth = 130, Margin = new Thickness(8, 0, 0, 0),
                 SelectedIndex = Math.Max(0, Math.Min(MaxRenderCores, cores)) };
-            coreChoice.SelectionChanged += (s, e) => { cores = Math.Max(0, coreChoice.SelectedIndex); SaveAgentCores(cores); };
+            coreChoice.SelectionChanged += (s, e) =>
+            {
+                cores = Math.Max(0, coreChoice.SelectedIndex);
+                try { store.Update(p => p.SlideshowRenderAgentCores = cores); } catch (Exception) { }
+            };
             coresRow.Children.Add(coreChoice);
             CoreTiles tiles = new CoreTiles();
             ListBox log = new ListBox { Height = 150, Margin = new Thickness(0, 8, 0, 0) };
@@ -121,7 +129,7 @@ namespace ExplorateurPlus
                 log.ScrollIntoView(log.Items[log.Items.Count - 1]);
             }));
             Action<string> setStatus = text => window.Dispatcher.BeginInvoke(new Action(() => status.Text = text));
-            RenderAgent agent = new RenderAgent(addLog, setStatus, () => Volatile.Read(ref cores));
+            RenderAgent agent = new RenderAgent(addLog, setStatus, () => Volatile.Read(ref cores)) { BlenderPreferred = preferences.SlideshowBlenderPath };
             agent.Progress = snapshot => window.Dispatcher.BeginInvoke(new Action(() =>
             {
                 tiles.Update(snapshot != null ? snapshot.Cores : null);
@@ -143,26 +151,6 @@ namespace ExplorateurPlus
             try { app.Run(window); }
             finally { agent.Dispose(); }
             return 0;
-        }
-
-        private static string AgentCoresFile { get { return Path.Combine(AgentFolder, "coeurs.txt"); } }
-
-        /// <summary>The cores the agent lends, 0 for automatic, as last chosen in its window.</summary>
-        private static int ReadAgentCores()
-        {
-            int cores;
-            try { return int.TryParse(File.ReadAllText(AgentCoresFile).Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out cores) ? Math.Max(0, cores) : 0; }
-            catch (Exception) { return 0; }
-        }
-
-        private static void SaveAgentCores(int cores)
-        {
-            try
-            {
-                Directory.CreateDirectory(AgentFolder);
-                File.WriteAllText(AgentCoresFile, cores.ToString(CultureInfo.InvariantCulture));
-            }
-            catch (Exception) { }
         }
 
         /// <summary>Whether the selection holds videos (files directly selected, and in the selected folders when
