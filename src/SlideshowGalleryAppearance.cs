@@ -111,19 +111,14 @@ namespace ExplorateurPlus
         internal static double TextureScale(double percent) { return percent <= 0 ? 100 : Clamp(percent, 25, 300, 100); }
 
         /// <summary>
-        /// Reads a surface texture chosen by the user, frozen, at up to 1024 pixels on its longest
-        /// side; a file that is not a readable picture throws.
+        /// Reads a surface texture chosen by the user through SlideshowVideo.Decode, at up to 1024
+        /// pixels on its longest side; a file that is not a readable picture throws.
         /// </summary>
         internal static BitmapSource ReadTexture(string path)
         {
-            BitmapFrame frame;
-            using (var file = File.Open(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
-                frame = BitmapDecoder.Create(file, BitmapCreateOptions.None, BitmapCacheOption.OnLoad).Frames[0];
-            BitmapSource texture = frame;
-            double scale = Math.Min(1, 1024.0 / Math.Max(1, Math.Max(frame.PixelWidth, frame.PixelHeight)));
-            if (scale < 1) texture = new TransformedBitmap(frame, new System.Windows.Media.ScaleTransform(scale, scale));
-            texture = new WriteableBitmap(texture);
-            texture.Freeze();
+            BitmapSource texture = SlideshowVideo.Decode(path, 1024);
+            // The empty message lets the caller show its own "could not be loaded" text.
+            if (texture == null) throw new InvalidDataException("");
             return texture;
         }
     }
