@@ -53,7 +53,8 @@ namespace ExplorateurPlus
             string refusal = Refusal(source);
             if (refusal != null) throw new IOException(refusal);
             string output = OutputPath(folder, source);
-            string partial = output + ".partiel";
+            // The attempt takes the reserved hidden name that listings leave out (OperationFiles.IsInternal).
+            string partial = Path.Combine(folder, ".rbdb-pdf-" + Guid.NewGuid().ToString("N") + ".tmp");
             activity.Report(BackupUi.T("Compression : ", "Compressing: ") + Path.GetFileName(source));
             using (var cancellation = CancellationTokenSource.CreateLinkedTokenSource(token))
             using (FilesBeingWritten.Writing(source))

@@ -1,6 +1,8 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Text;
+using System.Threading;
 using ExplorateurPlus;
 using Xunit;
 
@@ -61,6 +63,27 @@ public class PdfCompressionTests
             File.WriteAllText(first, "");
             string second = PdfCompression.OutputPath(folder, source);
             Assert.Equal(Path.GetFileNameWithoutExtension(first) + " (2).pdf", Path.GetFileName(second));
+        }
+        finally { Directory.Delete(folder, true); }
+    }
+
+    [Fact]
+    public void QpdfWritesUnderAReservedNameThatListingsLeaveOut()
+    {
+        string folder = Folder();
+        try
+        {
+            string source = Pdf(folder, "report.pdf", "trailer << /Root 1 0 R >>");
+            // A stand-in for qpdf notes the file it is asked to write, then writes a smaller PDF there.
+            string qpdf = Path.Combine(folder, "qpdf"), seen = Path.Combine(folder, "seen.txt");
+            File.WriteAllText(qpdf, "#!/bin/sh\nfor last; do :; done\necho \"$last\" > '" + seen + "'\nprintf %%PDF > \"$last\"\n");
+            Process.Start("chmod", "+x " + qpdf).WaitForExit();
+            Tuple<string, long> copy = PdfCompression.Compress(qpdf, source, folder, CancellationToken.None, new Progress<string>(), new Progress<int>());
+            string partial = File.ReadAllText(seen).Trim();
+            Assert.Equal(folder, Path.GetDirectoryName(partial));
+            Assert.True(OperationFiles.IsInternal(partial));
+            Assert.False(File.Exists(partial));
+            Assert.Equal("%PDF", File.ReadAllText(copy.Item1));
         }
         finally { Directory.Delete(folder, true); }
     }
