@@ -260,7 +260,7 @@ public sealed partial class FilePane : Border
                 ? Visibility.Visible : Visibility.Collapsed;
         };
         if (target == null)
-            RefreshAudioChecks = () => { if (menu.IsOpen) updateAudioMenu(); };
+            RefreshAudioChecks = () => { if (menu.IsOpen) updateAudioMenu(); RefreshPlaybackMarkers(); };
         var rename = new MenuItem { Header = L10n.T("Renommer"), InputGestureText = "F2" };
         rename.Click += (sender, e) => { activated(this); RenameSelected(); };
         menu.Items.Add(rename);
