@@ -4,8 +4,8 @@ using System.Threading.Tasks;
 
 namespace ExplorateurPlus
 {
-    /// <summary>What a pane's playback started from: the selected files, or the whole folder.</summary>
-    internal enum MediaPlaybackMode { Selection, Folder }
+    /// <summary>What a pane's playback started from: the selected files.</summary>
+    internal enum MediaPlaybackMode { Selection }
 
     /// <summary>
     /// Plays music and videos from a pane's context menu through the pane's host, which owns the
@@ -36,9 +36,8 @@ namespace ExplorateurPlus
         internal static MediaPlaybackMode Detail { get { return detail; } }
 
         /// <summary>
-        /// Plays start alone, or, as a sequence, the music or videos of the pane in display order:
-        /// from start on for Selection (only the selected ones when several are selected), from the
-        /// first one for Folder.
+        /// Plays start alone, or, as a sequence, the music or videos of the pane in display order
+        /// from start on (only the selected ones when several are selected).
         /// </summary>
         internal static Task PlayFolder(FilePane from, FileItem start, Action<string> status, MediaPlaybackMode mode, bool sequential)
         {
@@ -46,12 +45,6 @@ namespace ExplorateurPlus
             FileItem[] shown = from.Files.Items.OfType<FileItem>().ToArray();
             string[] paths;
             if (!sequential) paths = new[] { start.FullPath };
-            else if (mode == MediaPlaybackMode.Folder)
-            {
-                string family = MediaHints.Kind(start.FullPath);
-                FileItem first = shown.FirstOrDefault(item => !item.IsDirectory && MediaHints.Kind(item.FullPath) == family);
-                paths = first == null ? new string[0] : AudioPreview.Sequence(shown, first.FullPath);
-            }
             else
             {
                 FileItem[] selected = from.Files.SelectedItems.OfType<FileItem>().ToArray();
