@@ -132,9 +132,14 @@ namespace ExplorateurPlus
                 var next = Arrow("▶", 1, HorizontalAlignment.Right);
                 var save = Ui.Button(BackupUi.T("Enregistrer la rotation", "Save rotation"), SaveRotation);
                 save.Margin = new Thickness(6, 3, 6, 3);
+                save.ToolTip = BackupUi.T("Écrit la rotation dans le JPEG ou le TIFF sans le recompresser (Ctrl+S).", "Writes the rotation into the JPEG or TIFF without re-encoding it (Ctrl+S).");
+                // The window's tooltips follow Preferences.ImageViewerTooltips, which this check saves.
+                var tips = UiSettings.TooltipToggle(this, host.Store == null || host.Store.Read().ImageViewerTooltips,
+                    host.Store == null ? null : (Action<bool>)(value => host.Store.Update(p => p.ImageViewerTooltips = value)));
+                tips.Foreground = Brushes.White;
                 var top = new DockPanel { Background = new SolidColorBrush(Color.FromArgb(0x90, 0, 0, 0)), VerticalAlignment = VerticalAlignment.Top };
-                DockPanel.SetDock(save, Dock.Right);
-                top.Children.Add(save); top.Children.Add(caption);
+                DockPanel.SetDock(save, Dock.Right); DockPanel.SetDock(tips, Dock.Right);
+                top.Children.Add(save); top.Children.Add(tips); top.Children.Add(caption);
                 var grid = new Grid();
                 grid.Children.Add(stage); grid.Children.Add(notice); grid.Children.Add(previous); grid.Children.Add(next); grid.Children.Add(top); grid.Children.Add(info);
                 Content = grid;
@@ -166,6 +171,7 @@ namespace ExplorateurPlus
             {
                 var button = new Button { Content = glyph, FontSize = 28, Width = 54, Height = 90, Foreground = Brushes.White, Background = new SolidColorBrush(Color.FromArgb(0x40, 0, 0, 0)), BorderThickness = new Thickness(0), HorizontalAlignment = side, VerticalAlignment = VerticalAlignment.Center, Focusable = false, Cursor = Cursors.Hand };
                 button.Click += async delegate { await Go(step); };
+                button.ToolTip = step < 0 ? BackupUi.T("Image précédente (←, Page préc.)", "Previous image (←, Page Up)") : BackupUi.T("Image suivante (→, Page suiv.)", "Next image (→, Page Down)");
                 return button;
             }
 

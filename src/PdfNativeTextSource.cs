@@ -139,10 +139,6 @@ namespace ExplorateurPlus {
                     bool numberedHeading = PdfSpeechPacing.IsNumberedHeading(lineText);
                     bool styledHeading = IsStyledHeading(styledLine);
                     int lineEnd = searchOffset + lineText.Length;
-                    var lineBounds = styledLine.BoundingBox;
-                    // The line's vertical centre as a fraction from the page top. A line spanning
-                    // 700–720 on an 800-high page gives 0.1125.
-                    section.ClassifyLine(searchOffset, lineEnd, 1 - ((lineBounds.Top + lineBounds.Bottom) / (2 * page.Height)));
                     // Consecutive bold lines form one heading ending at its last line. A numbered
                     // next line starts a new heading instead.
                     bool headingContinues = lineIndex + 1 < lines.Length && !PdfSpeechPacing.IsNumberedHeading(lines[lineIndex + 1].Text.Trim()) && IsStyledHeading(lines[lineIndex + 1]);

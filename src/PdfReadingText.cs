@@ -26,16 +26,6 @@ namespace ExplorateurPlus
             /// <summary>Offsets in Text where a numbered heading starts, and where headings end.</summary>
             internal readonly List<int> HeadingStarts = new List<int>();
             internal readonly List<int> HeadingEnds = new List<int>();
-            internal readonly List<Line> Lines = new List<Line>();
-
-            /// <summary>
-            /// Records the line spanning Text[start, end) and its vertical centre as a fraction
-            /// of the page height from the top.
-            /// </summary>
-            internal void ClassifyLine(int start, int end, double verticalCentre)
-            {
-                Lines.Add(new Line { Start = start, End = end, VerticalCentre = verticalCentre });
-            }
         }
 
         internal sealed class Word
@@ -43,13 +33,6 @@ namespace ExplorateurPlus
             internal int Offset;
             internal int Length;
             internal Rect Bounds;
-        }
-
-        internal struct Line
-        {
-            internal int Start;
-            internal int End;
-            internal double VerticalCentre;
         }
     }
 
