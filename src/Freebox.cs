@@ -24,7 +24,7 @@ namespace ExplorateurPlus
         /// <summary>Active IPv4 address, else an active IPv6 one, else null.</summary>
         internal string Address;
         /// <summary>The address that drives are mapped on: the normalised IP, or null.</summary>
-        internal string Host { get { IPAddress ip; return IPAddress.TryParse(Address, out ip) ? ip.ToString() : null; } }
+        internal string Host { get { return WifiDriveDialog.DeviceAddress(this); } }
     }
 
     /// <summary>An answer of the Freebox that the Wi-Fi panel shows as is.</summary>

@@ -38,6 +38,23 @@ public class LocalStoreTests : IDisposable
     }
 
     [Fact]
+    public void DeviceNamesAndIconsOfTheNetworkGridAreReadBackByMac()
+    {
+        // The discovery dialog names a device and gives it an icon through the store; a later scan
+        // finds both again by MAC address, even at another IP address.
+        var store = new LocalStore(File("preferences.xml"));
+        string icon = File("phone.ico");
+        store.Update(p => LocalNetworkGrid.SetName(p.LocalNetworkNames, "AA-BB-CC-00-11-22", "10.0.0.20", "Téléphone"));
+        store.Update(p => LocalNetworkGrid.SetIcon(p.LocalNetworkNames, "aa-bb-cc-00-11-22", "10.0.0.20", icon));
+        LocalNetworkName known = LocalNetworkGrid.FindName(new LocalStore(File("preferences.xml")).Read().LocalNetworkNames, "AA-BB-CC-00-11-22", "10.0.0.21");
+        Assert.Equal(new[] { "Téléphone", icon }, new[] { known.Name, known.IconPath });
+        // Removing the icon keeps the name.
+        store.Update(p => LocalNetworkGrid.SetIcon(p.LocalNetworkNames, "AA-BB-CC-00-11-22", "10.0.0.20", ""));
+        known = LocalNetworkGrid.FindName(new LocalStore(File("preferences.xml")).Read().LocalNetworkNames, "AA-BB-CC-00-11-22", "");
+        Assert.Equal(new[] { "Téléphone", "" }, new[] { known.Name, known.IconPath });
+    }
+
+    [Fact]
     public void SecondInstanceStartsFromTheSharedFileAndWritesItsOwn()
     {
         // Program gives instance 2 its own file, read from the shared one until it is written.
