@@ -144,8 +144,9 @@ namespace ExplorateurPlus
                         var folders=(lastResult?.RemovedDirectories ?? new List<Tuple<string,string>>()).Concat((lastResult?.MovedEntries ?? new List<CopyEntry>()).Select(entry=>Tuple.Create(entry.Source, entry.Destination))).ToArray();
                         var recovery=journal;
                         // With true, references move from destination back to source, for undo.
-                        // Pairs that involve remote drives rename the drive favorites instead.
-                        Action<bool> relocateFavorites=shortcutUndo=>{foreach(var moved in folders){FtpDrive fromDrive,toDrive;string fromRemote,toRemote;if(store.PathReferenceTransfer(moved.Item1,moved.Item2,ftp.Active(),out fromDrive,out fromRemote,out toDrive,out toRemote)){if(fromDrive!=null)ftp.RenameFavoriteTarget(fromDrive,fromRemote);if(toDrive!=null)ftp.RenameFavoriteTarget(toDrive,toRemote);}else if(shortcutUndo?store.MovePathReferences(moved.Item2,moved.Item1):store.MovePathReferences(moved.Item1,moved.Item2))RefreshQuickAccess();}};
+                        // Pairs that involve remote drives also make those drives forget their cached
+                        // listings (FtpMounts.RenameFavoriteTarget); the favourites follow every pair.
+                        Action<bool> relocateFavorites=shortcutUndo=>{foreach(var moved in folders){FtpDrive fromDrive,toDrive;string fromRemote,toRemote;if(store.PathReferenceTransfer(moved.Item1,moved.Item2,ftp.Active(),out fromDrive,out fromRemote,out toDrive,out toRemote)){if(fromDrive!=null)ftp.RenameFavoriteTarget(fromDrive,fromRemote);if(toDrive!=null)ftp.RenameFavoriteTarget(toDrive,toRemote);}if(shortcutUndo?store.MovePathReferences(moved.Item2,moved.Item1):store.MovePathReferences(moved.Item1,moved.Item2))RefreshQuickAccess();}};
                         editHistory.RecordApplied(move ? "le déplacement" : "la copie",
                             async()=>{await Task.Run(()=>recovery.Rollback());relocateFavorites(true);if(annotationBefore!=null&&afterAnnotations!=null)annotationBefore.Restore(store,afterAnnotations);},
                             async()=>{await Task.Run(()=>recovery.Replay());relocateFavorites(false);if(annotationBefore!=null&&afterAnnotations!=null)afterAnnotations.Restore(store,annotationBefore);},
