@@ -69,8 +69,10 @@ namespace ExplorateurPlus
                 {
                     if (ex.ErrorCode == ManagementStatus.InvalidClass) snapshot.Issues.Add(new HardwareIssue { Provider = provider, Reason = HardwareIssueReason.InvalidClass });
                     else if (ex.ErrorCode == ManagementStatus.AccessDenied) snapshot.Issues.Add(new HardwareIssue { Provider = provider, Reason = HardwareIssueReason.AccessDenied });
+                    // A provider that is not installed has no namespace: no issue.
+                    else if (ex.ErrorCode != ManagementStatus.InvalidNamespace) snapshot.Issues.Add(new HardwareIssue { Provider = provider, Reason = HardwareIssueReason.Unavailable });
                 }
-                catch (Exception ex) when (ex is COMException || ex is UnauthorizedAccessException || ex is PlatformNotSupportedException) { }
+                catch (Exception ex) when (ex is COMException || ex is UnauthorizedAccessException || ex is PlatformNotSupportedException) { snapshot.Issues.Add(new HardwareIssue { Provider = provider, Reason = HardwareIssueReason.Unavailable }); }
             }
             if (gpu != null && gpu.Initialized)
             {
