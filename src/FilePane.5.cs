@@ -146,6 +146,12 @@ public sealed partial class FilePane : Border
         var slideshowOpening = false;
         slideshow.Click += async (sender, e) =>
         {
+            // A folder goes to the folder slideshow, which asks about its subfolders and scans it.
+            if (Files.SelectedItem is FileItem folder && folder.IsDirectory)
+            {
+                menuActions.Slideshow_Click(sender, e);
+                return;
+            }
             if (slideshowOpening)
             {
                 return;
@@ -167,7 +173,7 @@ public sealed partial class FilePane : Border
                         owner: Window.GetWindow(this));
                     return;
                 }
-                var preferences = PreferencesStore.Load();
+                var preferences = store.Read();
                 if (!files.Any((FileItem item) => ShowLightbox.KindOf(item) == ShowKind.Image))
                 {
                     await Dialogs.ShowMessage(L10n.T("Aucune image dans ce dossier."),
@@ -180,13 +186,9 @@ public sealed partial class FilePane : Border
                         owner: Window.GetWindow(this));
                     return;
                 }
-                // A saved choice skips the dialog. In that case showPlaques keeps false and
-                // excludeNamesakes keeps true, the initial values set here.
-                var saved = preferences.SlideShowSubfolders;
-                var showPlaques = false;
-                var excludeNamesakes = true;
-                var includeSubfolders = saved ?? AskSlideshowSubfolders(Window.GetWindow(this),
-                    !ExtensionSettingsView, preferences.SlideShowPlaques,
+                bool showPlaques, excludeNamesakes;
+                var includeSubfolders = AskSlideshowSubfolders(Window.GetWindow(this),
+                    !ExtensionSettingsView, preferences.SlideshowShowDirectoryPlaques,
                     out showPlaques, out excludeNamesakes);
                 // Null means the dialog was cancelled. No scan starts and the button is never
                 // disabled.
@@ -194,6 +196,9 @@ public sealed partial class FilePane : Border
                 {
                     return;
                 }
+                // The plaque choice is remembered in the preferences, as the folder slideshow does.
+                if (!ExtensionSettingsView && showPlaques != preferences.SlideshowShowDirectoryPlaques)
+                    store.UpdateSession(p => p.SlideshowShowDirectoryPlaques = showPlaques);
                 slideshow.IsEnabled = false;
                 try
                 {
@@ -212,8 +217,7 @@ public sealed partial class FilePane : Border
                     // different one, which avoids a preferences write on every run.
                     if (preferences.SlideShowKind != kind)
                     {
-                        preferences.SlideShowKind = kind;
-                        PreferencesStore.Save(preferences);
+                        store.UpdateSession(p => p.SlideShowKind = kind);
                     }
                 }
                 finally
@@ -256,7 +260,7 @@ public sealed partial class FilePane : Border
             // playback.
             sequence.IsChecked = play.IsChecked && MediaPlayback.Sequence
                 && MediaPlayback.Detail == MediaPlaybackMode.Selection;
-            slideshow.Visibility = selected != null && ShowLightbox.StartsSlideshow(selected)
+            slideshow.Visibility = selected != null && (selected.IsDirectory || ShowLightbox.StartsSlideshow(selected))
                 ? Visibility.Visible : Visibility.Collapsed;
         };
         if (target == null)
@@ -635,8 +639,8 @@ public sealed partial class FilePane : Border
     private async Task<string[]> ScanSlideshowFolder(string path, bool includeSubfolders,
         string start, bool excludeNamesakes = false)
     {
-        // The image scan runs off the UI thread so the progress strip keeps animating.
-        return await Task.Run(() => SlideshowFiles.FolderSequence(path, includeSubfolders, start, null, excludeNamesakes));
+        // The counting scan shows the number of images found on the animated strip.
+        return await ScanSlideshowFolderAsync(path, includeSubfolders, start, excludeNamesakes);
     }
 
     private void ShowSlideshowScan(string message, bool active)

@@ -73,6 +73,8 @@ public sealed partial class Preferences {
     public int SlideshowMp4ResolutionHeight { get; set; }
     public bool SlideshowAutoplay { get; set; }
     public bool SlideshowShowDirectoryPlaques { get; set; }
+    /// <summary>The kind of media the last slideshow started from a pane showed.</summary>
+    public ShowKind SlideShowKind { get; set; } = ShowKind.Image;
     public bool SlideshowUseBlender { get; set; }
     public int SlideshowMp4RenderCores { get; set; }
     public bool SlideshowMp4RemoteEnabled { get; set; }
