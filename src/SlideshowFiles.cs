@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 
 namespace ExplorateurPlus
 {
@@ -20,16 +21,14 @@ namespace ExplorateurPlus
         }
 
         /// <summary>
-        /// The pictures of a folder, and of its subfolders when asked, folder by folder in name
-        /// order, reporting the count found as it goes. excludeNamesakes keeps only the first picture
-        /// of each name (without its extension), so a picture saved in two formats or copied into two
-        /// folders shows once.
+        /// The pictures of a folder (SVG drawings included), and of its subfolders when asked, folder
+        /// by folder in name order, reporting the count found as it goes. excludeNamesakes skips the
+        /// pictures of a subfolder named like it, even with a number or the words in another order.
         /// </summary>
         internal static string[] FolderSequence(string folder, bool includeSubfolders, string start, IProgress<int> progress,
             bool excludeNamesakes)
         {
             var found = new List<string>();
-            var names = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             var pending = new Stack<string>();
             pending.Push(folder);
             while (pending.Count > 0)
@@ -45,9 +44,11 @@ namespace ExplorateurPlus
                 {
                     continue;
                 }
-                foreach (string file in files.Where(SlideshowCatalog.IsImage).OrderBy(file => Path.GetFileName(file), StringComparer.CurrentCultureIgnoreCase))
+                string folderWords = excludeNamesakes && current != folder ? NameWords(Path.GetFileName(current)) : "";
+                foreach (string file in files.Where(file => SlideshowCatalog.IsImage(file) || SlideshowCatalog.IsVector(file))
+                    .OrderBy(file => Path.GetFileName(file), StringComparer.CurrentCultureIgnoreCase))
                 {
-                    if (excludeNamesakes && !names.Add(Path.GetFileNameWithoutExtension(file))) continue;
+                    if (folderWords.Length > 0 && NameWords(Path.GetFileNameWithoutExtension(file)) == folderWords) continue;
                     found.Add(file);
                 }
                 if (progress != null) progress.Report(found.Count);
@@ -62,6 +63,13 @@ namespace ExplorateurPlus
                 }
             }
             return StartAt(found.ToArray(), start);
+        }
+
+        /// <summary>The words of a name without its numbers, in lower case and sorted: "Dupont Jean 2" gives "dupont jean".</summary>
+        static string NameWords(string name)
+        {
+            return string.Join(" ", Regex.Matches(name, @"\p{L}+").Cast<Match>()
+                .Select(word => word.Value.ToLowerInvariant()).OrderBy(word => word, StringComparer.Ordinal));
         }
 
         /// <summary>

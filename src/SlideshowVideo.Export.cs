@@ -163,10 +163,13 @@ namespace ExplorateurPlus
         internal static BitmapSource Decode(string path, int limit)
         {
             if (string.IsNullOrEmpty(path)) return null;
+            bool vector = SlideshowCatalog.IsVector(path);
             string local;
             lock (localCopies) if (localCopies.TryGetValue(path, out local)) path = local;
             try
             {
+                // A drawing is rasterised as the slideshow shows it, at the limit asked for.
+                if (vector) return SlideshowSvg.Draw(path, limit > 0 ? limit : SlideshowSvg.LongestSide);
                 using (FileStream file = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
                 {
                     BitmapFrame frame = BitmapDecoder.Create(file, BitmapCreateOptions.DelayCreation, BitmapCacheOption.None).Frames[0];

@@ -32,7 +32,8 @@ public class SlideshowFilesTests : IDisposable
 
     public SlideshowFilesTests()
     {
-        foreach (string file in new[] { "b.jpg", "a.png", "notes.txt", Path.Combine("Monet", "Nymphéas.jpg"), Path.Combine("Monet", "a.jpg"), Path.Combine("Zola", "c.gif") })
+        foreach (string file in new[] { "b.jpg", "a.png", "notes.txt", "clip.mp4", Path.Combine("Monet", "Nymphéas.jpg"), Path.Combine("Monet", "a.jpg"),
+            Path.Combine("Monet", "Monet 2.jpg"), Path.Combine("Monet", "croquis.svg"), Path.Combine("Zola Emile", "c.gif"), Path.Combine("Zola Emile", "Emile Zola 3.gif") })
         {
             Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(root, file)));
             File.WriteAllText(Path.Combine(root, file), "");
@@ -43,19 +44,51 @@ public class SlideshowFilesTests : IDisposable
 
     sealed class Counts : IProgress<int> { internal readonly List<int> Seen = new List<int>(); public void Report(int value) { Seen.Add(value); } }
 
+    // As FilePane.12.cs's ScanSlideshowFolderAsync scans a folder for the slideshow.
     [Fact]
     public void AFolderGivesItsPicturesFolderByFolderFromTheChosenStart()
     {
         var counts = new Counts();
         string[] all = SlideshowFiles.FolderSequence(root, true, null, counts, false);
-        Assert.Equal(new[] { "a.png", "b.jpg", Path.Combine("Monet", "a.jpg"), Path.Combine("Monet", "Nymphéas.jpg"), Path.Combine("Zola", "c.gif") },
+        Assert.Equal(new[] { "a.png", "b.jpg", Path.Combine("Monet", "a.jpg"), Path.Combine("Monet", "croquis.svg"), Path.Combine("Monet", "Monet 2.jpg"),
+            Path.Combine("Monet", "Nymphéas.jpg"), Path.Combine("Zola Emile", "c.gif"), Path.Combine("Zola Emile", "Emile Zola 3.gif") },
             all.Select(path => path.Substring(root.Length + 1)));
-        Assert.Equal(5, counts.Seen.Last());
-        string[] unique = SlideshowFiles.FolderSequence(root, true, Path.Combine(root, "Zola", "c.gif"), null, true);
-        // The second "a" is a namesake; the sequence turns to begin at the chosen picture.
-        Assert.Equal(new[] { Path.Combine("Zola", "c.gif"), "a.png", "b.jpg", Path.Combine("Monet", "Nymphéas.jpg") },
-            unique.Select(path => path.Substring(root.Length + 1)));
+        Assert.Equal(8, counts.Seen.Last());
+        string[] chosen = SlideshowFiles.FolderSequence(root, true, Path.Combine(root, "Zola Emile", "c.gif"), null, true);
+        // The pictures named like their subfolder go, with a number or the words turned round; the
+        // sequence turns to begin at the chosen picture.
+        Assert.Equal(new[] { Path.Combine("Zola Emile", "c.gif"), "a.png", "b.jpg", Path.Combine("Monet", "a.jpg"), Path.Combine("Monet", "croquis.svg"),
+            Path.Combine("Monet", "Nymphéas.jpg") }, chosen.Select(path => path.Substring(root.Length + 1)));
         Assert.Equal(2, SlideshowFiles.FolderSequence(root, false, null, null, false).Length);
+    }
+
+    // As FilePane.5.cs hands the pane's listed images and videos to ShowLightbox.Show.
+    [Fact]
+    public void TheSlideshowKeepsThePathsOfTheKindAskedFor()
+    {
+        FileItem[] listed = new[] { "a.png", "b.jpg", "clip.mp4" }.Select(name => new FileItem { Name = name, FullPath = Path.Combine(root, name) })
+            .Where(ShowLightbox.Matches).ToArray();
+        var kind = ShowKind.Image;
+        Assert.Equal(new[] { "b.jpg", "a.png" }, ShowLightbox.Sequence(listed.Select(item => item.FullPath).ToArray(), listed[1], ref kind).Select(Path.GetFileName));
+        Assert.Equal(ShowKind.Image, kind);
+        // A kind that none of the paths has gives way to the start's.
+        kind = ShowKind.Video;
+        Assert.Equal(new[] { "a.png", "b.jpg" }, ShowLightbox.Sequence(new[] { listed[0].FullPath, listed[1].FullPath }, listed[0], ref kind).Select(Path.GetFileName));
+        Assert.Equal(ShowKind.Image, kind);
+    }
+
+    // As FilePane.11.cs and FilePane.5.cs remember the slideshow choices in the preferences.
+    [Fact]
+    public void TheSlideshowChoicesAreReadBackFromThePreferences()
+    {
+        var store = new LocalStore(Path.Combine(root, "preferences.xml"));
+        Assert.False(store.Read().SlideshowShowDirectoryPlaques);
+        Assert.Equal(ShowKind.Image, store.Read().SlideShowKind);
+        store.UpdateSession(p => p.SlideshowShowDirectoryPlaques = true);
+        store.UpdateSession(p => p.SlideShowKind = ShowKind.Video);
+        Preferences read = new LocalStore(Path.Combine(root, "preferences.xml")).Read();
+        Assert.True(read.SlideshowShowDirectoryPlaques);
+        Assert.Equal(ShowKind.Video, read.SlideShowKind);
     }
 
     [Fact]
