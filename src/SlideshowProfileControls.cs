@@ -9,14 +9,13 @@ using System.Windows.Controls;
 namespace ExplorateurPlus
 {
     /// <summary>
-    /// The slideshow's saved profiles: pick one to load it, save the current settings under a name,
-    /// delete one, or make one the settings the next slideshow opens with. Profiles are kept beside
-    /// the preferences, shared by every window.
+    /// The slideshow's saved profiles: choosing one applies it at once; save the current settings
+    /// under a name, rename or delete one. Profiles are kept beside the preferences, shared by every
+    /// window.
     /// </summary>
     internal sealed class SlideshowProfileControls : WrapPanel
     {
         private readonly Window owner;
-        private readonly LocalStore settings;
         private readonly SlideshowProfileStore store;
         private readonly Func<SlideshowProfile> capture;
         private readonly Func<SlideshowProfile, Task> apply;
@@ -24,18 +23,23 @@ namespace ExplorateurPlus
         private readonly ComboBox names = new ComboBox { IsEditable = true, Width = 220, Margin = new Thickness(0, 0, 8, 4),
             VerticalAlignment = VerticalAlignment.Center };
         private List<SlideshowProfile> profiles = new List<SlideshowProfile>();
+        private bool reloading;
 
         internal SlideshowProfileControls(Window owner, LocalStore settings, Func<SlideshowProfile> capture,
             Func<SlideshowProfile, Task> apply, Action<string> message)
         {
-            this.owner = owner; this.settings = settings; this.capture = capture; this.apply = apply; this.message = message;
+            this.owner = owner; this.capture = capture; this.apply = apply; this.message = message;
             store = new SlideshowProfileStore(Path.GetDirectoryName(Path.GetFullPath(settings.FilePath)));
             HelpTips.Tip(names, "Nom du profil à enregistrer, ou profil enregistré à charger.", "Name of the profile to save, or saved profile to load.", 420);
             Children.Add(names);
+            // A profile chosen in the list is applied at once; the list's own reloads apply nothing,
+            // nor does a name being typed (no text search, which would pick a profile halfway).
+            names.IsTextSearchEnabled = false;
+            names.SelectionChanged += async (s, e) => { if (!reloading && names.SelectedItem is SlideshowProfile) await Run(Load); };
             Add(BackupUi.T("Charger", "Load"), Load);
             Add(BackupUi.T("Enregistrer", "Save"), Save);
+            Add(BackupUi.T("Renommer…", "Rename…"), Rename);
             Add(BackupUi.T("Supprimer", "Delete"), Delete);
-            Add(BackupUi.T("Par défaut", "As default"), MakeDefault);
             Reload(null);
         }
 
@@ -61,9 +65,14 @@ namespace ExplorateurPlus
         {
             profiles = store.Read().Where(profile => profile != null && !string.IsNullOrWhiteSpace(profile.Name))
                 .OrderBy(profile => profile.Name, StringComparer.CurrentCultureIgnoreCase).ToList();
-            names.ItemsSource = profiles;
-            names.SelectedItem = select == null ? null : SlideshowProfileStore.Find(profiles, select);
-            if (select != null && names.SelectedItem == null) names.Text = select;
+            reloading = true;
+            try
+            {
+                names.ItemsSource = profiles;
+                names.SelectedItem = select == null ? null : SlideshowProfileStore.Find(profiles, select);
+                if (select != null && names.SelectedItem == null) names.Text = select;
+            }
+            finally { reloading = false; }
         }
 
         private SlideshowProfile Selected
@@ -95,6 +104,20 @@ namespace ExplorateurPlus
             Reload(profile.Name);
         }
 
+        private void Rename()
+        {
+            SlideshowProfile profile = Selected;
+            if (profile == null) { message(BackupUi.T("Choisissez un profil enregistré.", "Choose a saved profile.")); return; }
+            string name = (BackupUi.Prompt(owner, BackupUi.T("Renommer le profil", "Rename profile"), profile.Name) ?? "").Trim();
+            if (name.Length == 0) return;
+            bool? renamed = store.Rename(profile, name);
+            if (renamed == null)
+                message(string.Format(BackupUi.T("Un profil s’appelle déjà « {0} ».", "A profile is already named “{0}”."), name));
+            else if (renamed == false)
+                message(BackupUi.T("Le profil a changé dans une autre fenêtre.", "The profile changed in another window."));
+            Reload(renamed == true ? name : profile.Name);
+        }
+
         private void Delete()
         {
             SlideshowProfile profile = Selected;
@@ -104,14 +127,6 @@ namespace ExplorateurPlus
             if (!store.Delete(profile))
                 message(BackupUi.T("Le profil a changé dans une autre fenêtre.", "The profile changed in another window."));
             Reload(null);
-        }
-
-        private void MakeDefault()
-        {
-            SlideshowProfile profile = Selected;
-            if (profile == null) return;
-            settings.Update(preferences => profile.SaveAsCurrent(preferences));
-            message(string.Format(BackupUi.T("Le prochain diaporama s’ouvrira avec « {0} ».", "The next slideshow opens with “{0}”."), profile.Name));
         }
     }
 }
