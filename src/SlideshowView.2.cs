@@ -135,6 +135,8 @@ public sealed partial class SlideshowView : Grid, IDisposable {
    : await ReadAsync(path, token);
  }
  public async Task BeginAsync() {
+  // The first run begins: from now on a change of options rebuilds the sequence or restarts the tour.
+  firstRun = false;
   if (disposed || paths.Length == 0) return;
   moving = true; UpdateControls(); ClearCard(); ResetDecode(); position = 0; prefetchIndex = 0; prefetched = Load(paths[0], decoding.Token);
   previous.Source = null; current.Source = null; caption.Text = ""; FinishFade();

@@ -45,6 +45,8 @@ namespace ExplorateurPlus
             GalleryPhysicalSize = physicalSize ?? (path => null);
             MotionSeed = Environment.TickCount;
             playing = autoplay;
+            // Until the window starts the view (BeginAsync), option changes neither rebuild nor start anything.
+            firstRun = true;
             decoding = new CancellationTokenSource();
             loader = customReader;
             phase = new System.Diagnostics.Stopwatch();
