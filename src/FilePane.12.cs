@@ -12,7 +12,7 @@ namespace ExplorateurPlus
     {
         sealed partial class MenuState
         {
-            async void OnMenuOpened(object s, RoutedEventArgs e)
+            internal async void OnMenuOpened(object s, RoutedEventArgs e)
             {
                 var scope = new SelectionScope();
                 scope.state = this;

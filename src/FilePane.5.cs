@@ -370,6 +370,7 @@ public sealed partial class FilePane : Border
         foreach (var format in ImageConversion.Targets)
         {
             var entry = new MenuItem { Header = format.Extension, Tag = format };
+            convertImage.SubmenuOpened += new ConversionEntry { format = format, entry = entry }.ShowTip;
             // Each format has its own entry and handler, since foreach variables are captured per
             // iteration. Enablement is rechecked against the whole selection every time the
             // submenu opens.
@@ -427,12 +428,6 @@ public sealed partial class FilePane : Border
         var colorItem = new MenuItem { Header = L10n.T("Changer la couleur du dossier") };
         // The array alternates a label and a hex colour, so its length must stay even for the
         // index + 1 read. The label also serves as the L10n key.
-        // "Par défaut" stores the default folder colour, the one a new listing gives folders.
-        Action<string, string> folderColor = (path, color) =>
-        {
-            store.Update(p => p.Get(path).Color = color);
-            refreshAll();
-        };
         var colors = new[] { "Par défaut", "#B68932", "Jaune", "#D8AC25", "Orange", "#DE8426", "Rouge", "#D6534D", "Rose", "#D2589D", "Violet", "#8654BC", "Bleu", "#327BC3", "Turquoise", "#159D9A", "Vert", "#3C9755", "Gris", "#7A8796" };
         for (var index = 0; index < colors.Length; index += 2)
         {
@@ -440,17 +435,14 @@ public sealed partial class FilePane : Border
             var color = colors[index + 1];
             var sample = new Border { Width = 16, Height = 12, CornerRadius = new CornerRadius(2), BorderBrush = Ui.Brush("#64748B"), BorderThickness = new Thickness(1) };
             var entry = new MenuItem { Header = L10n.T(colorLabel), Icon = sample };
-            colorItem.SubmenuOpened += (sender, e) =>
-            {
-                sample.Background = Ui.Brush(color);
-            };
+            var colorEntry = new ColorEntry { colorLabel = colorLabel, color = color, sample = sample };
+            colorItem.SubmenuOpened += colorEntry.PaintSample;
             entry.Click += (sender, e) =>
             {
                 activated(this);
-                // Only directories are coloured. Selected files are skipped without a message.
-                if (Files.SelectedItem is FileItem item)
-                    foreach (FileItem folder in Files.SelectedItems.OfType<FileItem>().Where(selected => selected.IsDirectory))
-                        folderColor(folder.FullPath, color);
+                // The state of the menu that is open: ApplyColor colours its selected folders.
+                colorEntry.state = menuState;
+                colorEntry.ApplyColor(sender, e);
             };
             colorItem.Items.Add(entry);
         }
@@ -510,6 +502,17 @@ public sealed partial class FilePane : Border
         delete.Icon = CommandIcons.Create("delete");
         permanent.Icon = CommandIcons.Create("permanent");
 
+        // MenuState.OnMenuOpened sets the entries first; the handler below then refines them.
+        ShareMenuActions(menu, target, store, refreshAll, pin, renamedFolder, unpin, new MenuState
+        {
+            openItem = openItem, explorerItem = explorerItem, lightbox = lightbox, openWith = openWith, pdfReader = pdfReader,
+            play = play, sequence = sequence, slideshow = slideshow, artworkDimensions = artworkDimensions, rename = rename,
+            titleItem = titleItem, commentItem = commentItem, copyItem = copyItem, moveItem = moveItem, pasteItem = pasteItem,
+            duplicateItem = duplicateItem, pdfCompression = pdfCompression, videoCompression = videoCompression,
+            convertImage = convertImage, newFolder = newFolder, pinItem = pinItem, colorItem = colorItem, folderIcon = folderIcon,
+            extensionColor = extensionColor, properties = properties, delete = delete, permanent = permanent,
+            updateAudioMenu = updateAudioMenu
+        });
         var openingVersion = 0;
         menu.Opened += (sender, e) =>
         {
@@ -574,8 +577,6 @@ public sealed partial class FilePane : Border
                     ? L10n.T("Retirer de l’accès rapide") : L10n.T("Épingler à l’accès rapide");
             colorItem.IsEnabled = item != null && item.IsDirectory && permitted && target == null;
             folderIcon.IsEnabled = item != null && item.IsDirectory && target == null;
-            folderIcon.Visibility = Browser.NavigationMode == BrowserNavigationMode.Standard
-                ? Visibility.Visible : Visibility.Collapsed;
             extensionColor.IsEnabled = item != null && CanEditExtensionColor(item);
             extensionColor.Header = item != null && ExtensionOf(item) == null && item.IsDirectory
                 ? L10n.T("Changer la couleur du type de dossier…")
@@ -614,7 +615,6 @@ public sealed partial class FilePane : Border
                     BeginCommentEdit();
                 }
             };
-        ShareMenuActions(menu, target, store, refreshAll, pin, renamedFolder, unpin, properties);
         return menu;
     }
 

@@ -17,11 +17,12 @@ namespace ExplorateurPlus
         private MenuState menuState;
 
         /// <summary>
-        /// Builds the state that a menu's handlers share. A target's menu acts on the target's
+        /// Builds the state that a menu's handlers share, around the menu's entries given in
+        /// state, and hooks state.OnMenuOpened to the menu. A target's menu acts on the target's
         /// item and hands the commands that need the pane to the target.
         /// </summary>
         private void ShareMenuActions(ContextMenu menu, DuplicateMenuTarget target, LocalStore store, Action refreshAll,
-            Action<string> pin, Action<string, string> renamedFolder, Action<string> unpin, MenuItem properties)
+            Action<string> pin, Action<string, string> renamedFolder, Action<string> unpin, MenuState state)
         {
             Func<FileItem[]> selection = () => target != null ? new[] { target.Item } : Files.SelectedItems.OfType<FileItem>().ToArray();
             Func<Window> owner = () => target != null ? target.Owner : Window.GetWindow(this);
@@ -31,16 +32,14 @@ namespace ExplorateurPlus
                 focused = () => target != null ? target.Item : Files.SelectedItem as FileItem,
                 usePane = action => { if (target == null) { activated(this); action(); } else target.UsePane(action); },
                 store = store, refreshAll = refreshAll, pin = pin, unpin = unpin, renamedFolder = renamedFolder,
-                properties = properties
+                properties = state.properties
             };
             actions.allPinned = actions.AllSelectedPinned;
             actions.showLightbox = actions.ShowLightboxAsync;
-            var state = new MenuState
-            {
-                pane = this, target = target, menu = menu, selection = selection, owner = owner, store = store,
-                refreshAll = refreshAll, pin = pin, unpin = unpin, allPinned = actions.allPinned, properties = properties
-            };
+            state.pane = this; state.target = target; state.menu = menu; state.selection = selection; state.owner = owner;
+            state.store = store; state.refreshAll = refreshAll; state.pin = pin; state.unpin = unpin; state.allPinned = actions.allPinned;
             menu.Opened += (s, e) => { menuActions = actions; menuState = state; };
+            menu.Opened += state.OnMenuOpened;
             if (target != null) return;
             menuActions = actions;
             menuState = state;

@@ -16,9 +16,6 @@ namespace ExplorateurPlus
     {
         internal static string NewFolderTitle { get { return L10n.T("Nouveau dossier"); } }
 
-        /// <summary>How the panes navigate; folder icons are edited in the standard mode.</summary>
-        internal static BrowserNavigationMode NavigationMode { get { return BrowserNavigationMode.Standard; } }
-
         /// <summary>The computer itself (This PC): an entry without a folder path, or a shell name.</summary>
         internal static bool IsThisPCItem(FileItem item)
         {
@@ -26,8 +23,6 @@ namespace ExplorateurPlus
                 || item.FullPath.StartsWith("shell:", StringComparison.OrdinalIgnoreCase));
         }
     }
-
-    internal enum BrowserNavigationMode { Standard }
 
     /// <summary>A menu command that runs an action.</summary>
     internal sealed class ActionCommand : ICommand
