@@ -15,29 +15,21 @@ namespace ExplorateurPlus
     /// </summary>
     public sealed partial class ExplorerController
     {
-        // Copy options of the transfer panel.
+        // Copy options and clipboard line that only TransferFilesAsync reads. Nothing calls it
+        // (paste, drop and duplicate go through PasteOrMove), so the window has no such controls.
         private TextBox NameBox, FilterBox, MinSizeBox, MaxSizeBox, MinKBox, MaxKBox, ExcludedPathsBox;
         private ComboBox CriteriaBox, IfExistsBox, ProcessModeBox;
         private CheckBox IncrementalBox, ArchiveBox;
+        private TextBlock TheButtonClipItSha;
         // Picture paste: file name and format.
         private TextBox ImageNameBox;
         private RadioButton JpegRadio, BmpRadio;
-        // Clipboard summary line.
-        private TextBlock TheButtonClipItSha;
 
-        /// <summary>Binds the fields above to the window's elements of the same name.</summary>
+        /// <summary>Binds the picture paste fields to the window's elements of the same name.</summary>
         private void BindWindowControls()
         {
-            NameBox = Find<TextBox>("NameBox"); FilterBox = Find<TextBox>("FilterBox");
-            MinSizeBox = Find<TextBox>("MinSizeBox"); MaxSizeBox = Find<TextBox>("MaxSizeBox");
-            MinKBox = Find<TextBox>("MinKBox"); MaxKBox = Find<TextBox>("MaxKBox");
-            ExcludedPathsBox = Find<TextBox>("ExcludedPathsBox");
-            CriteriaBox = Find<ComboBox>("CriteriaBox"); IfExistsBox = Find<ComboBox>("IfExistsBox");
-            ProcessModeBox = Find<ComboBox>("ProcessModeBox");
-            IncrementalBox = Find<CheckBox>("IncrementalBox"); ArchiveBox = Find<CheckBox>("ArchiveBox");
             ImageNameBox = Find<TextBox>("ImageNameBox");
             JpegRadio = Find<RadioButton>("JpegRadio"); BmpRadio = Find<RadioButton>("BmpRadio");
-            TheButtonClipItSha = Find<TextBlock>("TheButtonClipItSha");
         }
 
         /// <summary>The number typed in a box, 0 when it holds none.</summary>
