@@ -264,6 +264,8 @@ namespace ExplorateurPlus
                 var result = redo ? await editHistory.RedoFileAction() : await editHistory.UndoFileAction();
                 left.Refresh();
                 right.Refresh();
+                // The pins may have followed the moved items (HistoryAction.References).
+                if (result != null) RefreshQuickAccess();
                 // A null result means the file history had nothing to undo or redo.
                 Status(result == null ? (redo ? L10n.T("Aucune action à rétablir") : L10n.T("Aucune action à annuler")) : L10n.T((redo ? "Rétabli : " : "Annulé : ") + result.Label + " — " + result.Count + " élément(s)."));
             }

@@ -354,7 +354,7 @@ namespace ExplorateurPlus {
                 Broadcast("PathRenamed", new object[] { path, Path.Combine(parent, target), folder ? "directory" : "file" });
                 DesktopFolderCustomization.RenameIconFolder(path,Path.Combine(parent,target));
             }
-            editHistory.Add(L10n.T("renommage de ")+old, new HistoryAction("renommage",L10n.T("renommage"),L10n.F(L10n.T("{0} renommé en {1}"),old,target),new[]{path},new[]{Path.Combine(parent,target)},false));
+            editHistory.Add(L10n.T("renommage de ")+old, new HistoryAction("renommage",L10n.T("renommage"),L10n.F(L10n.T("{0} renommé en {1}"),old,target),new[]{path},new[]{Path.Combine(parent,target)},false){References=store});
             pane.ApplyKnownChanges(new[]{Tuple.Create(path,Path.Combine(parent,target))},new string[0],null,null,false);
             pane.SelectKnownPath(Path.Combine(parent,target));
             FollowFolderMoves(new[]{Tuple.Create(path,Path.Combine(parent,target))});

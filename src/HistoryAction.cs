@@ -17,6 +17,11 @@ namespace ExplorateurPlus
         public bool Irreversible { get; private set; }
         /// <summary>The history's label, set when the action is recorded.</summary>
         public string Title { get; internal set; }
+        /// <summary>
+        /// The store whose comments, colours and pins follow each moved item, as they did when
+        /// the action was made (LocalStore.MovePathReferences).
+        /// </summary>
+        internal LocalStore References { get; set; }
         public int Count { get { return Sources == null ? 0 : Sources.Length; } }
 
         /// <summary>kind and detail name the action for its recorder; the history tells Label.</summary>
@@ -46,6 +51,7 @@ namespace ExplorateurPlus
                 }
                 else if (folder) Directory.Move(from[i], to[i]);
                 else File.Move(from[i], to[i]);
+                if (References != null) References.MovePathReferences(from[i], to[i]);
             }
         }
     }

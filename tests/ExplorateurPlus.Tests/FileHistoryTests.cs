@@ -37,6 +37,32 @@ public class FileHistoryTests : IDisposable
     }
 
     [Fact]
+    public async Task RenameUndoAndRedoTakeTheCommentColourAndPinAlong()
+    {
+        string before = Path.Combine(folder, "a.txt"), after = Path.Combine(folder, "b.txt");
+        File.WriteAllText(before, "x");
+        var store = new LocalStore(Path.Combine(folder, "preferences.xml"));
+        store.Update(p => { p.Get(before).Color = "#D6534D"; ItemComments.SetPersonal(p, before, "note"); p.Pin(before); });
+        // As RenameItemAsync: the disk, the store, then the history entry.
+        File.Move(before, after);
+        store.ReplaceForRename(before, after);
+        var history = new EditHistory();
+        history.Add("renommage de a.txt", new HistoryAction("renommage", "renommage", "", new[] { before }, new[] { after }, false) { References = store });
+
+        await history.UndoFileAction();
+        Preferences undone = store.Read();
+        Assert.Equal(new object[] { "#D6534D", "note" }, new object[] { undone.Find(before).Color, ItemComments.Personal(undone.Find(before)) });
+        Assert.Null(undone.Find(after));
+        Assert.Equal(new[] { CopyEngine.Normalize(before) }, undone.QuickAccess);
+
+        await history.RedoFileAction();
+        Preferences redone = store.Read();
+        Assert.Equal(new object[] { "#D6534D", "note" }, new object[] { redone.Find(after).Color, ItemComments.Personal(redone.Find(after)) });
+        Assert.Null(redone.Find(before));
+        Assert.Equal(new[] { CopyEngine.Normalize(after) }, redone.QuickAccess);
+    }
+
+    [Fact]
     public async Task FailedUndoKeepsTheActionToUndo()
     {
         string before = Path.Combine(folder, "a.txt"), after = Path.Combine(folder, "gone.txt");
