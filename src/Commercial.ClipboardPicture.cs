@@ -114,7 +114,7 @@ namespace ExplorateurPlus
                 throw new InvalidDataException(BackupUi.T("L’image du presse-papiers est trop grande ou illisible.", "The clipboard image is too large or unreadable."));
         }
 
-        internal string Save(string directory)
+        internal string Save(string directory, string baseName = "Image")
         {
             // Staged in the target folder. CreateNew fails rather than reuse an existing file.
             string staging = Path.Combine(directory, ".rbdb-image-" + Guid.NewGuid().ToString("N") + ".tmp");
@@ -128,12 +128,12 @@ namespace ExplorateurPlus
                     if (encoded != null) stream.Write(encoded, 0, encoded.Length);
                     else new PngBitmapEncoder { Frames = { BitmapFrame.Create(bitmap) } }.Save(stream);
                 }
-                // Tries Image, Image (2), Image (3) and so on. File.Move never overwrites, and
-                // only a taken name moves on to the next number. Other errors propagate and the
-                // stage is deleted.
+                // Tries Image, Image (2), Image (3) and so on (or the given base name). File.Move
+                // never overwrites, and only a taken name moves on to the next number. Other
+                // errors propagate and the stage is deleted.
                 for (int number = 1; ; number++)
                 {
-                    string name = number == 1 ? "Image" : "Image (" + number + ")";
+                    string name = number == 1 ? baseName : baseName + " (" + number + ")";
                     string target = Path.Combine(directory, name + Extension);
                     try { File.Move(staging, target); cleanup = false; return target; }
                     catch (IOException) when (File.Exists(target) || Directory.Exists(target)) { }

@@ -156,8 +156,8 @@ namespace ExplorateurPlus
                 }
                 else if (Clipboard.ContainsImage())
                 {
-                    // The picture is first written to a new temp file, as JPEG or BMP when that
-                    // radio is checked and as PNG otherwise.
+                    // The picture is encoded as JPEG or BMP when that radio is checked and as PNG
+                    // otherwise; the import deletes the temp file named for it.
                     await PastePictureAsync(pane, destination, ClipboardPicture.Save(
                         Clipboard.GetImage(),
                         Path.GetTempFileName(),
@@ -175,7 +175,7 @@ namespace ExplorateurPlus
             try
             {
                 string finalPath = await ClipboardPictureImporter.ImportAsync(
-                    image, destination, FileOperations.SafeName(ImageNameBox.Text), false);
+                    image, destination, FileOperations.SafeName(ImageNameBox.Text));
                 pane.Refresh();
                 Status("Image collée : " + Path.GetFileName(finalPath));
             }

@@ -24,11 +24,6 @@ namespace ExplorateurPlus
             set { SetColumnData(new Dictionary<string, string> { { ItemComments.Key, ItemComments.Normalize(value) } }); }
         }
 
-        /// <summary>Set while the item waits to show its new name after a rename.</summary>
-        internal bool HasPendingRenameDisplay { get; set; }
-        /// <summary>The title the item takes once its renamed display is shown.</summary>
-        internal string PendingRenameTitle { get; set; }
-
         /// <summary>Drops every column value read so far, so the next load reads them again.</summary>
         public void ClearColumnData()
         {

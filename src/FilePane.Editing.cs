@@ -28,7 +28,7 @@ namespace ExplorateurPlus
 
             var newValues = paths.ToDictionary(p => p, p => comment, StringComparer.OrdinalIgnoreCase);
             bool ok = await WriteCommentsAsync(newValues);
-            foreach (FileItem item in selected) { if (available) personalStore.RememberComment(item.FullPath, item.IsDirectory, text); ItemComments.SetMetadata(item, text); item.ClearMetadataBackend(); if (searching) item.SearchComment = text; }
+            foreach (FileItem item in selected) { ItemComments.SetMetadata(item, text); item.ClearMetadataBackend(); if (searching) item.SearchComment = text; }
             if (History != null && !History.Running)
             {
                 var undo = values.Where(p => p.Value != comment)
@@ -60,8 +60,7 @@ namespace ExplorateurPlus
 
             var newValues = paths.ToDictionary(p => p, p => title, StringComparer.OrdinalIgnoreCase);
             bool ok = await WriteTitlesAsync(newValues);
-            // An item waiting for its renamed display takes the new title as well.
-            foreach (FileItem item in selected) { if (available) personalStore.RememberTitle(item.FullPath, item.IsDirectory, text); if (item.HasPendingRenameDisplay) item.PendingRenameTitle = text; item.ClearMetadataBackend(); }
+            foreach (FileItem item in selected) item.ClearMetadataBackend();
             // No entry is recorded while History is replaying, so undo and redo do not add new
             // entries.
             if (History != null && !History.Running)

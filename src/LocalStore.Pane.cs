@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Linq;
 
 namespace ExplorateurPlus
 {
@@ -33,32 +32,6 @@ namespace ExplorateurPlus
                 try { Read(); return true; }
                 catch (Exception) { return false; }
             }
-        }
-
-        /// <summary>
-        /// Keeps a comment in the store for a folder, or for a file whose comment the store
-        /// already keeps, so that it follows the item when it is renamed or moved.
-        /// </summary>
-        internal void RememberComment(string path, bool isDirectory, string text)
-        {
-            Remember(path, isDirectory, text, ItemComments.Key);
-        }
-
-        internal void RememberTitle(string path, bool isDirectory, string text)
-        {
-            Remember(path, isDirectory, text, ItemComments.TitleKey);
-        }
-
-        void Remember(string path, bool isDirectory, string text, string key)
-        {
-            if (string.IsNullOrEmpty(path) || (!isDirectory && !Keeps(Read(), path, key))) return;
-            Update(p => ItemComments.SetPersonal(p, path, text, key));
-        }
-
-        static bool Keeps(Preferences preferences, string path, string key)
-        {
-            PersonalItem item = preferences.Find(path);
-            return item != null && item.Values != null && item.Values.Any(v => v != null && v.Key == key);
         }
     }
 }

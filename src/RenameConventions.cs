@@ -8,12 +8,13 @@ namespace ExplorateurPlus
     internal static class RenameConventions
     {
         /// <summary>
-        /// The typed name as Windows stores it: without surrounding spaces nor trailing dots. An
-        /// empty result means no name was given.
+        /// The typed name as Windows stores it: without surrounding spaces nor trailing dots. A
+        /// name that leaves nothing keeps the original, as a rename in Windows does.
         /// </summary>
         internal static string PreserveOriginal(string original, string name)
         {
-            return (name ?? "").Trim().TrimEnd('.', ' ');
+            string typed = (name ?? "").Trim().TrimEnd('.', ' ');
+            return typed.Length == 0 ? original : typed;
         }
     }
 

@@ -65,11 +65,6 @@ public class FileItemTests : IDisposable
         ItemComments.Write(folder, "", store);
         ItemComments.Write(folder, "", store, ItemComments.TitleKey);
         Assert.Null(store.Read().Find(folder));
-        // A file whose comment the store does not keep stays out of it.
-        string file = Path.Combine(folder, "a.txt");
-        File.WriteAllText(file, "a");
-        store.RememberComment(file, false, "ignoré");
-        Assert.Null(store.Read().Find(file));
         Assert.Equal(ItemComments.MaxLength, ItemComments.Normalize(new string('x', ItemComments.MaxLength + 5)).Length);
     }
 
