@@ -53,9 +53,10 @@ namespace ExplorateurPlus
         }
 
         /// <summary>
-        /// The Preferences dialog. It edits the given preferences; Save hands them to apply with
-        /// the sections imported from a settings file (SkinSections.None when none was). The
-        /// panes layout can be exported, imported or reset from the "Disposition" tab.
+        /// The Preferences dialog, its tabs named as the help names them. It edits the given
+        /// preferences; Save hands them to apply with the sections imported from a settings file
+        /// (SkinSections.None when none was). The panes layout can be exported, imported or reset
+        /// from the "État des panneaux" tab.
         /// </summary>
         internal static void Preferences(Window owner, Preferences current, Action<Preferences, SkinSections> apply,
             FtpMounts ftp, Action drivesChanged, Func<PanelStateArchive> capturePanels, Action<PanelStateArchive> applyPanels, Action resetPanels)
@@ -71,23 +72,13 @@ namespace ExplorateurPlus
                 readers.Clear();
                 int selected = Math.Max(0, tabs.SelectedIndex);
                 tabs.Items.Clear();
-                tabs.Items.Add(Tab(BackupUi.T("Général", "General"), GeneralPage(current, readers)));
-                tabs.Items.Add(Tab(BackupUi.T("Apparence", "Appearance"), AppearancePage(window, current, readers)));
-                tabs.Items.Add(Tab(BackupUi.T("Médias", "Media"), MediaPage(current, readers)));
-                tabs.Items.Add(Tab(BackupUi.T("Système", "System"), SystemPage(current, readers)));
-                var extensions = new ExtensionPreferencesPanel(window, current.FileExtensions ?? new FileExtensionOptions());
-                readers.Add(p => p.FileExtensions = extensions.Read());
-                tabs.Items.Add(Tab(BackupUi.T("Extensions", "Extensions"), extensions));
-                var clock = new ClockPreferencesPanel((current.Clock ?? new ClockOptions()).Normalized());
-                readers.Add(p => p.Clock = clock.ReadValidated());
-                tabs.Items.Add(Tab(BackupUi.T("Horloge", "Clock"), clock));
-                var temporary = new TemporaryPreferencesPanel((current.TemporaryFiles ?? new TemporaryStorageOptions()).Normalized());
-                readers.Add(p => p.TemporaryFiles = temporary.Read());
-                tabs.Items.Add(Tab(BackupUi.T("Fichiers temporaires", "Temporary files"), temporary));
-                var ftpPanel = new FtpPreferencesPanel(window, current.Ftp ?? new FtpOptions(), ftp, drivesChanged);
-                readers.Add(p => p.Ftp = ftpPanel.Read());
-                tabs.Items.Add(Tab("FTP", ftpPanel));
-                tabs.Items.Add(Tab(BackupUi.T("Disposition et réglages", "Layout and settings"), TransferPage(window, current, readers, capturePanels, applyPanels, resetPanels,
+                // The audio, video and slideshow settings are in Général, as the help places them.
+                var general = GeneralPage(current, readers);
+                general.Children.Add(MediaPage(current, readers));
+                tabs.Items.Add(Tab(BackupUi.T("Général", "General"), general));
+                tabs.Items.Add(Tab(BackupUi.T("Skin", "Skin"), AppearancePage(window, current, readers)));
+                tabs.Items.Add(Tab(BackupUi.T("État des panneaux", "Pane state"), PanelsPage(window, capturePanels, applyPanels, resetPanels)));
+                tabs.Items.Add(Tab(BackupUi.T("Transfert des réglages", "Transfer settings"), TransferPage(window, current, readers,
                     (archive, sections) =>
                     {
                         // What was typed so far is kept, then the file's sections replace theirs.
@@ -96,6 +87,22 @@ namespace ExplorateurPlus
                         imported |= sections;
                         build();
                     })));
+                var extensions = new ExtensionPreferencesPanel(window, current.FileExtensions ?? new FileExtensionOptions());
+                readers.Add(p => p.FileExtensions = extensions.Read());
+                tabs.Items.Add(Tab(BackupUi.T("Extensions", "Extensions"), extensions));
+                tabs.Items.Add(Tab(BackupUi.T("Miniatures", "Thumbnails"), ThumbnailsPage(current, readers)));
+                // The temporary files' place is set in Système, as the help places it.
+                var system = SystemPage(current, readers);
+                var temporary = new TemporaryPreferencesPanel((current.TemporaryFiles ?? new TemporaryStorageOptions()).Normalized());
+                readers.Add(p => p.TemporaryFiles = temporary.Read());
+                system.Children.Add(temporary);
+                tabs.Items.Add(Tab(BackupUi.T("Système", "System"), system));
+                var ftpPanel = new FtpPreferencesPanel(window, current.Ftp ?? new FtpOptions(), ftp, drivesChanged);
+                readers.Add(p => p.Ftp = ftpPanel.Read());
+                tabs.Items.Add(Tab(BackupUi.T("Réseau", "Network"), ftpPanel));
+                var clock = new ClockPreferencesPanel((current.Clock ?? new ClockOptions()).Normalized());
+                readers.Add(p => p.Clock = clock.ReadValidated());
+                tabs.Items.Add(Tab(BackupUi.T("Horloge", "Clock"), clock));
                 tabs.SelectedIndex = Math.Min(selected, tabs.Items.Count - 1);
             };
             build();
@@ -204,12 +211,23 @@ namespace ExplorateurPlus
                 if (v.Length > 0 && !CustomThemeOptions.IsHex(v)) throw new ArgumentException(BackupUi.T("Couleur des bulles : saisissez #RRGGBB.", "Tooltip colour: enter #RRGGBB."));
                 p.TooltipColor = v;
             });
+            return page;
+        }
+
+        /// <summary>
+        /// The previews of the icon views, and the size of the custom folder icons in Details and
+        /// quick access (ThumbnailOptions.Copy turns a size below the minimum into 0, automatic).
+        /// </summary>
+        private static StackPanel ThumbnailsPage(Preferences current, List<Action<Preferences>> readers)
+        {
+            var page = new StackPanel();
             var thumbnails = (current.Thumbnails ?? new ThumbnailOptions()).Copy();
-            page.Children.Add(Ui.Text(BackupUi.T("Vignettes", "Thumbnails"), 16, "#192C43"));
             Check(page, "Images", "Pictures", thumbnails.Images, readers, (p, v) => thumbnails.Images = v);
             Check(page, "Musique", "Music", thumbnails.Music, readers, (p, v) => thumbnails.Music = v);
             Check(page, "Vidéos", "Videos", thumbnails.Videos, readers, (p, v) => thumbnails.Videos = v);
-            Check(page, "Documents", "Documents", thumbnails.Documents, readers, (p, v) => { thumbnails.Documents = v; p.Thumbnails = thumbnails.Copy(); });
+            Check(page, "Documents", "Documents", thumbnails.Documents, readers, (p, v) => thumbnails.Documents = v);
+            Number(page, "Taille des icônes personnalisées du mode Détails et d’Accès rapide (8 à 160 pixels, 0 : automatique)", "Custom folder icon size for Details and Quick Access (8 to 160 pixels, 0: automatic)",
+                thumbnails.CustomFolderIconSize, 0, ThumbnailOptions.MaximumIconSize, readers, (p, v) => { thumbnails.CustomFolderIconSize = v; p.Thumbnails = thumbnails.Copy(); });
             return page;
         }
 
@@ -263,12 +281,8 @@ namespace ExplorateurPlus
             return page;
         }
 
-        /// <summary>
-        /// Export and import of the look settings (SkinArchive) and of the panes layout
-        /// (PanelStateArchive), and the reset of the layout.
-        /// </summary>
+        /// <summary>Export and import of the look settings (SkinArchive).</summary>
         private static StackPanel TransferPage(Window owner, Preferences current, List<Action<Preferences>> readers,
-            Func<PanelStateArchive> capturePanels, Action<PanelStateArchive> applyPanels, Action resetPanels,
             Action<SkinArchive, SkinSections> importSkin)
         {
             var page = new StackPanel();
@@ -290,7 +304,13 @@ namespace ExplorateurPlus
             import.Margin = new Thickness(8, 0, 0, 0);
             skin.Children.Add(import);
             page.Children.Add(skin);
-            page.Children.Add(Ui.Text(BackupUi.T("Disposition des panneaux", "Panes layout"), 16, "#192C43"));
+            return page;
+        }
+
+        /// <summary>Export and import of the panes layout (PanelStateArchive), and its reset.</summary>
+        private static StackPanel PanelsPage(Window owner, Func<PanelStateArchive> capturePanels, Action<PanelStateArchive> applyPanels, Action resetPanels)
+        {
+            var page = new StackPanel();
             page.Children.Add(Ui.Text(BackupUi.T("Onglets ouverts, leurs réglages et vues, et la répartition entre les deux panneaux. L’import et la réinitialisation s’appliquent tout de suite.", "Open tabs, their settings and views, and the split between the two panes. Import and reset apply at once."), 13, "#64748B"));
             var layout = new WrapPanel();
             layout.Children.Add(BackupUi.Button(BackupUi.T("Exporter…", "Export…"), () => SettingsFileDialogs.Export(owner, PanelStateArchive.FileName, path => SettingsJson.Write(path, capturePanels()))));
@@ -298,7 +318,7 @@ namespace ExplorateurPlus
             var reset = BackupUi.Button(BackupUi.T("Réinitialiser", "Reset"), () =>
             {
                 if (MessageBox.Show(owner, BackupUi.T("Rétablir l’aménagement d’origine des panneaux (Documents à gauche, Téléchargements à droite) ?", "Restore the original panes layout (Documents on the left, Downloads on the right)?"),
-                    BackupUi.T("Disposition des panneaux", "Panes layout"), MessageBoxButton.YesNo, MessageBoxImage.Question, MessageBoxResult.No) == MessageBoxResult.Yes)
+                    BackupUi.T("État des panneaux", "Pane state"), MessageBoxButton.YesNo, MessageBoxImage.Question, MessageBoxResult.No) == MessageBoxResult.Yes)
                     resetPanels();
             });
             importPanels.Margin = reset.Margin = new Thickness(8, 0, 0, 0);
