@@ -204,9 +204,9 @@ namespace ExplorateurPlus
         }
 
         // Chaque bandeau possède un menu unique : sa case reflète la case
-        // correspondante du menu Affichage.
+        // correspondante du menu Vue.
         void BindSectionContextMenu(FrameworkElement section, string viewOption) {
-            // The Affichage menu item must exist, because its header and check state are copied on
+            // The Vue menu item must exist, because its header and check state are copied on
             // every opening.
             var source = Find<MenuItem>(viewOption);
             var item = new MenuItem { IsCheckable = true };
