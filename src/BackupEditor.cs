@@ -27,11 +27,12 @@ panel.Children.Add(Ui.Text(BackupUi.T("Chemins locaux ou réseau UNC (\\\\serveu
 // Profile. The copy carries the stored values of the other fields, not what is typed in the other
 // tabs. KeepVersions is off on the copy, so the version settings are left out of this check. A new
 // pair is matched by Id and, if absent, added to the copy as a clone. If the versions box is
-// empty, it gets a folder next to the destination. For example, \\nas\share\Photos\ becomes
+// empty and the destination is not a drive or share root, it gets a folder next to the
+// destination. For example, \\nas\share\Photos\ becomes
 // \\nas\share\_RBDBVersions\<profile Id>. TrimEnd is needed because a trailing backslash would
 // make GetDirectoryName return the destination itself. Only the text box is filled here;
 // VersionRoot changes when the profile is saved.
-panel.Children.Add(BackupUi.Button("Valider",delegate{try{var box=BackupStore.Clone(Profile);var bpm=box.Pairs.SingleOrDefault(x=>x.Id==pair.Id);if(bpm==null){bpm=BackupStore.Clone(pair);box.Pairs.Add(bpm);}bpm.Source=source.Text;bpm.Destination=destination.Text;box.KeepVersions=false;box.Validate();pair.Source=bpm.Source;pair.Destination=bpm.Destination;if(!Profile.Pairs.Contains(pair))Profile.Pairs.Add(pair);if(string.IsNullOrWhiteSpace(versionsPath.Text))versionsPath.Text=Path.Combine(Path.GetDirectoryName(pair.Destination.TrimEnd('\\')),"_RBDBVersions",Profile.Id);Pairs.Items.Refresh();Pairs.SelectedItem=pair;dialog.DialogResult=true;}catch(Exception ex){BackupUi.Error(dialog,ex);}},true));
+panel.Children.Add(BackupUi.Button("Valider",delegate{try{var box=BackupStore.Clone(Profile);var bpm=box.Pairs.SingleOrDefault(x=>x.Id==pair.Id);if(bpm==null){bpm=BackupStore.Clone(pair);box.Pairs.Add(bpm);}bpm.Source=source.Text;bpm.Destination=destination.Text;box.KeepVersions=false;box.Validate();pair.Source=bpm.Source;pair.Destination=bpm.Destination;if(!Profile.Pairs.Contains(pair))Profile.Pairs.Add(pair);var versionsParent=Path.GetDirectoryName(pair.Destination.TrimEnd('\\'));if(string.IsNullOrWhiteSpace(versionsPath.Text)&&versionsParent!=null)versionsPath.Text=Path.Combine(versionsParent,"_RBDBVersions",Profile.Id);Pairs.Items.Refresh();Pairs.SelectedItem=pair;dialog.DialogResult=true;}catch(Exception ex){BackupUi.Error(dialog,ex);}},true));
 panel.Children.Add(BackupUi.Button("Annuler",delegate{dialog.Close();},false));dialog.Content=panel;dialog.ShowDialog();};
 // Removing a pair changes the cloned list at once, and Refresh is needed because the grid does not
 // see list changes by itself.
