@@ -144,8 +144,8 @@ namespace ExplorateurPlus
             dynamic svc = null, folder = null;
             try {
                 svc = Activator.CreateInstance(Type.GetTypeFromProgID("Schedule.Service", true)); svc.Connect(); folder = svc.GetFolder("\\");
-                // The filter lets "not found" fall through, so removing an absent task succeeds.
-                try { folder.DeleteTask(TaskName(id), 0); } catch (Exception ex) when (ex.HResult != TaskNotFoundHResult) { throw; }
+                // The filter catches "not found", so removing an absent task succeeds.
+                try { folder.DeleteTask(TaskName(id), 0); } catch (Exception ex) when (ex.HResult == TaskNotFoundHResult) { }
             } finally { if (folder != null) Release(folder); if (svc != null) Release(svc); }
         }
         /// <summary>
