@@ -320,7 +320,7 @@ namespace ExplorateurPlus {
                     return null;
                 }
                 PrivilegedFilesystemRequest request=new PrivilegedFilesystemRequest();
-                request.Operation="rename"; request.Paths=new[]{path}; request.DestinationDirectory=parent; request.NewNames=new[]{name};
+                request.Operation="rename"; request.Paths=new[]{path}; request.DestinationDirectory=parent; request.NewNames=new[]{target};
                 request.ClientPid=System.Diagnostics.Process.GetCurrentProcess().Id;
                 try { await PrivilegeManager.ExecuteAsync(request); }
                 catch(Exception ex) {
@@ -335,7 +335,7 @@ namespace ExplorateurPlus {
                 FlaggedFolderStore.Invalidate();
                 Broadcast("CopyCompleted", System.Array.Empty<string>());
             } else {
-                try { Ui.PreservingGroupAttributes(path,()=>Desktop.Rename(path,name)); }
+                try { Ui.PreservingGroupAttributes(path,()=>Desktop.Rename(path,target)); }
                 catch(Exception ex){Status(L10n.F(L10n.T("Renommage refusé : {0}"),ex.Message)); return null;}
             }
             PersonalItem exact = store.Read().Find(path);
@@ -386,7 +386,7 @@ namespace ExplorateurPlus {
             if(busy) return;
             DuplicateTab[] leftTabs=ScannableTabs(left,DupStrings.Left), rightTabs=ScannableTabs(right,DupStrings.Right);
             if(leftTabs.Length==0 && rightTabs.Length==0){MessageBox.Show(window,DupStrings.NoFolders,L10n.T("Recherche de doublons"),MessageBoxButton.OK,MessageBoxImage.Information);return;}
-            if(store.IsNetworkUnlocked) {DuplicateScanOptionsDialog.PersonalFilesBehavior rule=await Ui.AskPersonalFilesBehaviorAsync(window,L10n.T("Recherche de doublons")+" — " + L10n.T("emplacements du PC uniquement"),()=>store.Read()); if(rule==DuplicateScanOptionsDialog.PersonalFilesBehavior.Cancel) return; if(rule==DuplicateScanOptionsDialog.PersonalFilesBehavior.Include) leftTabs=leftTabs.Where(tab=>Desktop.MachinePath(tab.Path)!=null).ToArray(); else if(rule==DuplicateScanOptionsDialog.PersonalFilesBehavior.Exclude) leftTabs=leftTabs.Where(tab=>Desktop.MachinePath(tab.Path)==null).ToArray();}
+            if(store.IsNetworkUnlocked) {DuplicateScanOptionsDialog.PersonalFilesBehavior rule=await Ui.AskPersonalFilesBehaviorAsync(window,L10n.T("Recherche de doublons")+" — " + L10n.T("emplacements du PC uniquement"),()=>store.Read()); if(rule==DuplicateScanOptionsDialog.PersonalFilesBehavior.Cancel) return; if(rule==DuplicateScanOptionsDialog.PersonalFilesBehavior.Include) { leftTabs=leftTabs.Where(tab=>Desktop.MachinePath(tab.Path)!=null).ToArray(); rightTabs=rightTabs.Where(tab=>Desktop.MachinePath(tab.Path)!=null).ToArray(); } else if(rule==DuplicateScanOptionsDialog.PersonalFilesBehavior.Exclude) { leftTabs=leftTabs.Where(tab=>Desktop.MachinePath(tab.Path)==null).ToArray(); rightTabs=rightTabs.Where(tab=>Desktop.MachinePath(tab.Path)==null).ToArray(); }}
             // ToDictionary throws if the classified list holds the same path twice, ignoring case.
             // Hidden items and links are skipped.
             Func<string,bool,string,string[],List<DuplicateEntry>,PathPolicy.DirectoryScanLimit> scan=delegate(string path,bool includeSubfolders,string sidePrefix,string[] allowedExtensions,List<DuplicateEntry> entries){ ClassifiedDirectory classified=ItemClassifier.Classified(path); Dictionary<string,ClassifiedItem> kinds=classified.Items.ToDictionary(i=>i.Path,StringComparer.OrdinalIgnoreCase); DesktopItemPermissions permissions=new DesktopItemPermissions(DesktopItemPermissions.Pane); PathPolicy.DirectoryScanLimit skipped=new PathPolicy.DirectoryScanLimit(); AddDuplicateFiles(path,includeSubfolders,sidePrefix,allowedExtensions,entries,item=>{ClassifiedItem exact;return !permissions.ShouldHide(item) && (!kinds.TryGetValue(item.FullName,out exact) || !exact.IsLink);},skipped,item=>ItemClassifier.IsGuarded(path,item),activePane.AllowLimited); return skipped;};
