@@ -127,7 +127,7 @@ namespace ExplorateurPlus {
       Func<string, Task> run = async text => {
         save.IsEnabled = clear.IsEnabled = false;   // prevents another simultaneous write
         try {
-          if (await SaveCommentsAsync(selected, text)) dialog.DialogResult = true;
+          if (await SaveCommentsAsync(selected, text) && dialog.IsVisible) dialog.DialogResult = true;
         } finally { if (dialog.IsVisible) { save.IsEnabled = clear.IsEnabled = true; } }
       };
       var content = new StackPanel { Margin = new Thickness(22) };
