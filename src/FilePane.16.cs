@@ -60,7 +60,7 @@ namespace ExplorateurPlus
                 // means a later navigation superseded this one, and nothing here may touch the
                 // pane.
                 int version = navigationVersion + 1;
-                bool opened = await NavigateAsync(folder);
+                bool opened = await NavigateAsync(target);
                 if (!opened)
                 {
                     // Drop the entry so a failed open leaves no saved location behind.
