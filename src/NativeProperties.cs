@@ -293,7 +293,9 @@ namespace ExplorateurPlus {
           result.Short = (short)(boolValue == "oui" || boolValue == "true" || boolValue == "1" ? -1 : 0); break;
         case VarFileTime:
           // The text is read as local time in the current culture and stored as UTC.
-          var date = DateTime.Parse(text, CultureInfo.CurrentCulture);
+          DateTime date;
+          if (!DateTime.TryParseExact(text, "dd/MM/yyyy HH:mm:ss", CultureInfo.CurrentCulture, DateTimeStyles.None, out date))
+            date = DateTime.Parse(text, CultureInfo.CurrentCulture);
           result.Long = date.ToUniversalTime().ToFileTimeUtc(); break;
         default: throw new FormatException("Type de métadonnée non pris en charge.");
       }

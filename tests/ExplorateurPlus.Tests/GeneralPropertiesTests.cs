@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using ExplorateurPlus;
 using Xunit;
@@ -30,5 +31,18 @@ public class GeneralPropertiesTests
             Assert.Throws<FileNotFoundException>(() => GeneralProperties.Read(Path.Combine(folder, "absent.txt")));
         }
         finally { Directory.Delete(folder, true); }
+    }
+
+    [Fact]
+    public void AnEditedDateIsReadDayFirstAsTheEditorShowsItUnderAMonthFirstCulture()
+    {
+        CultureInfo culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("en-US");
+        try
+        {
+            var field = new DetailField { Key = "System.Photo.DateTaken", Type = 64, Value = "05/12/2026 10:30:00" };
+            Assert.Equal(new DateTime(2026, 12, 5, 10, 30, 0, DateTimeKind.Local).ToUniversalTime().ToFileTimeUtc(), NativeProperties.Parse(field).Long);
+        }
+        finally { CultureInfo.CurrentCulture = culture; }
     }
 }
