@@ -25,5 +25,5 @@ internal sealed class PanePreferences {
  /// Only keys already in the dictionary are overwritten. A duplicate stored key ends with its last
  /// value.
  /// </summary>
- internal void ApplyPersonalValues(string path, Dictionary<string, string> values) { PersonalItem item; if (!items.TryGetValue(path, out item)) { return; } foreach (var value in item.Values) { if (values.ContainsKey(value.Key)) { values[value.Key] = value.Value; } } }
+ internal void ApplyPersonalValues(string path, Dictionary<string, string> values) { PersonalItem item; if (!items.TryGetValue(path, out item) || item.Values == null) { return; } foreach (var value in item.Values) { if (value != null && values.ContainsKey(value.Key)) { values[value.Key] = value.Value; } } }
 }}
