@@ -50,7 +50,7 @@ namespace ExplorateurPlus
             // This is a smoothstep over the first GalleryEndingFade seconds. With elapsed 2.5, x
             // is 0.5 and smooth is 0.5.
             double smooth = x * x * (3 - 2 * x);
-            Render(card, local, smooth * card.FadeAt(local, false));
+            Render(card, local, card == null ? 0 : smooth * card.FadeAt(local, false));
         }
 
         private void Render(SlideshowTitle card, double time, double opacity)
