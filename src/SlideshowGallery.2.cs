@@ -371,10 +371,10 @@ namespace ExplorateurPlus
             var pixels = new byte[size * size * 4];
             for (int vertical = 0; vertical < size; ++vertical)
             {
-                double height = (vertical + .5) / RoomReach;
+                double height = (vertical + .5) / size;
                 for (int horizontal = 0; horizontal < size; ++horizontal)
                 {
-                    double across = (horizontal + .5) / RoomReach;
+                    double across = (horizontal + .5) / size;
                     double x = (across - .5) / (.23 + .56 * height);
                     double distance = Math.Sqrt(x * x + Math.Pow((height - .36) / .61, 2));
                     double fade = Math.Min(1, Math.Min(height * 14, (1 - height) * 8));
