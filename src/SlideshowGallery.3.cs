@@ -235,11 +235,12 @@ namespace ExplorateurPlus
             if (layout.Circular)
             {
                 double radius = Math.Sqrt(to.X * to.X + to.Z * to.Z);
-                // Moving outside the margin is still allowed when it does not increase the
-                // distance from the centre, so a camera already too close to the outer wall can
-                // move back in.
-                return radius <= layout.Radius - margin ||
-                    radius <= Math.Sqrt(from.X * from.X + from.Z * from.Z);
+                double fromRadius = Math.Sqrt(from.X * from.X + from.Z * from.Z);
+                // Moving outside the margin is still allowed when it does not bring the camera
+                // closer to that wall, so a camera already too close to the outer or inner wall
+                // can move back in.
+                return (radius <= layout.Radius - margin || radius <= fromRadius) &&
+                    (radius >= layout.Radius - 5.7 + margin || radius >= fromRadius);
             }
             if (layout.Backrooms == null)
             {
