@@ -120,8 +120,8 @@ namespace ExplorateurPlus
             // Each call takes a new ticket, and the earlier music stops before any await. A call
             // whose ticket is outdated once its await finishes drops its result, so only the
             // latest request plays.
-            int ticket = ++request;
             Stop();
+            int ticket = ++request;
             if (string.IsNullOrEmpty(key)) return null;
             List<string> selection;
             if (key == SingleTrack)
@@ -269,7 +269,7 @@ namespace ExplorateurPlus
           player = incoming = null; if (old != null) old.Close(); if (oldIncoming != null) oldIncoming.Close();
           incomingReady = mixing = false; blend = 0; }
         public void Stop()
-        { playingLocalFile = false; queue.Clear(); ClosePlayers(); }
+        { request++; playingLocalFile = false; queue.Clear(); ClosePlayers(); }
         /// <summary>
         /// Also makes pending StartAsync calls drop their result.
         /// </summary>
