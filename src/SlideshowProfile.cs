@@ -66,6 +66,7 @@ namespace ExplorateurPlus
             // instance.
             settings.SlideshowMusicTracks = MusicTracks;
             settings.SlideshowMp4Audio = Mp4Audio;
+            settings.SlideshowMp4ResolutionHeight = Mp4ResolutionHeight ?? 0;
             settings.SlideshowVideoFolder = VideoFolder;
             settings.SlideshowTooltips = ShowTooltips;
             settings.SlideshowOpeningCard = Opening; settings.SlideshowClosingCard = Ending;

@@ -16,7 +16,7 @@ public class SlideshowProfileStoreTests : IDisposable
     [Fact]
     public void AProfileSavedInOneWindowIsLoadedInAnotherAndMadeTheDefault()
     {
-        var saved = new SlideshowProfile { Name = "Soir", Interval = 7, GalleryAppearance = new SlideshowGalleryAppearance { Spacing = 4 } };
+        var saved = new SlideshowProfile { Name = "Soir", Interval = 7, Mp4ResolutionHeight = 720, GalleryAppearance = new SlideshowGalleryAppearance { Spacing = 4 } };
         Assert.True(new SlideshowProfileStore(folder).Save(saved, null));
         var read = SlideshowProfileStore.Find(new SlideshowProfileStore(folder).Read(), "SOIR");
         Assert.Equal(saved.SavedAtUtc, read.SavedAtUtc);
@@ -26,6 +26,7 @@ public class SlideshowProfileStoreTests : IDisposable
         settings.UpdateSession(read.SaveAsCurrent);
         Preferences current = settings.Read();
         Assert.Equal(7, current.SlideshowIntervalSeconds);
+        Assert.Equal(720, current.SlideshowMp4ResolutionHeight);
         Assert.Equal(4, current.SlideshowGalleryAppearance.Spacing);
         // The profile has no window placement: the current one stays.
         Assert.Equal(640, current.SlideshowWindow.Width);
