@@ -83,7 +83,7 @@ namespace ExplorateurPlus
                 while (true)
                 {
                     // This is sampled before any restart in this pass, so the exit test below uses
-                    // the state at the top of the pass.
+                    // the state at the top of the pass, except that a restart marks it running.
                     bool running = workers.Any(w => !w.HasExited);
                     if (token.IsCancellationRequested && !stopping)
                     {
@@ -204,6 +204,7 @@ namespace ExplorateurPlus
                                     worker.Dispose();
                                     workers[w] = startWorker(w);
                                     lastChange[w] = DateTime.UtcNow;
+                                    running = true;
                                 }
                             }
                         }
