@@ -259,7 +259,10 @@ namespace ExplorateurPlus
                 try { started.PriorityClass = ProcessPriorityClass.BelowNormal; } catch (Exception) { }
                 started.EnableRaisingEvents = true;
                 started.Exited += delegate { OnExit(started); };
-                lock (gate) process = started;
+                bool late;
+                lock (gate) { process = started; late = stopping; }
+                // A Stop that came while no process was stored ends this one at once.
+                if (late) { try { started.Kill(); } catch (Exception) { } return; }
                 // If Blender exits before it is stored in process, the Exited handler returns at
                 // its ReferenceEquals check, so the exit is handled here. OnExit can therefore run
                 // twice for one process; the second call finds the process replaced or stopped
