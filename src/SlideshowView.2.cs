@@ -147,6 +147,7 @@ public sealed partial class SlideshowView : Grid, IDisposable {
   phase.Restart(); var source = ExplorateurPlus.PerformanceTrace.Line("slideshow", "source");
   try { current.Source = await prefetched; }
   catch (OperationCanceledException) { moving = false; return; }
+  catch (Exception) { moving = false; UpdateControls(); return; }
   finally { source.Dispose(); }
   if (disposed || started != version) { moving = false; return; }
   var effect = ExplorateurPlus.PerformanceTrace.Line("slideshow", "effects"); currentMotion = NewMotion(); ApplyMotion();
@@ -210,6 +211,7 @@ public sealed partial class SlideshowView : Grid, IDisposable {
   // The prefetched task is reused only when it is for this index.
   try { source = await (index == prefetchIndex && prefetched != null ? prefetched : Load(paths[index], decoding.Token)); }
   catch (OperationCanceledException) { moving = false; return; }
+  catch (Exception) { moving = false; UpdateControls(); return; }
   // Prefetch must come after the await, because it calls ResetDecode, which cancels the token this
   // load used.
   if (disposed || start != version) { moving = false; return; } Prefetch(); // one image ahead
