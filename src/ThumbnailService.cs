@@ -249,7 +249,7 @@ namespace ExplorateurPlus
       if (managed != null) return managed;
       foreach (string raw in new[] { Environment.GetFolderPath(Environment.SpecialFolder.System), Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "outils"), AppDomain.CurrentDomain.BaseDirectory }
         .Concat((Environment.GetEnvironmentVariable("PATH") ?? "").Split(Path.PathSeparator)))
-        try { string path = Path.Combine(raw.Trim().Trim('"'), "ffmpeg.exe"); if (!path.StartsWith("\\\\", StringComparison.Ordinal) && File.Exists(path)) return path; }
+        try { string dir = raw.Trim().Trim('"'); if (!Path.IsPathRooted(dir)) continue; string path = Path.Combine(dir, "ffmpeg.exe"); if (!path.StartsWith("\\\\", StringComparison.Ordinal) && File.Exists(path)) return path; }
         catch (ArgumentException) { }
       return null;
     }
