@@ -168,6 +168,7 @@ namespace ExplorateurPlus {
                 catch (OperationCanceledException) { throw; }
                 catch (System.Xml.XmlException) { }
                 catch (IOException) { if (force) throw; }
+                catch (TimeoutException) { if (force) throw; }
             }
             // ffprobe/FFmpeg may fail to identify a few MP4 flow or aspect details
             // that Windows Explorer knows; retrieve only the missing properties.
