@@ -21,7 +21,13 @@ namespace ExplorateurPlus
         {
             CursorPoint point;
             if (GetCursorPos(out point))
-                SystemCommands.ShowSystemMenu(window, new Point(point.X, point.Y));
+            {
+                Point location = new Point(point.X, point.Y);
+                PresentationSource source = PresentationSource.FromVisual(window);
+                if (source != null && source.CompositionTarget != null)
+                    location = source.CompositionTarget.TransformFromDevice.Transform(location);
+                SystemCommands.ShowSystemMenu(window, location);
+            }
         }
 
         public static void Attach(Window window, FrameworkElement logo)
