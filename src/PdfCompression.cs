@@ -108,7 +108,7 @@ namespace ExplorateurPlus
                 try
                 {
                     string folder = raw.Trim().Trim('"');
-                    if (folder.Length == 0) continue;
+                    if (!Path.IsPathRooted(folder)) continue;
                     string path = Path.Combine(folder, "qpdf.exe");
                     if (!path.StartsWith("\\\\", StringComparison.Ordinal) && File.Exists(path)) return path;
                 }

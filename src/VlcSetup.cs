@@ -29,11 +29,11 @@ namespace ExplorateurPlus
         {
             string store = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Microsoft", "WindowsApps", "winget.exe");
             if (File.Exists(store)) return store;
-            // PATH entries may be quoted or padded. An entry with invalid path characters throws
-            // ArgumentException and is skipped.
+            // PATH entries may be quoted or padded. A relative entry, which would resolve against the
+            // working folder, is skipped, and so is one with invalid path characters.
             foreach (string folder in (Environment.GetEnvironmentVariable("PATH") ?? "").Split(Path.PathSeparator))
             {
-                try { string file = Path.Combine(folder.Trim().Trim('"'), "winget.exe"); if (File.Exists(file)) return file; }
+                try { string dir = folder.Trim().Trim('"'); if (!Path.IsPathRooted(dir)) continue; string file = Path.Combine(dir, "winget.exe"); if (File.Exists(file)) return file; }
                 catch (ArgumentException) { }
             }
             return null;
