@@ -16,7 +16,7 @@ namespace ExplorateurPlus
     {
         #region Context menu
 
-        private sealed partial class rm
+        private sealed partial class MenuActions
         {
             public void CompressPdf_Click(object s, RoutedEventArgs e)
             {
@@ -25,7 +25,7 @@ namespace ExplorateurPlus
                 // supported PDF and file operations are allowed. One item opens the single-file
                 // dialog; more open the batch dialog, which also gets the current folder. The pane
                 // refreshes only when the dialog returns true.
-                if (selected.Length > 0 && selected.All(PdfCompressionDialog.Supports) && gsg.FileOperationAllowed && (selected.Length == 1 ? PdfCompressionDialog.Show(owner(), selected[0].FullPath) : PdfCompressionDialog.ShowBatch(owner(), selected.Select((global::ExplorateurPlus.FileItem item) => item.FullPath).ToArray(), gsg.CurrentPath)))
+                if (selected.Length > 0 && selected.All(PdfCompressionDialog.Supports) && pane.FileOperationAllowed && (selected.Length == 1 ? PdfCompressionDialog.Show(owner(), selected[0].FullPath) : PdfCompressionDialog.ShowBatch(owner(), selected.Select(item => item.FullPath).ToArray(), pane.CurrentPath)))
                 {
                     refreshAll();
                 }
@@ -34,7 +34,7 @@ namespace ExplorateurPlus
             public void CompressVideo_Click(object s, RoutedEventArgs e)
             {
                 FileItem[] selected = selection();
-                if (selected.Length > 0 && selected.All(VideoCompressionDialog.Supports) && gsg.FileOperationAllowed && VideoCompressionDialog.Show(owner(), selected.Select((global::ExplorateurPlus.FileItem item) => item.FullPath).ToArray(), gsg.CurrentPath, store))
+                if (selected.Length > 0 && selected.All(VideoCompressionDialog.Supports) && pane.FileOperationAllowed && VideoCompressionDialog.Show(owner(), selected.Select(item => item.FullPath).ToArray(), pane.CurrentPath, store))
                 {
                     refreshAll();
                 }
@@ -49,7 +49,7 @@ namespace ExplorateurPlus
                     // Both paths are normalized and compared ignoring case, so differently written
                     // forms of the same path still count as pinned. An empty selection returns
                     // false rather than the vacuous true of All.
-                    return selected.All((FileItem f) => favorites.Any((string p) => string.Equals(CopyEngine.Normalize(p), CopyEngine.Normalize(f.FullPath), StringComparison.OrdinalIgnoreCase)));
+                    return selected.All(f => favorites.Any(p => string.Equals(CopyEngine.Normalize(p), CopyEngine.Normalize(f.FullPath), StringComparison.OrdinalIgnoreCase)));
                 }
                 return false;
             }
@@ -58,11 +58,10 @@ namespace ExplorateurPlus
             {
                 // A mixed selection is not all pinned, so it gets pinned. Unpinning also needs an
                 // unpin handler. If neither handler is set, nothing happens.
-                Action<string> action = ((unpin != null && allPinned()) ? unpin : pin);
+                Action<string> action = unpin != null && allPinned() ? unpin : pin;
                 if (action != null)
                 {
-                    global::ExplorateurPlus.FileItem[] array = selection();
-                    foreach (global::ExplorateurPlus.FileItem fileItem in array)
+                    foreach (FileItem fileItem in selection())
                     {
                         action(fileItem.FullPath);
                     }
@@ -82,29 +81,29 @@ namespace ExplorateurPlus
             public void ExtensionColor_Click(object s, RoutedEventArgs e)
             {
                 FileItem[] selected = selection();
-                if (selected.Length == 1 && gsg.CanEditExtensionColor(selected[0]))
+                if (selected.Length == 1 && pane.CanEditExtensionColor(selected[0]))
                 {
-                    gsg.ExtensionColorRequested(FilePane.ExtensionOf(selected[0]));
+                    pane.ExtensionColorRequested(FilePane.ExtensionOf(selected[0]));
                 }
             }
 
             public void Properties_Click(object s, RoutedEventArgs e)
             {
-                if (gsg.StopAudio != null)
+                if (pane.StopAudio != null)
                 {
-                    gsg.StopAudio();
+                    pane.StopAudio();
                 }
 
                 FileItem[] selected = selection();
                 if (selected.Length != 1)
                 {
-                    gsg.status("Sélectionnez un seul élément pour ouvrir ses propriétés.");
+                    pane.status("Sélectionnez un seul élément pour ouvrir ses propriétés.");
                     return;
                 }
 
                 // The callback reads selected[0] from before the change. That is why the old path
                 // can be compared with the new one to report a folder rename after the refresh.
-                PropertiesDialog.Show(owner(), selected[0].FullPath, store, (string next) =>
+                PropertiesDialog.Show(owner(), selected[0].FullPath, store, next =>
                 {
                     refreshAll();
                     if (selected[0].IsDirectory && selected[0].FullPath != next && renamedFolder != null)
@@ -112,7 +111,7 @@ namespace ExplorateurPlus
                         renamedFolder(selected[0].FullPath, next);
                     }
 
-                    gsg.status("Propriétés enregistrées : " + next);
+                    pane.status("Propriétés enregistrées : " + next);
                     if (target != null)
                     {
                         target.PropertiesChanged();
@@ -128,9 +127,9 @@ namespace ExplorateurPlus
                 {
                     target.Remove(false);
                 }
-                else if (gsg.DeleteRequested != null)
+                else if (pane.DeleteRequested != null)
                 {
-                    gsg.DeleteRequested(gsg.SelectedPaths(), false);
+                    pane.DeleteRequested(pane.SelectedPaths(), false);
                 }
             }
 
@@ -140,9 +139,9 @@ namespace ExplorateurPlus
                 {
                     target.Remove(true);
                 }
-                else if (gsg.DeleteRequested != null)
+                else if (pane.DeleteRequested != null)
                 {
-                    gsg.DeleteRequested(gsg.SelectedPaths(), true);
+                    pane.DeleteRequested(pane.SelectedPaths(), true);
                 }
             }
 
@@ -150,12 +149,12 @@ namespace ExplorateurPlus
             {
                 // Delete is left unhandled when any selected item is a network share. Shift turns
                 // it into the permanent variant. An empty selection still passes All.
-                if (e.Key == Key.Delete && gsg.DeleteRequested != null && selection().All((FileItem f) => !f.IsNetworkShare))
+                if (e.Key == Key.Delete && pane.DeleteRequested != null && selection().All(f => !f.IsNetworkShare))
                 {
-                    gsg.DeleteRequested(gsg.SelectedPaths(), (Keyboard.Modifiers & ModifierKeys.Shift) != 0);
+                    pane.DeleteRequested(pane.SelectedPaths(), (Keyboard.Modifiers & ModifierKeys.Shift) != 0);
                     e.Handled = true;
                 }
-                else if (e.Key == Key.System && e.SystemKey == Key.Return && gsg.Files.SelectedItems.Count == 1)
+                else if (e.Key == Key.System && e.SystemKey == Key.Return && pane.Files.SelectedItems.Count == 1)
                 {
                     properties.RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
                     e.Handled = true;
@@ -196,16 +195,16 @@ namespace ExplorateurPlus
                             return;
                         }
 
-                        if (gsg.StopAudio != null)
+                        if (pane.StopAudio != null)
                         {
-                            gsg.StopAudio();
+                            pane.StopAudio();
                         }
 
                         await FileLightbox.ShowAsync(window, item);
                     }
                     catch (Exception ex)
                     {
-                        gsg.status(BackupUi.T("Aperçu impossible · ", "Preview unavailable · ") + ex.Message);
+                        pane.status(BackupUi.T("Aperçu impossible · ", "Preview unavailable · ") + ex.Message);
                     }
                 }
                 finally
@@ -251,7 +250,7 @@ namespace ExplorateurPlus
             public async void Slideshow_Click(object s, RoutedEventArgs e)
             {
                 // Both flags block a second start while a scan or opening is in progress.
-                if (slideshowOpening || gsg.scanningSlideshowFolder || gsg.SlideshowRequested == null)
+                if (slideshowOpening || pane.scanningSlideshowFolder || pane.SlideshowRequested == null)
                 {
                     return;
                 }
@@ -270,7 +269,7 @@ namespace ExplorateurPlus
                         bool showPlaques = false;
                         if (start != null && start.IsDirectory)
                         {
-                            bool plaquesAvailable = gsg.FolderSlideshowRequested != null;
+                            bool plaquesAvailable = pane.FolderSlideshowRequested != null;
                             bool savedPlaques = plaquesAvailable && store.Read().SlideshowShowDirectoryPlaques;
                             bool scanOption;
                             bool? subfolders = FilePane.AskSlideshowSubfolders(owner(), plaquesAvailable, savedPlaques, out showPlaques, out scanOption);
@@ -286,30 +285,30 @@ namespace ExplorateurPlus
                             {
                                 try
                                 {
-                                    store.UpdateSession((Preferences p) => p.SlideshowShowDirectoryPlaques = showPlaques);
+                                    store.UpdateSession(p => p.SlideshowShowDirectoryPlaques = showPlaques);
                                 }
                                 catch (Exception saveError)
                                 {
-                                    gsg.status(L10n.T("Réglages du diaporama non enregistrés : ") + saveError.Message);
+                                    pane.status(L10n.T("Réglages du diaporama non enregistrés : ") + saveError.Message);
                                 }
                             }
 
                             slideshowFolder = start.FullPath;
                             scanned = true;
-                            paths = await gsg.ScanSlideshowFolder(start.FullPath, subfolders.Value, null, scanOption);
+                            paths = await pane.ScanSlideshowFolder(start.FullPath, subfolders.Value, null, scanOption);
                         }
                         else if (target != null)
                         {
                             scanned = true;
                             // With a target, the parent folder is scanned without subfolders,
                             // starting at the focused item.
-                            paths = await gsg.ScanSlideshowFolder(start.ParentPath, false, start.FullPath, false);
+                            paths = await pane.ScanSlideshowFolder(start.ParentPath, false, start.FullPath, false);
                         }
                         else
                         {
                             // Otherwise the sequence comes from the items the pane currently
                             // lists, without any scan.
-                            paths = SlideshowView.Sequence(gsg.Files.Items.Cast<FileItem>(), start == null ? null : start.FullPath);
+                            paths = SlideshowView.Sequence(pane.Files.Items.Cast<FileItem>(), start == null ? null : start.FullPath);
                         }
 
                         if (paths.Length == 0)
@@ -317,10 +316,10 @@ namespace ExplorateurPlus
                             string message = BackupUi.T("Aucune image trouvée dans le périmètre choisi.", "No images found in the selected scope.");
                             if (scanned)
                             {
-                                gsg.ShowSlideshowScan(message, false);
+                                pane.ShowSlideshowScan(message, false);
                             }
 
-                            gsg.status(message);
+                            pane.status(message);
                             return;
                         }
 
@@ -331,13 +330,13 @@ namespace ExplorateurPlus
                             {
                                 // The folder slideshow is used only when a folder was chosen and
                                 // its handler exists. Otherwise the plain path list is shown.
-                                if (slideshowFolder != null && gsg.FolderSlideshowRequested != null)
+                                if (slideshowFolder != null && pane.FolderSlideshowRequested != null)
                                 {
-                                    gsg.FolderSlideshowRequested(paths, slideshowFolder, showPlaques);
+                                    pane.FolderSlideshowRequested(paths, slideshowFolder, showPlaques);
                                 }
                                 else
                                 {
-                                    gsg.SlideshowRequested(paths);
+                                    pane.SlideshowRequested(paths);
                                 }
                             });
                         }
@@ -348,10 +347,10 @@ namespace ExplorateurPlus
                         string str = BackupUi.T("Diaporama impossible · ", "Unable to start slideshow · ") + ex.GetBaseException().Message;
                         if (scanned)
                         {
-                            gsg.ShowSlideshowScan(str, false);
+                            pane.ShowSlideshowScan(str, false);
                         }
 
-                        gsg.status(str);
+                        pane.status(str);
                     }
                 }
                 finally
@@ -363,13 +362,13 @@ namespace ExplorateurPlus
             public async void Duplicate_Click(object s, RoutedEventArgs e)
             {
                 FileItem[] selected = selection();
-                if (gsg.DuplicateRequested == null || !gsg.FileOperationAllowed || selected.Length <= 0)
+                if (pane.DuplicateRequested == null || !pane.FileOperationAllowed || selected.Length <= 0)
                 {
                     return;
                 }
 
                 // Copies go into the folder of the first selected item.
-                await gsg.DuplicateRequested(selected.Select((FileItem item) => item.FullPath).ToArray(), selected[0].ParentPath);
+                await pane.DuplicateRequested(selected.Select(item => item.FullPath).ToArray(), selected[0].ParentPath);
             }
         }
         #endregion

@@ -160,7 +160,7 @@ public sealed partial class FilePane : Border
             try
             {
                 var files = Files.Items.OfType<FileItem>()
-                    .Where((FileItem item) => !item.IsDirectory && ShowLightbox.Matches(item)).ToArray();
+                    .Where(item => !item.IsDirectory && ShowLightbox.Matches(item)).ToArray();
                 // The start is the first selected image in display order, not the focused item.
                 // For example, if rows 7 and 3 are selected, the slideshow starts at row 3.
                 var start = files.FirstOrDefault(Files.SelectedItems.Contains);
@@ -174,7 +174,7 @@ public sealed partial class FilePane : Border
                     return;
                 }
                 var preferences = store.Read();
-                if (!files.Any((FileItem item) => ShowLightbox.KindOf(item) == ShowKind.Image))
+                if (!files.Any(item => ShowLightbox.KindOf(item) == ShowKind.Image))
                 {
                     await Dialogs.ShowMessage(L10n.T("Aucune image dans ce dossier."),
                         owner: Window.GetWindow(this));
@@ -207,7 +207,7 @@ public sealed partial class FilePane : Border
                     // the already-filtered visible list is used in its displayed order.
                     var items = includeSubfolders.GetValueOrDefault()
                         ? await ScanSlideshowFolder(CurrentPath, true, start.FullPath, excludeNamesakes)
-                        : files.Select((FileItem item) => item.FullPath).ToArray();
+                        : files.Select(item => item.FullPath).ToArray();
                     var kind = preferences.SlideShowKind;
                     // The scan indicator is hidden before the lightbox opens. The finally hides it
                     // again in case the scan threw.

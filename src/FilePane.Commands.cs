@@ -13,7 +13,7 @@ namespace ExplorateurPlus
     {
         // The handlers of the menu opened last: each menu, the pane's own or one built for a
         // target, installs its own when it opens, so its commands act on its own items.
-        private rm menuActions;
+        private MenuActions menuActions;
         private MenuState menuState;
 
         /// <summary>
@@ -26,9 +26,9 @@ namespace ExplorateurPlus
         {
             Func<FileItem[]> selection = () => target != null ? new[] { target.Item } : Files.SelectedItems.OfType<FileItem>().ToArray();
             Func<Window> owner = () => target != null ? target.Owner : Window.GetWindow(this);
-            var actions = new rm
+            var actions = new MenuActions
             {
-                gsg = this, target = target, selection = selection, owner = owner,
+                pane = this, target = target, selection = selection, owner = owner,
                 focused = () => target != null ? target.Item : Files.SelectedItem as FileItem,
                 usePane = action => { if (target == null) { activated(this); action(); } else target.UsePane(action); },
                 store = store, refreshAll = refreshAll, pin = pin, unpin = unpin, renamedFolder = renamedFolder,

@@ -13,9 +13,9 @@ namespace ExplorateurPlus
         /// What a context menu's handlers share: the pane, the menu's target (null for the pane's
         /// own menu), its selection and the callbacks handed to the pane's constructor.
         /// </summary>
-        private sealed partial class rm
+        private sealed partial class MenuActions
         {
-            public FilePane gsg;
+            public FilePane pane;
             public DuplicateMenuTarget target;
             public Func<FileItem[]> selection;
             public Func<FileItem> focused;
