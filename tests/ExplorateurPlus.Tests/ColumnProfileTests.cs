@@ -5,8 +5,8 @@ using System.Threading;
 using ExplorateurPlus;
 using Xunit;
 
-// The recursive application of a column profile, as FilePane.15.cs's ColumnProfileRun does it:
-// ReadPlan (Scan), WriteProfiles (Apply), then undo and redo (Restore).
+// The recursive application of a column profile, as FilePane.ColumnData.cs's ColumnProfileRun
+// does it: ReadPlan (Scan), WriteProfiles (Apply), then undo and redo (Restore).
 public class ColumnProfileTests : IDisposable
 {
     readonly string root = Path.Combine(Path.GetTempPath(), "ep-profile-" + Guid.NewGuid().ToString("N"));

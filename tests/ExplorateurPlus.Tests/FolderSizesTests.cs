@@ -5,7 +5,7 @@ using ExplorateurPlus;
 using Xunit;
 
 // The folder sizes of the pane's detail mode: measured once, kept, and forgotten when a change
-// inside a folder reaches it (FilePane.8.cs's refresh calls InvalidateContaining).
+// inside a folder reaches it (FilePane.ColumnProfiles.cs's refresh calls InvalidateContaining).
 public class FolderSizesTests : IDisposable
 {
     readonly string root = Path.Combine(Path.GetTempPath(), "ep-sizes-" + Guid.NewGuid().ToString("N"));

@@ -44,7 +44,7 @@ public class SlideshowFilesTests : IDisposable
 
     sealed class Counts : IProgress<int> { internal readonly List<int> Seen = new List<int>(); public void Report(int value) { Seen.Add(value); } }
 
-    // As FilePane.12.cs's ScanSlideshowFolderAsync scans a folder for the slideshow.
+    // As FilePane.MenuState.cs's ScanSlideshowFolderAsync scans a folder for the slideshow.
     [Fact]
     public void AFolderGivesItsPicturesFolderByFolderFromTheChosenStart()
     {
@@ -62,7 +62,7 @@ public class SlideshowFilesTests : IDisposable
         Assert.Equal(2, SlideshowFiles.FolderSequence(root, false, null, null, false).Length);
     }
 
-    // As FilePane.5.cs hands the pane's listed images and videos to ShowLightbox.Show.
+    // As FilePane.FileMenu.cs hands the pane's listed images and videos to ShowLightbox.Show.
     [Fact]
     public void TheSlideshowKeepsThePathsOfTheKindAskedFor()
     {
@@ -77,7 +77,8 @@ public class SlideshowFilesTests : IDisposable
         Assert.Equal(ShowKind.Image, kind);
     }
 
-    // As FilePane.11.cs and FilePane.5.cs remember the slideshow choices in the preferences.
+    // As FilePane.MenuActions.cs and FilePane.FileMenu.cs remember the slideshow choices in the
+    // preferences.
     [Fact]
     public void TheSlideshowChoicesAreReadBackFromThePreferences()
     {
