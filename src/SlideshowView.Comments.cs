@@ -201,8 +201,8 @@ namespace ExplorateurPlus
     internal BackroomsModel[] BackroomsLibrary { get; set; }
     internal event Action<BackroomsModel[]> BackroomsLibraryChanged
     {
-      add { clk += value; }
-      remove { clk -= value; }
+      add { backroomsLibraryChanged += value; }
+      remove { backroomsLibraryChanged -= value; }
     }
     bool BackroomsEnabled { get { return galleryMode.SelectedIndex == 3; } }
     /// <summary>Recovers the stored gallery scope from its mode ordering,

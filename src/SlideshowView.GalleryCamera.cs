@@ -158,9 +158,10 @@ namespace ExplorateurPlus
         internal GalleryTimelineViewState CameraTimelineViewState { get; set; }
         internal event Action<GalleryTimelineViewState> CameraTimelineViewStateChanged
         {
-            // Handlers are kept in cll, which the timeline window's state callback invokes.
-            add { cll += value; }
-            remove { cll -= value; }
+            // Handlers are kept in cameraTimelineViewStateChanged, which the timeline window's state
+            // callback invokes.
+            add { cameraTimelineViewStateChanged += value; }
+            remove { cameraTimelineViewStateChanged -= value; }
         }
 
         private void SeekCameraTimeline(double seconds, double opening, double galleryStart, double galleryEnd, bool previewFraming = false)

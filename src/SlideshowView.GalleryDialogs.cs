@@ -45,7 +45,7 @@ namespace ExplorateurPlus
             if (!object.ReferenceEquals(BackroomsLibrary, library))
             {
                 BackroomsLibrary = library;
-                if (clk != null) clk(library);
+                if (backroomsLibraryChanged != null) backroomsLibraryChanged(library);
             }
             await StartGalleryCore(route => 0, true, false).ConfigureAwait(true);
         }
@@ -115,7 +115,7 @@ namespace ExplorateurPlus
                         System.Windows.Window.GetWindow(this), setting, cameraKeys, total,
                         playhead, (page, value) =>
                             page.SamplePathTime(itinerary, value, opening, start, span),
-                        edited => cpq(edited), seconds =>
+                        edited => PreviewCameraKeys(edited), seconds =>
                         {
                             lastPreview = seconds;
                             SeekCameraTimeline(seconds, opening, start, start + itinerary.Duration, true);
@@ -124,7 +124,7 @@ namespace ExplorateurPlus
                     if (view != null)
                     {
                         CameraTimelineViewState = view;
-                        if (cll != null) cll(view);
+                        if (cameraTimelineViewStateChanged != null) cameraTimelineViewStateChanged(view);
                     }
                     if (keys == null) return;
                     SetCameraKeys(keys);

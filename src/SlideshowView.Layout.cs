@@ -19,10 +19,10 @@ namespace ExplorateurPlus
     public sealed partial class SlideshowView : Grid, IDisposable
     {
         // Handlers behind the close button and the view's events.
-        Action clj;
-        Action<BackroomsModel[]> clk;
-        Action<GalleryTimelineViewState> cll;
-        Action<double> clm;
+        Action closeWindow;
+        Action<BackroomsModel[]> backroomsLibraryChanged;
+        Action<GalleryTimelineViewState> cameraTimelineViewStateChanged;
+        Action<double> remainingChanged;
         // Sliders of the gallery outline that the HD-texture reload checks; this view has none, so
         // the outline comes from the layout alone.
         Slider galleryFrameDepth, galleryWallLength;
@@ -39,7 +39,7 @@ namespace ExplorateurPlus
         {
             sourcePaths = files ?? new string[0];
             paths = sourcePaths;
-            clj = close;
+            closeWindow = close;
             directoryPlaqueRoot = plaqueRoot;
             slideshowLaunchFolder = launchFolder;
             GalleryPhysicalSize = physicalSize ?? (path => null);
@@ -51,7 +51,7 @@ namespace ExplorateurPlus
             loader = customReader;
             phase = new System.Diagnostics.Stopwatch();
             timer = new DispatcherTimer(DispatcherPriority.Render);
-            timer.Tick += cmy;
+            timer.Tick += Timer_Tick;
             surfaceRefresh = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(250) };
             frameRefresh = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(250) };
             ceilingHeightRefresh = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(400) };
@@ -81,7 +81,7 @@ namespace ExplorateurPlus
                 Padding = new Thickness(10, 5, 10, 5), Margin = new Thickness(12), TextWrapping = TextWrapping.Wrap,
                 HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Top,
                 IsHitTestVisible = false, Visibility = Visibility.Collapsed };
-            pictures.SizeChanged += cmg;
+            pictures.SizeChanged += Pictures_SizeChanged;
             Children.Add(pictures);
 
             // The menu below the pictures.
@@ -96,14 +96,14 @@ namespace ExplorateurPlus
             StackPanel playback = MenuBlock(menuContent, "Lecture", "Playback");
             var buttons = new WrapPanel();
             start = Ui.Button(BackupUi.T("⏮ Début", "⏮ Start"), () => StartFromBeginning());
-            back = Ui.Button(BackupUi.T("◀ Précédente", "◀ Previous"), cmk);
+            back = Ui.Button(BackupUi.T("◀ Précédente", "◀ Previous"), ShowPrevious);
             play = Ui.Button(BackupUi.T("▶ Lire", "▶ Play"), () => TogglePause());
-            next = Ui.Button(BackupUi.T("Suivante ▶", "Next ▶"), cmn);
+            next = Ui.Button(BackupUi.T("Suivante ▶", "Next ▶"), ShowNext);
             end = Ui.Button(BackupUi.T("Fin ⏭", "End ⏭"), () => GoToEnd());
-            play.Loaded += cml;
+            play.Loaded += Play_Loaded;
             play.MouseRightButtonUp += (s, e) => { if (QuickPreviewRequested != null) { QuickPreviewRequested(); e.Handled = true; } };
             var closeButton = new Button { Content = BackupUi.T("Fermer", "Close"), Margin = new Thickness(0, 0, 8, 4), Padding = new Thickness(10, 3, 10, 3) };
-            closeButton.Click += cmm;
+            closeButton.Click += Close_Click;
             foreach (Button button in new[] { start, back, play, next, end, closeButton })
             {
                 button.Margin = new Thickness(0, 0, 8, 4);
@@ -115,9 +115,9 @@ namespace ExplorateurPlus
             buttons.Children.Add(status);
             playback.Children.Add(buttons);
             progress = new Slider { Minimum = 0, Maximum = Math.Max(1, paths.Length), IsMoveToPointEnabled = true, Margin = new Thickness(0, 2, 8, 0) };
-            progress.AddHandler(Thumb.DragStartedEvent, new DragStartedEventHandler(cmh));
-            progress.AddHandler(Thumb.DragCompletedEvent, new DragCompletedEventHandler(cmi));
-            progress.ValueChanged += cmj;
+            progress.AddHandler(Thumb.DragStartedEvent, new DragStartedEventHandler(Progress_DragStarted));
+            progress.AddHandler(Thumb.DragCompletedEvent, new DragCompletedEventHandler(Progress_DragCompleted));
+            progress.ValueChanged += Progress_ValueChanged;
             timelinePositionHost = new Canvas { Height = 18, ClipToBounds = true };
             timelinePosition = new TextBlock { FontSize = 11 };
             timelineTotal = new TextBlock { FontSize = 11, Margin = new Thickness(6, 0, 0, 0), VerticalAlignment = VerticalAlignment.Center };
@@ -154,16 +154,16 @@ namespace ExplorateurPlus
             ChooseTransition(transition);
             FadeChoice.IsEnabled = UsesFade;
             transitionSeconds = EffectiveFade;
-            DurationMode.SelectionChanged += cmp;
-            IntervalChoice.SelectionChanged += cmt;
+            DurationMode.SelectionChanged += DurationMode_SelectionChanged;
+            IntervalChoice.SelectionChanged += IntervalChoice_SelectionChanged;
             FadeChoice.SelectionChanged += (s, e) => { transitionSeconds = EffectiveFade; RefreshKenBurns(); };
-            FadeChoice.SelectionChanged += cmv;
-            TransitionChoice.SelectionChanged += cms;
+            FadeChoice.SelectionChanged += FadeChoice_SelectionChanged;
+            TransitionChoice.SelectionChanged += TransitionChoice_SelectionChanged;
             TransitionChoice.SelectionChanged += (s, e) => transitionSeconds = EffectiveFade;
-            BpmBox.TextChanged += cmr;
-            BpmBox.LostFocus += cmq;
-            LoopBox.Checked += (s, e) => cmu();
-            LoopBox.Unchecked += (s, e) => cmu();
+            BpmBox.TextChanged += BpmBox_TextChanged;
+            BpmBox.LostFocus += BpmBox_LostFocus;
+            LoopBox.Checked += (s, e) => LoopBox_Changed();
+            LoopBox.Unchecked += (s, e) => LoopBox_Changed();
             UpdateDurationMode();
 
             // Music, video and other controls the slideshow window adds.
@@ -197,8 +197,8 @@ namespace ExplorateurPlus
             galleryBlock.Children.Add(new Expander { Header = BackupUi.T("Optique", "Optics"), Content = optics });
             ConfigureGallery(pictures, galleryRow, travelling, galleryRhythm, classic, decor, effects, optics, galleryEnabled,
                 gallerySpeedValue, guided, pause, galleryBpm, appearance, customReader);
-            galleryMode.SelectionChanged += cmx;
-            galleryBpmBox.TextChanged += cmw;
+            galleryMode.SelectionChanged += GalleryMode_SelectionChanged;
+            galleryBpmBox.TextChanged += GalleryBpmBox_TextChanged;
             galleryMode.SelectionChanged += (s, e) => ChangeGalleryLayout(() => { });
 
             // Saved profiles and the menu's own actions.

@@ -216,8 +216,8 @@ namespace ExplorateurPlus
 
         internal event Action<double> RemainingChanged
         {
-            add { clm += value; }
-            remove { clm -= value; }
+            add { remainingChanged += value; }
+            remove { remainingChanged -= value; }
         }
 
         private void AddPlaybackTimeline(System.Windows.Controls.Panel playback)
@@ -303,7 +303,7 @@ namespace ExplorateurPlus
             else if (!draggingProgress && activeCard != null) elapsed = (finalCard ? opening + playback : 0) + Math.Min(ActiveCardDuration, CardElapsed);
             if (timed) elapsed = Math.Min(estimated, elapsed);
             // NaN means no countdown: the run is untimed, empty or looping, so it has no end.
-            if (clm != null) clm(timed && estimated > 0 && !Loop ? estimated - elapsed : double.NaN);
+            if (remainingChanged != null) remainingChanged(timed && estimated > 0 && !Loop ? estimated - elapsed : double.NaN);
             camcorder.Visibility = CamcorderEnabled && paths.Length > 0 ? Visibility.Visible : Visibility.Collapsed;
             if (camcorder.Visibility == Visibility.Visible) camcorder.Update(elapsed, timed && estimated > 0 ? elapsed / estimated : 0);
             // -1 marks an untimed run and never equals a real total, so switching between timed
@@ -348,13 +348,13 @@ namespace ExplorateurPlus
             if (Canvas.GetLeft(timelinePosition) != left) Canvas.SetLeft(timelinePosition, left);
         }
 
-        private void cmg(object s, SizeChangedEventArgs e) { ApplyMotion(); }
+        private void Pictures_SizeChanged(object s, SizeChangedEventArgs e) { ApplyMotion(); }
         /// <summary>
         /// The timer and segment clock freeze during scrubbing; the seek happens once, on release.
         /// </summary>
-        private void cmh(object s, DragStartedEventArgs e) { draggingProgress = true; timer.Stop(); phase.Stop(); }
-        private void cmi(object s, DragCompletedEventArgs e) { draggingProgress = false; Seek(); }
-        private void cmj(object s, RoutedPropertyChangedEventArgs<double> e)
+        private void Progress_DragStarted(object s, DragStartedEventArgs e) { draggingProgress = true; timer.Stop(); phase.Stop(); }
+        private void Progress_DragCompleted(object s, DragCompletedEventArgs e) { draggingProgress = false; Seek(); }
+        private void Progress_ValueChanged(object s, RoutedPropertyChangedEventArgs<double> e)
         {
             // Value changes made by playback itself are ignored, so they do not cause a seek.
             if (updatingProgress) return;
@@ -362,9 +362,9 @@ namespace ExplorateurPlus
             // Clicks and keys move the slider without a drag, so they seek at once.
             if (!draggingProgress) Seek();
         }
-        private void cmk() { Move(-1); }
+        private void ShowPrevious() { Move(-1); }
 
-        private void cml(object s, RoutedEventArgs e)
+        private void Play_Loaded(object s, RoutedEventArgs e)
         {
             // Reserve both labels' widest state: changing the caption alone must not shift
             // the rest of the playback controls.
@@ -379,19 +379,19 @@ namespace ExplorateurPlus
             play.Content = current;
             play.MinWidth = width;
         }
-        private void cmm(object s, RoutedEventArgs e) { if (clj != null) clj(); }
-        private void cmn() { Move(1); }
+        private void Close_Click(object s, RoutedEventArgs e) { if (closeWindow != null) closeWindow(); }
+        private void ShowNext() { Move(1); }
 
-        private static TimeOption cmo(double n) { return new TimeOption { Seconds = n }; }
-        private void cmp(object s, SelectionChangedEventArgs e) { UpdateDurationMode(); RefreshKenBurns(); }
+        private static TimeOption NewTimeOption(double n) { return new TimeOption { Seconds = n }; }
+        private void DurationMode_SelectionChanged(object s, SelectionChangedEventArgs e) { UpdateDurationMode(); RefreshKenBurns(); }
         /// <summary>
         /// Assigns the current value again so the Bpm setter runs once more.
         /// </summary>
-        private void cmq(object s, RoutedEventArgs e) { Bpm = Bpm; }
-        private void cmr(object s, TextChangedEventArgs e) { if (BpmMode) UpdateIntervalChoice(); if (!fading) ScheduleTick(); }
-        private void cms(object s, SelectionChangedEventArgs e) { FadeChoice.IsEnabled = UsesFade; UpdateDurationMode(); RefreshKenBurns(); }
+        private void BpmBox_LostFocus(object s, RoutedEventArgs e) { Bpm = Bpm; }
+        private void BpmBox_TextChanged(object s, TextChangedEventArgs e) { if (BpmMode) UpdateIntervalChoice(); if (!fading) ScheduleTick(); }
+        private void TransitionChoice_SelectionChanged(object s, SelectionChangedEventArgs e) { FadeChoice.IsEnabled = UsesFade; UpdateDurationMode(); RefreshKenBurns(); }
 
-        private void cmt(object s, SelectionChangedEventArgs e)
+        private void IntervalChoice_SelectionChanged(object s, SelectionChangedEventArgs e)
         {
             TimeOption option = IntervalChoice.SelectedItem as TimeOption;
             // In BPM mode the list does not set the interval; a null selection is ignored too.
@@ -401,7 +401,7 @@ namespace ExplorateurPlus
             if (!fading) ScheduleTick();
         }
 
-        private void cmu()
+        private void LoopBox_Changed()
         {
             // Background priority runs the refresh after pending layout and input, so it reads
             // settled values.
@@ -411,15 +411,15 @@ namespace ExplorateurPlus
             }));
         }
 
-        private void cmv(object s, SelectionChangedEventArgs e) { RefreshTimelineReadout(); }
-        private void cmw(object s, TextChangedEventArgs e) { RefreshTimelineReadout(); }
-        private void cmx(object s, SelectionChangedEventArgs e) { RefreshTimelineReadout(); }
-        private void cmy(object s, EventArgs e) { Tick(); }
+        private void FadeChoice_SelectionChanged(object s, SelectionChangedEventArgs e) { RefreshTimelineReadout(); }
+        private void GalleryBpmBox_TextChanged(object s, TextChangedEventArgs e) { RefreshTimelineReadout(); }
+        private void GalleryMode_SelectionChanged(object s, SelectionChangedEventArgs e) { RefreshTimelineReadout(); }
+        private void Timer_Tick(object s, EventArgs e) { Tick(); }
 
-        private double cpp(GalleryCameraSetting lane, double seconds)
+        private double CameraValueAt(GalleryCameraSetting lane, double seconds)
         {
             return cameraTimeline.ValueAt(lane, seconds);
         }
-        private void cpq(GalleryCameraKey[] draft) { cameraTimeline.SetKeys(draft); }
+        private void PreviewCameraKeys(GalleryCameraKey[] draft) { cameraTimeline.SetKeys(draft); }
     }
 }
