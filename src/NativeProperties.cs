@@ -256,6 +256,18 @@ namespace ExplorateurPlus {
       return rating == 0 ? 0 : rating < 25 ? 1 : rating < 50 ? 2 : rating < 75 ? 3 : rating < 99 ? 4 : 5;
     }
 
+    static readonly string[] LocalDateFormats = { "d/M/yyyy H:m:s", "d/M/yyyy H:m:s.FFFFFFF", "d/M/yyyy H:m:s,FFFFFFF" };
+
+    /// <summary>
+    /// Reads a date typed in the day-first layout that the editors show (Raw's FILETIME text), or
+    /// else in the culture's own layout.
+    /// </summary>
+    internal static DateTime ParseLocalDate(string text) {
+      DateTime date;
+      return DateTime.TryParseExact(text, LocalDateFormats, CultureInfo.CurrentCulture, DateTimeStyles.AllowWhiteSpaces, out date)
+        ? date : DateTime.Parse(text, CultureInfo.CurrentCulture);
+    }
+
     public static PropertyVariant Parse(DetailField field) {
       var result = new PropertyVariant();
       var text = (field.Value ?? "").Trim();
@@ -293,10 +305,7 @@ namespace ExplorateurPlus {
           result.Short = (short)(boolValue == "oui" || boolValue == "true" || boolValue == "1" ? -1 : 0); break;
         case VarFileTime:
           // The text is read as local time in the current culture and stored as UTC.
-          DateTime date;
-          if (!DateTime.TryParseExact(text, "dd/MM/yyyy HH:mm:ss", CultureInfo.CurrentCulture, DateTimeStyles.None, out date))
-            date = DateTime.Parse(text, CultureInfo.CurrentCulture);
-          result.Long = date.ToUniversalTime().ToFileTimeUtc(); break;
+          result.Long = ParseLocalDate(text).ToUniversalTime().ToFileTimeUtc(); break;
         default: throw new FormatException("Type de métadonnée non pris en charge.");
       }
       return result;

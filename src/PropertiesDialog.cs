@@ -19,15 +19,6 @@ namespace ExplorateurPlus
         {
             return new TextBox { Text = text, Margin = new Thickness(0, 0, 0, 9), MinHeight = 32 };
         }
-        static readonly string[] LocalDateFormats = { "d/M/yyyy H:m:s", "d/M/yyyy H:m:s.FFFFFFF", "d/M/yyyy H:m:s,FFFFFFF" };
-        // Reads a date typed in the day-first layout the editors display, or else in the culture's
-        // own layout.
-        static DateTime ParseLocal(string text)
-        {
-            DateTime date;
-            return DateTime.TryParseExact(text, LocalDateFormats, CultureInfo.CurrentCulture, DateTimeStyles.AllowWhiteSpaces, out date)
-                ? date : DateTime.Parse(text, CultureInfo.CurrentCulture);
-        }
         static void Row(Grid grid, string label, FrameworkElement value)
         {
             // Appends one auto-height row with the label in column 0 and the value in column 1.
@@ -238,8 +229,8 @@ namespace ExplorateurPlus
                         var edit = new GeneralEdits
                         {
                             Name = name.Text,
-                            Created = created.Text == createdLabel ? original.Created : ParseLocal(created.Text),
-                            Modified = modified.Text == modifiedLabel ? original.Modified : ParseLocal(modified.Text),
+                            Created = created.Text == createdLabel ? original.Created : NativeProperties.ParseLocalDate(created.Text),
+                            Modified = modified.Text == modifiedLabel ? original.Modified : NativeProperties.ParseLocalDate(modified.Text),
                             ReadOnly = readOnly.IsChecked == true,
                             Hidden = hidden.IsChecked == true,
                             Archive = archive.IsChecked == true
