@@ -202,7 +202,7 @@ namespace ExplorateurPlus
             // The token is linked to macroCancellation, so either a macro cancel or the Cancel
             // button stops the transfer. The field stays non-null until the finally block resets
             // it, and Cancel and OnClosing test it to know a transfer is running.
-            SetBusy(true); cancellation = CancellationTokenSource.CreateLinkedTokenSource(macroCancellation);
+            cancellation = CancellationTokenSource.CreateLinkedTokenSource(macroCancellation); SetBusy(true);
             // Set only once a report has been shown. The finally block also requires that no
             // cancellation was requested. It then clears the clipboard only after a successful
             // move or a transfer that did not come from the clipboard, so a clipboard copy can be
@@ -242,12 +242,17 @@ namespace ExplorateurPlus
                 // in finally still applies.
                 if (total == 0 && (!hasExclusions || ExcludesSourceDirectories(sources)))
                 { FinishTransfer(CopyReport.For(0, 0, 0, 0, total, 0, string.Empty), stopwatch, move, operationSources.Length, sources.Length); finishedSuccessfully = true; return; }
-                var task = move ? Task.Run(() => FileOperations.MoveDirectContents(operationSources, destination, ExcludedPathsBox.Text, conflict, FilterBox.Text, progress, cancellation.Token))
-                                : Task.Run(() => FileOperations.CopyDirectContents(operationSources, destination, PlatformPaths.Equals(operationSources, destination), total, NameBox.Text, FilterBox.Text, CriteriaBox.SelectedIndex, Ui.ReadInt(MinSizeBox.Text), Ui.ReadInt(MaxSizeBox.Text), Number(MinKBox), Number(MaxKBox), IfExistsBox.SelectedIndex, ExcludedPathsBox.Text, IncrementalBox.IsChecked == true, ProtectedFolders.Select((path, index) => new { path, index }).ToDictionary(item => item.path, item => item.index, StringComparer.OrdinalIgnoreCase), ProcessModeBox.SelectedIndex == 1, ArchiveBox.IsChecked == true, ProcessModeBox.SelectedIndex == 3, directMove, duplicateInPlace, progress, cancellation.Token));
+                // The controls are read here, on the UI thread: the task runs on a pool thread, which
+                // may not touch them.
+                string excluded = ExcludedPathsBox.Text, filter = FilterBox.Text, nameText = NameBox.Text;
+                int criteria = CriteriaBox.SelectedIndex, minSize = Ui.ReadInt(MinSizeBox.Text), maxSize = Ui.ReadInt(MaxSizeBox.Text), minK = Number(MinKBox), maxK = Number(MaxKBox), processMode = ProcessModeBox.SelectedIndex;
+                bool incremental = IncrementalBox.IsChecked == true, archive = ArchiveBox.IsChecked == true;
+                var task = move ? Task.Run(() => FileOperations.MoveDirectContents(operationSources, destination, excluded, conflict, filter, progress, cancellation.Token))
+                                : Task.Run(() => FileOperations.CopyDirectContents(operationSources, destination, PlatformPaths.Equals(operationSources, destination), total, nameText, filter, criteria, minSize, maxSize, minK, maxK, conflict, excluded, incremental, ProtectedFolders.Select((path, index) => new { path, index }).ToDictionary(item => item.path, item => item.index, StringComparer.OrdinalIgnoreCase), processMode == 1, archive, processMode == 3, directMove, duplicateInPlace, progress, cancellation.Token));
                 FinishTransfer(await task, stopwatch, move, operationSources.Length, sources.Length);
                 finishedSuccessfully = true;
             }
-            catch (Exception checkError) { if (bar.Value >= 100) FinishTransfer(CopyReport.For(0,0,0,0,0,stopwatch.Elapsed.TotalSeconds,string.Empty), stopwatch, move, operationSources.Length, sources.Length); else { SetText("CountLabel", "Aucun fichier traité."); SetText("TransferDetail", move ? "Déplacement annulé." : "Copie annulée."); Status("Corriger le dossier ou les fichiers à faire passer dans la liste à gauche, puis cliquer sur le bouton « Coller » pour recommencer "); } }
+            catch (Exception checkError) { if (bar.Value >= 100 && checkError is OperationCanceledException) FinishTransfer(CopyReport.For(0,0,0,0,0,stopwatch.Elapsed.TotalSeconds,string.Empty), stopwatch, move, operationSources.Length, sources.Length); else { SetText("CountLabel", "Aucun fichier traité."); SetText("TransferDetail", checkError is OperationCanceledException ? (move ? "Déplacement annulé." : "Copie annulée.") : checkError.Message); Status("Corriger le dossier ou les fichiers à faire passer dans la liste à gauche, puis cliquer sur le bouton « Coller » pour recommencer "); } }
             finally { finishedSuccessfully = finishedSuccessfully && !cancellation.IsCancellationRequested; cancellation.Dispose(); cancellation = null; SetBusy(false); if (finishedSuccessfully && (!fromClipboard || move)) { ClearCopiedCount(); preparedClipboardPaths = null; try { Clipboard.Clear(); } catch { } if (TheButtonClipItSha != null) TheButtonClipItSha.Text = L10n.T("Presse-papiers actuel :") + " " + L10n.T("Vide"); HighlightClipboardAction(null); } destinationPane.Refresh(); }
         }
 

@@ -178,7 +178,7 @@ namespace ExplorateurPlus {
             if(pane==null||pane.HasPendingEdit){ Status(L10n.T("Enregistrez ou annulez d’abord la modification affichée.")); return; }
             // A new token is created for each run and checked before each item. Items already
             // processed stay deleted after a cancel, as the status text says.
-            SetBusy(true,L10n.T(permanent?"Suppression définitive…":"Mise à la corbeille…")); cancellation=new CancellationTokenSource();
+            cancellation=new CancellationTokenSource(); SetBusy(true,L10n.T(permanent?"Suppression définitive…":"Mise à la corbeille…"));
             try{
                 int success=0;
                 await Task.Run(()=>{
