@@ -18,6 +18,7 @@ namespace ExplorateurPlus {
                     ? ip.ToString().Replace(':', '-').Replace('%', 's') + ".ipv6-literal.net"
                     : ip.ToString();
             }
+            if (raw.StartsWith("//", StringComparison.Ordinal)) raw = raw.Replace('/', '\\');
             string unc = raw.StartsWith(@"\\", StringComparison.Ordinal) ? raw.TrimEnd('\\') : @"\\" + raw;
             string host = NetworkPath.HostOf(unc);
             if (host == null || raw.Length == 0 || unc.Length > 1024) {

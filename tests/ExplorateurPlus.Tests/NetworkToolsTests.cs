@@ -86,6 +86,15 @@ public class NetworkToolsTests
     }
 
     [Fact]
+    public void ANetworkDeviceTypedWithForwardSlashesIsSavedUnderItsBackslashPath()
+    {
+        var preferences = new Preferences();
+        preferences.SaveNetworkLocation(NetworkLocation.Create("//NAS-BUREAU", "Bureau"));
+        Assert.Equal(@"\\NAS-BUREAU", preferences.NetworkLocations.Single().Path);
+        Assert.Equal(NetworkLocation.Create(@"\\NAS-BUREAU\Documents", "").Path, NetworkLocation.Create("//NAS-BUREAU/Documents", "").Path);
+    }
+
+    [Fact]
     public async Task PingOfThisMachineGivesFourAnsweredLines()
     {
         var lines = new List<PingLine>();
