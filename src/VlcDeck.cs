@@ -28,6 +28,8 @@ namespace ExplorateurPlus
         static readonly List<Task> releases = new List<Task>();
         nint player;
         string source;
+        /// <summary>A source that is not a file (a stream address) is opened by VLC as a location.</summary>
+        bool location;
         bool opened;
         bool ended;
         bool failed;
@@ -66,6 +68,7 @@ namespace ExplorateurPlus
             playRequested = false;
             requestedTime = -1;
             source = uri.IsFile ? uri.LocalPath : uri.OriginalString;
+            location = !uri.IsFile;
             _ = VlcRuntime.Instance;
             poll.Start();
             // The native window usually exists already: start now rather than
@@ -75,7 +78,7 @@ namespace ExplorateurPlus
 
         void Start()
         {
-            IntPtr media = VlcRuntime.Native.libvlc_media_new_path(VlcRuntime.Instance, VlcRuntime.Utf8(source));
+            IntPtr media = location ? VlcRuntime.Native.libvlc_media_new_location(VlcRuntime.Instance, VlcRuntime.Utf8(source)) : VlcRuntime.Native.libvlc_media_new_path(VlcRuntime.Instance, VlcRuntime.Utf8(source));
             if (media == IntPtr.Zero) { Fail(L10n.T("VLC ne peut pas ouvrir ce fichier.")); return; }
             // Open the media paused; Tick resumes it once the player is ready and
             // playback was requested.

@@ -142,7 +142,7 @@ namespace ExplorateurPlus
         internal static byte[] Utf8(string text)
         {
             // The trailing NUL lets the byte array be passed as a C string to
-            // libvlc_media_new_path and libvlc_media_add_option.
+            // libvlc_media_new_path, libvlc_media_new_location and libvlc_media_add_option.
             return Encoding.UTF8.GetBytes(text + "\0");
         }
 
@@ -156,6 +156,7 @@ namespace ExplorateurPlus
             [DllImport("kernel32", CharSet = CharSet.Unicode, SetLastError = true)] public static extern IntPtr LoadLibrary(string path);
             [DllImport("libvlc", CallingConvention = C)] public static extern IntPtr libvlc_new(int argc, IntPtr[] argv);
             [DllImport("libvlc", CallingConvention = C)] public static extern IntPtr libvlc_media_new_path(IntPtr instance, byte[] path);
+            [DllImport("libvlc", CallingConvention = C)] public static extern IntPtr libvlc_media_new_location(IntPtr instance, byte[] location);
             [DllImport("libvlc", CallingConvention = C)] public static extern void libvlc_media_add_option(IntPtr media, byte[] option);
             [DllImport("libvlc", CallingConvention = C)] public static extern void libvlc_media_release(IntPtr media);
             [DllImport("libvlc", CallingConvention = C)] public static extern IntPtr libvlc_media_player_new_from_media(IntPtr media);
